@@ -1,0 +1,48 @@
+using System.IO;
+
+namespace IxriVia.ImageProcessing.FileFormats
+{
+    public class PFMFormatHandler : BitmapFileFormatHandler
+    {
+        public override string GetLoadFormats() { return "*.pfm"; }
+
+
+        private string ReadLine(BinaryReader reader, byte separator = 0)
+        {
+            var line = "";
+            while (true)
+            {
+                var val = reader.ReadByte();
+                if (val == separator || val == '\n' || val == '\r') break;
+                line += ((char)val).ToString();
+            }
+            return line;
+        }
+
+        public override void LoadFromStream(Stream source, string formatExt, PlanarBitmap bitmap, PlanarBitmap.DecodingOptions decodingOptions)
+        {
+            using (var reader = new BinaryReader(source))
+            {
+                int planeCount;
+                var str = ReadLine(reader);
+                if (str == "PF") planeCount = 3;
+                else if (str == "Pf") planeCount = 1;
+                else throw new System.Exception("Unexpected header");
+
+                str = ReadLine(reader, (byte)' ');
+                var width = int.Parse(str);
+
+                str = ReadLine(reader);
+                var height = int.Parse(str);
+
+                str = ReadLine(reader); // Read last (and typically useless) header line
+
+                bitmap.New(width, height, planeCount, 2.2f);
+                for (var y = height - 1; y >= 0; y--)
+                    for (var x = 0; x < width; x++)
+                        for (var c = 0; c < planeCount; c++)
+                            bitmap[c][x, y] = reader.ReadSingle();
+            }
+        }
+    }
+}

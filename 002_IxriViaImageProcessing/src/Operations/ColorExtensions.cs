@@ -1,0 +1,74 @@
+using IxriVia.Mathematics.LinearAlgebra;
+using IxriVia.Utilities.Events;
+
+namespace IxriVia.ImageProcessing.Operations
+{
+    /// <summary>
+    /// Each extension runs its operation with the bitmap as DstBitmap, changing it in place.
+    /// </summary>
+    public static class ColorExtensions
+    {
+        public static void SetGamma(this PlanarBitmap bitmap, float newGamma, bool updatePixels)
+        {
+            // Exact comparison. An equal gamma returns without touching the pixels, even when
+            // updatePixels is true.
+            if (newGamma == bitmap.Gamma) return;
+            var cvbitmap = new SetGammaOperation()
+            {
+                DstBitmap = bitmap,
+                NewGamma = newGamma,
+                ConvertPixels = updatePixels
+            };
+            cvbitmap.Apply();
+        }
+
+        public static BitmapPlane ToGrayscalePlane(this PlanarBitmap bitmap, bool canReturnSource = false, BitmapPlanePool pool = null)
+        {
+            return ConvertToGrayscaleOperation.ConvertToGrayscale(bitmap, canReturnSource, pool);
+        }
+
+        public static void ConvertToGrayscale(this PlanarBitmap bitmap, bool flatternPlanes)
+        {
+            var convert = new ConvertToGrayscaleOperation()
+                          {
+                              DstBitmap = bitmap,
+                              FlatternPlanes = flatternPlanes
+                          };
+            convert.Apply();
+        }
+
+        public static void AdjustSaturation(this PlanarBitmap bitmap, float saturation)
+        {
+            var adjustSaturation = new SaturationOperation()
+                                   {
+                                       DstBitmap = bitmap,
+                                       Saturation = saturation
+                                   };
+            adjustSaturation.Apply();
+        }
+
+        /// <summary>
+        /// Vibrance reuses SaturationOperation. Only Vibrance is set, so Saturation keeps the
+        /// operation's default.
+        /// </summary>
+        public static void AdjustVibrance(this PlanarBitmap bitmap, float vibrance)
+        {
+            var adjustVibrance = new SaturationOperation()
+                                 {
+                                     DstBitmap = bitmap,
+                                     Vibrance = vibrance
+                                 };
+            adjustVibrance.Apply();
+        }
+
+        public static void ApplyThreshold(this PlanarBitmap bitmap, float threshold)
+        {
+            var thr = new ThresholdOperation()
+                      {
+                          DstBitmap = bitmap,
+                          Threshold = threshold
+                      };
+            thr.Apply();
+        }
+    }
+}

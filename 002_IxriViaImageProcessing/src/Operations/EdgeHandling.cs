@@ -1,0 +1,4 @@
+namespace IxriVia.ImageProcessing.Operations
+{
+    public enum EdgeHandling { Clamp, Warp }
+}

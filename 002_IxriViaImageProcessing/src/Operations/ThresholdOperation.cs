@@ -1,0 +1,9 @@
+using System.Drawing.Imaging;
+
+namespace IxriVia.ImageProcessing.Operations
+{
+	public class ThresholdOperation : InPlaceBitmapOperation
+	{
+		public float Threshold;
+	}
+}
