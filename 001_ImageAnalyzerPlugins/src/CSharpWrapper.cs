@@ -9,20 +9,12 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using IxriVia.Mathematics;
-using IxriVia.Mathematics.Vectors;
 using IxriVia.Mathematics.LinearAlgebra;
-using IxriVia.Mathematics.Strings;
 using IxriVia.Utilities;
 using IxriVia.ImageProcessing;
-using IxriVia.ImageProcessing.Correlation;
 using IxriVia.ImageProcessing.FileFormats;
-using IxriVia.ImageProcessing.Neighborhood;
-using IxriVia.ImageProcessing.ProcessingOperations;
-using IxriVia.ImageProcessing.ImageEffect;
 using IxriVia.ImageProcessing.Forms;
-using IxriVia.ImageProcessing.Forms.Camera;
 using IxriVia.Utilities.Exceptions;
-using IxriVia.Utilities.Conversion;
 
 using IxriVia.ImageProcessing.ImageAnalyzerPlugins;
 

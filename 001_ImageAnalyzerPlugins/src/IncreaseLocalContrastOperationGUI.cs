@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using IxriVia.ImageProcessing.Operations;
-using CSharpWrapper;
 using IxriVia.ImageProcessing;
 using IxriVia.ImageProcessing.Forms;
 using IxriVia.Mathematics.LinearAlgebra;

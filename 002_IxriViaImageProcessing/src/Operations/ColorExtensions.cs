@@ -1,5 +1,4 @@
 using IxriVia.Mathematics.LinearAlgebra;
-using IxriVia.Utilities.Events;
 
 namespace IxriVia.ImageProcessing.Operations
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using IxriVia.Mathematics;
 using IxriVia.Mathematics.LinearAlgebra;
 using IxriVia.Mathematics.Optimization;
-using IxriVia.Mathematics.TraceAndDebug;
 
 namespace IxriVia.ImageProcessing.Operations
 {

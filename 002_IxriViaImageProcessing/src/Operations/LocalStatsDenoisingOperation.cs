@@ -209,7 +209,7 @@ namespace IxriVia.ImageProcessing.Operations
                     }
                     // If every weight is zero, sum1 is zero and the division produces NaN or
                     // infinity.
-                    dstPlane[x, y] = MathEx.Lerp(srcPlane[x, y], sum2 / sum1, FilterWeight);
+                    dstPlane[x, y] = RealMath.Interpolate(srcPlane[x, y], sum2 / sum1, FilterWeight);
                 }
             });
             if (Pool != null)

@@ -1,6 +1,5 @@
 using IxriVia.Mathematics;
 using IxriVia.Mathematics.LinearAlgebra;
-using IxriVia.Mathematics.LinearAlgebra.Specialized;
 using System;
 using System.Linq;
 using System.Threading;

@@ -4,13 +4,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using IxriVia.Drawing;
 using IxriVia.Mathematics;
 using IxriVia.Mathematics.LinearAlgebra;
 using IxriVia.Mathematics.Optimization;
-using IxriVia.Mathematics.Random;
-using IxriVia.Mathematics.RootFinding;
-using IxriVia.Mathematics.Signalprocessing;
 
 namespace IxriVia.ImageProcessing.Operations
 {

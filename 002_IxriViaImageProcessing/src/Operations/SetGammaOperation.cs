@@ -1,6 +1,5 @@
 using IxriVia.Mathematics;
 using IxriVia.Mathematics.LinearAlgebra;
-using IxriVia.Mathematics.LinearAlgebra.Specialized;
 using System.Threading.Tasks;
 
 namespace IxriVia.ImageProcessing.Operations

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using IxriVia.Mathematics;
-using IxriVia.Mathematics.LinearAlgebra.Specialized;
 using IxriVia.Mathematics.LinearAlgebra;
 
 namespace IxriVia.ImageProcessing.Operations

@@ -171,5 +171,81 @@ namespace IxriVia.Mathematics.LinearAlgebra
 
 
 
+        /// <summary>
+        /// Copies the MatrixFloat to this object, widening each value to double.
+        /// Allocates new memory if the dimensions do not correspond
+        /// </summary>
+        public void Assign(MatrixFloat source)
+        {
+            New(source.NRows, source.NCols);
+            for (int r = 0; r < _nRows; r++)
+                for (int c = 0; c < _nCols; c++)
+                    _elements[r, c] = source[r, c];
+        }
+
+        public void Fill(double value)
+        {
+            for (int r = 0; r < _nRows; r++)
+                for (int c = 0; c < _nCols; c++)
+                    _elements[r, c] = value;
+        }
+
+        /// <summary>
+        /// Crout LU decomposition with partial pivoting (rows scaled by their largest element when
+        /// choosing the pivot) of this square matrix into lu, in the form LUSolve reads: U on and
+        /// above the diagonal, L below it with an implied unit diagonal. Index[i] receives the row
+        /// swapped with row i. A singular matrix leaves a zero on the diagonal.
+        /// </summary>
+        public void LUDecomp(MatrixDouble lu, int[] index)
+        {
+            lu.Assign(this);
+            int n = _nRows;
+            double[] scale = new double[n];
+            for (int i = 0; i < n; i++)
+            {
+                double big = 0;
+                for (int j = 0; j < n; j++)
+                    big = Math.Max(big, Math.Abs(lu[i, j]));
+                scale[i] = big == 0 ? 0 : 1 / big;
+            }
+            for (int j = 0; j < n; j++)
+            {
+                for (int i = 0; i < j; i++)
+                {
+                    double sum = lu[i, j];
+                    for (int k = 0; k < i; k++)
+                        sum -= lu[i, k] * lu[k, j];
+                    lu[i, j] = sum;
+                }
+                double bigPivot = -1;
+                int iMax = j;
+                for (int i = j; i < n; i++)
+                {
+                    double sum = lu[i, j];
+                    for (int k = 0; k < j; k++)
+                        sum -= lu[i, k] * lu[k, j];
+                    lu[i, j] = sum;
+                    if (scale[i] * Math.Abs(sum) > bigPivot)
+                    {
+                        bigPivot = scale[i] * Math.Abs(sum);
+                        iMax = i;
+                    }
+                }
+                if (iMax != j)
+                {
+                    for (int k = 0; k < n; k++)
+                    {
+                        double tmp = lu[iMax, k];
+                        lu[iMax, k] = lu[j, k];
+                        lu[j, k] = tmp;
+                    }
+                    scale[iMax] = scale[j];
+                }
+                index[j] = iMax;
+                if (lu[j, j] != 0)
+                    for (int i = j + 1; i < n; i++)
+                        lu[i, j] /= lu[j, j];
+            }
+        }
     }
 }

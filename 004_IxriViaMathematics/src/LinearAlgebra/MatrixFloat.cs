@@ -300,5 +300,135 @@ namespace IxriVia.Mathematics.LinearAlgebra
                     this._elements[r, c] = operation(_elements[r, c]);
             });
         }
+
+        /// <summary>
+        /// Row-major linear index: element index / NCols, index % NCols.
+        /// </summary>
+        public float this[int index] { get { return _elements[index / NCols, index % NCols]; } set { _elements[index / NCols, index % NCols] = value; } }
+
+        public int Length { get { return Size; } }
+
+        /// <summary>
+        /// Accumulates in double so large planes do not lose small values.
+        /// </summary>
+        public float Sum()
+        {
+            double sum = 0;
+            foreach (var value in _elements)
+                sum += value;
+            return (float)sum;
+        }
+
+        public float Min()
+        {
+            float min = float.MaxValue;
+            foreach (var value in _elements)
+                if (value < min) min = value;
+            return min;
+        }
+
+        public float Max()
+        {
+            float max = float.MinValue;
+            foreach (var value in _elements)
+                if (value > max) max = value;
+            return max;
+        }
+
+        public void Mult(float factor)
+        {
+            ProcessElementWise(v => v * factor);
+        }
+
+        public void Add(float value)
+        {
+            ProcessElementWise(v => v + value);
+        }
+
+        /// <summary>
+        /// Replaces each element with value minus the element.
+        /// </summary>
+        public void SubtractFrom(float value)
+        {
+            ProcessElementWise(v => value - v);
+        }
+
+        /// <summary>
+        /// Replaces each element with its reciprocal; zero gives infinity.
+        /// </summary>
+        public void ElementInvert()
+        {
+            ProcessElementWise(v => 1 / v);
+        }
+
+        public void Fill(float value)
+        {
+            ProcessElementWise(v => value);
+        }
+
+        public void EnsureRange(float min, float max)
+        {
+            ProcessElementWise(v => v < min ? min : v > max ? max : v);
+        }
+
+        public void Add(MatrixFloat other)
+        {
+            ProcessElementWise(other, (a, b) => a + b);
+        }
+
+        public void Subtract(MatrixFloat other)
+        {
+            ProcessElementWise(other, (a, b) => a - b);
+        }
+
+        public void ElementMult(MatrixFloat other)
+        {
+            ProcessElementWise(other, (a, b) => a * b);
+        }
+
+        /// <summary>
+        /// Element r, c becomes operation(this[r, c], other[r, c]); other must be at least as large.
+        /// </summary>
+        private void ProcessElementWise(MatrixFloat other, Func<float, float, float> operation)
+        {
+            Parallel.For(0, NRows, r =>
+            {
+                for (int c = 0; c < NCols; c++)
+                    this._elements[r, c] = operation(_elements[r, c], other._elements[r, c]);
+            });
+        }
+
+        /// <summary>
+        /// Mean weighted by mask (same shape), so a 0/1 mask averages the selected elements only.
+        /// A null mask gives the plain mean; an all-zero mask gives NaN.
+        /// </summary>
+        public float GetMeanValue(MatrixFloat mask)
+        {
+            if (mask == null) return Mean();
+            double sum = 0, weights = 0;
+            for (int r = 0; r < NRows; r++)
+                for (int c = 0; c < NCols; c++)
+                {
+                    sum += _elements[r, c] * mask._elements[r, c];
+                    weights += mask._elements[r, c];
+                }
+            return (float)(sum / weights);
+        }
+
+        /// <summary>
+        /// Writes one line per row with the values separated by spaces in the current culture,
+        /// the text form that Assign(string) reads back.
+        /// </summary>
+        public void SaveToFile(string fileName)
+        {
+            var text = new System.Text.StringBuilder();
+            for (int r = 0; r < NRows; r++)
+            {
+                for (int c = 0; c < NCols; c++)
+                    text.Append(c == 0 ? "" : " ").Append(_elements[r, c]);
+                text.Append("\r\n");
+            }
+            System.IO.File.WriteAllText(fileName, text.ToString());
+        }
     }
 }

@@ -11,7 +11,7 @@ namespace IxriVia.Mathematics.Optimization
         /// budget is checked only after a full sweep, so it can be exceeded by up to 2·param.Length
         /// + 1 calls.
         /// </summary>
-        public static double Optimize(double[] param, Func<double[], double> evaluateFunc, double stepSize, int maxFuncEvalCount, double minStep = 0, double minFuncVal = Double.NegativeInfinity, System.Text.StringBuilder log = null)
+        public static double Optimize(double[] param, Func<double[], double> evaluateFunc, double stepSize, int maxFuncEvalCount, double minStep = 0, double minFuncVal = Double.NegativeInfinity, System.Text.StringBuilder traceLog = null)
         {
             double result = evaluateFunc(param);
             maxFuncEvalCount--;
@@ -85,8 +85,8 @@ namespace IxriVia.Mathematics.Optimization
                 }
                 exploratoryMoves();
 
-                if (log != null)
-                    log.AppendLine(maxFuncEvalCount + " " + Math.Min(result, lastResult).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + stepSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                if (traceLog != null)
+                    traceLog.AppendLine(maxFuncEvalCount + " " + Math.Min(result, lastResult).ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + stepSize.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
             } while (maxFuncEvalCount > 0 && stepSize >= minStep && lastResult > minFuncVal);
             // The last pattern move and sweep may end worse than the base point, so the better of

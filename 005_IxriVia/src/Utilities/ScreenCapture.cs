@@ -34,5 +34,21 @@ namespace IxriVia.Utilities
             
             return bmp;
         }
+
+        /// <summary>
+        /// Captures width × height pixels from x, y. A negative index takes x, y as desktop
+        /// coordinates (as Cursor.Position gives them); other values take them relative to the top
+        /// left of Screen.AllScreens[screenIndex].
+        /// </summary>
+        public static Bitmap Capture(int screenIndex, int x, int y, int width, int height)
+        {
+            Point origin = screenIndex < 0 ? Point.Empty : Screen.AllScreens[screenIndex].Bounds.Location;
+            Bitmap bmp = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+            using (Graphics gfx = Graphics.FromImage(bmp))
+            {
+                gfx.CopyFromScreen(origin.X + x, origin.Y + y, 0, 0, bmp.Size, CopyPixelOperation.SourceCopy);
+            }
+            return bmp;
+        }
     }
 }

@@ -28,6 +28,8 @@ namespace IxriVia.Win32
         public const UInt32 FORMAT_MESSAGE_IGNORE_INSERTS = 0x00000200;
         public const UInt32 FORMAT_MESSAGE_FROM_SYSTEM = 0x00001000;
 
+        public const int ICM_ON = 2;
+
         #endregion Constants
 
 		#region User
@@ -61,5 +63,14 @@ namespace IxriVia.Win32
         [DllImport("kernel32.dll", EntryPoint = "FormatMessageW")]
         public static extern int FormatMessage(UInt32 dwFormatFlags, IntPtr lpSource, int dwMessageId, int dwLanguageId, out IntPtr MsgBuffer, int nSize, IntPtr Arguments);
         #endregion Kernel
+
+		#region GDI
+        /// <summary>
+        /// Switches image colour management of the device context; returns the previous mode, 0 on
+        /// failure.
+        /// </summary>
+        [DllImport("gdi32.dll", EntryPoint = "SetICMMode")]
+        public static extern int SetICMMode(IntPtr hdc, int mode);
+		#endregion GDI
     }
 }

@@ -22,7 +22,7 @@ namespace IxriVia.Utilities.GUI
             return text;
         }
 
-        public static void EnsureWindowOnScreen(Form form, Point newLocation)
+        public static void EnsureWindowOnScreen(this Form form, Point newLocation)
         {
             // The start is an empty rectangle at the maximum coordinates, so the union with the
             // first screen yields that screen's bounds.

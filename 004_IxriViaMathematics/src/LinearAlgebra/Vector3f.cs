@@ -1,0 +1,16 @@
+namespace IxriVia.Mathematics.LinearAlgebra
+{
+    public struct Vector3f
+    {
+        public float X;
+        public float Y;
+        public float Z;
+
+        public Vector3f(float x, float y, float z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+    }
+}
