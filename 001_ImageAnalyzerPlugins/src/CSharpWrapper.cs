@@ -52,7 +52,8 @@ namespace ImageAnalyzerPlugins
                 foreach (var op in BitmapOperationGUIItemList.GetInstance())
                 {
                     var m = new CmdMakeMenuItem();
-                    using (m)
+                    // Not using (m): that would dispose a copy taken before the strings are set
+                    try
                     {
                         int lastDiv = op.MenuItemText.LastIndexOf('|');
                         m.Menu = Marshal.StringToHGlobalAnsi(op.MenuItemText.Substring(0, lastDiv));
@@ -61,6 +62,10 @@ namespace ImageAnalyzerPlugins
                         m.Tag = op.Tag;
                         _callback(CmdGetType.MakeMenuItem, new IntPtr(&m));
                     }
+                    finally
+                    {
+                        m.Dispose();
+                    }
                 }
                 // Register our own bitmap format
                 PlanarBitmap.RegisterFileFormatHandler(new PFMFormatHandler());
@@ -68,11 +73,15 @@ namespace ImageAnalyzerPlugins
 
                 // Add an additional file extension to the open dialog box
                 var f = new CmdSetFileOpenCapability();
-                using (f)
+                try
                 {
                     f.Filter = Marshal.StringToHGlobalAnsi("HDR image (*.pfm,*.hdr)|*.pfm;*.hdr");
                     f.Tag = BitmapOperationGUIItemList.GetInstance().FirstOrDefault(i => i.BitmapOperationGUIType == typeof(LaplacianFilterOperationExGUI)).Tag;
                     _callback(CmdGetType.SetFileOpenCapability, new IntPtr(&f));
+                }
+                finally
+                {
+                    f.Dispose();
                 }
 
                 ExceptionHandler.Install();
@@ -94,7 +103,7 @@ namespace ImageAnalyzerPlugins
             // window's container, so the result is written into that window and not into the
             // caller's.
             var ic = *imageContainer;
-            AnalyzerImageChild imgChild;
+            ImageAnalyzerPlugins.AnalyzerImageChild imgChild;
             IBitmapOperationGUI bog = null;
 
             // A Byte pixel format marks a file open request. Map then holds the file name, not
@@ -137,7 +146,7 @@ namespace ImageAnalyzerPlugins
 
                 // Now fetch the new window as an image container, and create the child image interface class
                 ic = new ImageChildEnumerator().ChildWindows().FirstOrDefault(c => Marshal.PtrToStringAnsi(c.Name) == fileName).Image;
-                imgChild = new AnalyzerImageChild(ic, hdrImage);
+                imgChild = new ImageAnalyzerPlugins.AnalyzerImageChild(ic, hdrImage);
             }
             else if (tag < 0)
             {
@@ -160,7 +169,7 @@ namespace ImageAnalyzerPlugins
                     throw new Exception("Image window not found, perhaps you are using an old version of the plugin?");
 
                 // Otherwise create a child image interface class
-                imgChild = new AnalyzerImageChild(ic, image);
+                imgChild = new ImageAnalyzerPlugins.AnalyzerImageChild(ic, image);
 
                 // -1 picks the Laplacian filter, and any other negative tag picks local contrast.
                 // These tags never index opList.
@@ -174,7 +183,7 @@ namespace ImageAnalyzerPlugins
             else
             {
                 // Create the image interface class
-                imgChild = new AnalyzerImageChild(*imageContainer);
+                imgChild = new ImageAnalyzerPlugins.AnalyzerImageChild(*imageContainer);
             }
 
             if (bog == null)
@@ -197,6 +206,7 @@ namespace ImageAnalyzerPlugins
                 {
                     // Same size, copy the result into the image container
                     imgChild.UpdateImageContainer();
+                    CreateChildWindows(imgChild);
                     return 0;
                 }
                 else
@@ -209,7 +219,10 @@ namespace ImageAnalyzerPlugins
                         // The host may refuse to replace the active image. In that case the result
                         // is shown in a new window that reuses the same local container.
                         if (_callback(CmdGetType.ReplaceActiveImage, new IntPtr(&newImageContainer)))
+                        {
+                            CreateChildWindows(imgChild);
                             return 0;
+                        }
                         var ncic = new CmdCreateImageWindow();
                         ncic.Image = newImageContainer.Image;
                         _callback(CmdGetType.CreateImageWindow, new IntPtr(&ncic));
@@ -220,10 +233,35 @@ namespace ImageAnalyzerPlugins
                         PluginTypes.FreeLocalImageContainer(newImageContainer.Image);
                     }
                 }
+                CreateChildWindows(imgChild);
             }
             // 1 is returned when the user cancels the operation, and also after a result was shown
             // in a new window.
             return 1;
+        }
+        /// <summary>
+        /// Hand the bitmaps the dialog collected through CreateChild to the host as new windows,
+        /// after the result is in place (a new window becomes the host's active one)
+        /// </summary>
+        static unsafe void CreateChildWindows(ImageAnalyzerPlugins.AnalyzerImageChild imgChild)
+        {
+            if (imgChild._createList == null)
+                return;
+            foreach (var bitmap in imgChild._createList)
+            {
+                var newImageContainer = new CmdCreateImageWindow();
+                PluginTypes.CreateLocalImageContainer(bitmap, ref newImageContainer.Image);
+                newImageContainer.Name = Marshal.StringToHGlobalAnsi(bitmap.Name);
+                try
+                {
+                    _callback(CmdGetType.CreateImageWindow, new IntPtr(&newImageContainer));
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(newImageContainer.Name);
+                    PluginTypes.FreeLocalImageContainer(newImageContainer.Image);
+                }
+            }
         }
         /// <summary>
         /// Get ImageAnalyzer's gamma settings
@@ -484,7 +522,7 @@ namespace ImageAnalyzerPlugins
             opList.Add(typeof(WarpSharpResizeOperationGUI), "Operations|Size & orientation|Warp sharp resize...", Keys.None, "Upsample image using warp sharpening");
             opList.Add(typeof(CannyEdgeDetectorOperationGUI), "Operations|Filters|Edge detection|Canny edge detector...", Keys.None, "Edge detection");
             opList.Add(typeof(SaturationOperationGUI), "Operations|Color correction|Saturation and vibrance...", Keys.None, null);
-            opList.Add(typeof(TextureSynthesisOperationGUI), "Operations|Image|Hole fill texture synthesis...", Keys.None, "Do texture synthesis in selected area");
+            opList.Add(typeof(PluginTextureSynthesisOperationGUI), "Operations|Image|Hole fill texture synthesis...", Keys.None, "Do texture synthesis in selected area");
             opList.Add(typeof(PluginScriptOperationGUI), "Operations|Image|Script...", Keys.None, "User defined C# filter script");
             opList.Add(typeof(PluginBitmapRegistrationGUI), "Operations|Transformations|Register images...", Keys.None, "Align all images open to the active");
         }

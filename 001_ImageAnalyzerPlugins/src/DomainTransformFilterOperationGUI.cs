@@ -104,7 +104,7 @@ namespace ImageAnalyzerPlugins
             jointImageCombo.Items.Add("<none>");
 
             // Only open images with the same width and height are offered as joint images.
-            foreach (PlanarBitmap img in ((CSharpWrapper.AnalyzerImageChild)imageChild).OpenImages())
+            foreach (PlanarBitmap img in ((AnalyzerImageChild)imageChild).OpenImages())
             {
                 if (img.Width == imageChild.ChildBitmap.Width && img.Height == imageChild.ChildBitmap.Height)
                 {

@@ -193,7 +193,7 @@ namespace ImageAnalyzerPlugins
             _operation.ProgressCallback = new Action<float>((progress) =>
             {
                 if (BreakOperation)
-                    throw new Exceptions.AbortException();
+                    throw new IxriVia.Utilities.Exceptions.AbortException();
                 BeginInvoke(new Action(() =>
             {
                 CSharpWrapper.SetProgress(progress);

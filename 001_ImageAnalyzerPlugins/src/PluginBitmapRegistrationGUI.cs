@@ -15,7 +15,7 @@ namespace ImageAnalyzerPlugins
     {
         public bool Execute(IxriVia.ImageProcessing.Forms.IAnalyzerImageChild imageChild)
         {
-            CSharpWrapper.AnalyzerImageChild child = (CSharpWrapper.AnalyzerImageChild)imageChild;
+            AnalyzerImageChild child = (AnalyzerImageChild)imageChild;
             Dictionary<PlanarBitmap, ImageContainer> childBitmaps = new Dictionary<PlanarBitmap, ImageContainer>();
 
             foreach (CmdGetImageWindow cw in new CSharpWrapper.ImageChildEnumerator().ChildWindows())

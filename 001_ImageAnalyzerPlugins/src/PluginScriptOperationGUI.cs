@@ -16,7 +16,7 @@ namespace ImageAnalyzerPlugins
     {
         public bool Execute(IxriVia.ImageProcessing.Forms.IAnalyzerImageChild imageChild)
         {
-            CSharpWrapper.AnalyzerImageChild child = (CSharpWrapper.AnalyzerImageChild)imageChild;
+            AnalyzerImageChild child = (AnalyzerImageChild)imageChild;
 
             // Script errors are shown without a stack trace.
             ShowStackTrace = false;

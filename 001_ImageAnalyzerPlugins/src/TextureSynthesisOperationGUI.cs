@@ -41,7 +41,7 @@ namespace ImageAnalyzerPlugins
         {
             _op.ProgressCallback = new Action<float>(ShowProgress);
             // Only the masked region is synthesized.
-            _op.Mask = ((CSharpWrapper.AnalyzerImageChild)imageChild).GetMask(null);
+            _op.Mask = ((AnalyzerImageChild)imageChild).GetMask(null);
 
             MeasureUpdateTime = true;
             // The longest interval keeps the timer from firing an update by itself.
