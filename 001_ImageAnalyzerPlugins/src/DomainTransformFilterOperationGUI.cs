@@ -140,9 +140,9 @@ namespace ImageAnalyzerPlugins
             return ShowDialog() == DialogResult.OK;
         }
 
-        protected override void resetButton_Click(object sender, EventArgs e)
+        protected override void HandleResetButtonClick(object sender, EventArgs e)
         {
-            base.resetButton_Click(sender, e);
+            base.HandleResetButtonClick(sender, e);
             Params[_gammaAdjustParam].Value = (float)_srcGamma;
         }
     }

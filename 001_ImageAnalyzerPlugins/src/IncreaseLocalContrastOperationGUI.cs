@@ -149,7 +149,7 @@ namespace ImageAnalyzerPlugins
         {
             // Clears an earlier accelerator error so this run tries again; the tag below shows
             // whether it failed again.
-            if (AMP.Status == AMPStatus.Error) AMP.Status = AMPStatus.Enabled;
+            if (AMP.Status == AMPStatus.Disabled) AMP.Status = AMPStatus.Enabled;
             base.UpdateImage();
 
             ShowProgress(0);
@@ -344,7 +344,7 @@ namespace ImageAnalyzerPlugins
             #endregion
             RunProcesses();
             // Shows the GPU tag only if the accelerator reported an error during this run.
-            GPUTagVisible = AMP.Status == AMPStatus.Error;
+            GPUTagVisible = AMP.Status == AMPStatus.Disabled;
         }
 
         /// <summary>
@@ -356,24 +356,24 @@ namespace ImageAnalyzerPlugins
             _localContrastOp.Operation = ((ComboBoxItem<IncreaseLocalContrastOperation.OperationType>)_operationCombo.SelectedItem).Value;
             Params[_filterSizeParam].Enabled = true;
             Params[_maxContrastParam].Enabled =
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.RGB ||
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.IIRIncreaseLocalContrast ||
                 _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.RGB_Vertical ||
                 _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.Gray ||
                 _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.HorizontalGradient ||
                 _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.Gray_Vertical ||
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.VerticalGradient;
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.AutoVerticalGradient;
             Params[_edgeDetectionParam].Enabled =
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.RGB ||
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.IIRIncreaseLocalContrast ||
                 _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.Gray ||
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.LocalMax ||
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.LocalMin;
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.IIRMax ||
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.IIRMin;
             Params[_outlierReductionFilterParam].Enabled =
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.RGB ||
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.IIRIncreaseLocalContrast ||
                 _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.RGB_Vertical ||
                 _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.HorizontalGradient ||
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.VerticalGradient ||
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.LocalMin ||
-                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.LocalMax;
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.AutoVerticalGradient ||
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.IIRMin ||
+                _localContrastOp.Operation == IncreaseLocalContrastOperation.OperationType.IIRMax;
 
             Params[_shadowGammaParam].Enabled = Params[_maxContrastParam].Enabled;
             Params[_highlightGammaParam].Enabled = Params[_maxContrastParam].Enabled;
@@ -395,9 +395,9 @@ namespace ImageAnalyzerPlugins
         /// The base reset would set gamma to its default of 1; it is restored here to the source
         /// image's gamma instead.
         /// </summary>
-        protected override void resetButton_Click(object sender, EventArgs e)
+        protected override void HandleResetButtonClick(object sender, EventArgs e)
         {
-            base.resetButton_Click(sender, e);
+            base.HandleResetButtonClick(sender, e);
             Params[_gammaAdjustParam].Value = (float)_srcGamma;
         }
 
@@ -541,12 +541,12 @@ namespace ImageAnalyzerPlugins
             p.Value = levels;
 
             _operationCombo = AddComboBox("Operation:", null);
-            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Increase local contrast (RGB)", IncreaseLocalContrastOperation.OperationType.RGB));
+            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Increase local contrast (RGB)", IncreaseLocalContrastOperation.OperationType.IIRIncreaseLocalContrast));
             _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Increase local contrast vertical (RGB)", IncreaseLocalContrastOperation.OperationType.RGB_Vertical));
             _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Increase local contrast (gray)", IncreaseLocalContrastOperation.OperationType.Gray));
-            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Auto vertical gradient", IncreaseLocalContrastOperation.OperationType.VerticalGradient));
-            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Local min", IncreaseLocalContrastOperation.OperationType.LocalMin));
-            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Local max", IncreaseLocalContrastOperation.OperationType.LocalMax));
+            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Auto vertical gradient", IncreaseLocalContrastOperation.OperationType.AutoVerticalGradient));
+            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Local min", IncreaseLocalContrastOperation.OperationType.IIRMin));
+            _operationCombo.Items.Add(new ComboBoxItem<IncreaseLocalContrastOperation.OperationType>("Local max", IncreaseLocalContrastOperation.OperationType.IIRMax));
             // Handler is attached before SelectedIndex is set, so setting index 0 fires
             // SetOperation and fixes the enabled states at start.
             _operationCombo.SelectedIndexChanged += SetOperation;
@@ -599,7 +599,7 @@ namespace ImageAnalyzerPlugins
             // ParamTabs), as colour correction needs three channels.
             if (imageChild.ChildBitmap.PlaneCount < 3)
             {
-                tabControl.TabPages.RemoveAt(3);
+                _tabControl.TabPages.RemoveAt(3);
             }
             else
             {

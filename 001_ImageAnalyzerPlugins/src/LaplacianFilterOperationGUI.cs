@@ -184,16 +184,16 @@ namespace ImageAnalyzerPlugins
             ToolTip.SetToolTip(_fastPreviewBox, "Fast low resolution preview");
             _fastPreviewBox.Text = "Preview";
             _fastPreviewBox.Parent = this;
-            _fastPreviewBox.Top = okButton.Top;
+            _fastPreviewBox.Top = _okButton.Top;
             _fastPreviewBox.Width = 200;
-            _fastPreviewBox.Left = cancelButton.Right + 8;
+            _fastPreviewBox.Left = _cancelButton.Right + 8;
             _fastPreviewBox.CheckedChanged += new EventHandler(this.StartUpdateTimer);
             // Runs on the worker thread: aborts by throwing, and marshals progress to the UI
             // thread with BeginInvoke.
             _operation.ProgressCallback = new Action<float>((progress) =>
             {
                 if (BreakOperation)
-                    throw new Exceptions.AbortException();
+                    throw new IxriVia.Utilities.Exceptions.AbortException();
                 BeginInvoke(new Action(() =>
             {
                 CSharpWrapper.SetProgress(progress);
@@ -216,17 +216,17 @@ namespace ImageAnalyzerPlugins
             }
         }
 
-        protected override void resetButton_Click(object sender, EventArgs e)
+        protected override void HandleResetButtonClick(object sender, EventArgs e)
         {
-            base.resetButton_Click(sender, e);
+            base.HandleResetButtonClick(sender, e);
             Params[_gammaAdjustParam].Value = (float)_srcGamma;
         }
 
-        protected override void okButton_Click(object sender, EventArgs e)
+        protected override void HandleOkButtonClick(object sender, EventArgs e)
         {
             // Clears fast preview so the final result is computed at full resolution.
             _fastPreviewBox.Checked = false;
-            base.okButton_Click(sender, e);
+            base.HandleOkButtonClick(sender, e);
         }
 
     }

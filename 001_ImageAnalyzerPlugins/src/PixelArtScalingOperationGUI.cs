@@ -112,7 +112,7 @@ namespace ImageAnalyzerPlugins
         }
     }
 
-    class PluginTextureSynthesisOperationGUI : TextureSynthesisOperationGUI
+    class PluginTextureSynthesisOperationGUI : IxriVia.ImageProcessing.Forms.TextureSynthesisOperationGUI
     {
         public override bool Execute(IAnalyzerImageChild imageChild)
         {

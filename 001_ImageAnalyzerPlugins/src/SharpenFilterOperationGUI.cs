@@ -129,11 +129,11 @@ namespace ImageAnalyzerPlugins
         {
             base.UpdateImage();
             
-            // A DirectX status left from a previous run is reset to Start, so the GPU tag below
+            // An Enabled status left from a previous run is reset to Unknown, so the GPU tag below
             // reflects only this Apply.
-            if (AMP.Status == AMPStatus.DirectX)
+            if (AMP.Status == AMPStatus.Enabled)
             {
-                AMP.Status = AMPStatus.Start;
+                AMP.Status = AMPStatus.Unknown;
             }
 
             _operation.SrcBitmap = SrcBitmap;
@@ -191,8 +191,8 @@ namespace ImageAnalyzerPlugins
             }
 
             _operation.Apply();
-            // The GPU tag shows only when Apply left the status at DirectX.
-            GPUTagVisible = AMP.Status == AMPStatus.DirectX ? true : false ;
+            // The GPU tag shows only when Apply left the status at Enabled.
+            GPUTagVisible = AMP.Status == AMPStatus.Enabled ? true : false ;
         }
     }
 }

@@ -45,14 +45,14 @@ namespace ImageAnalyzerPlugins
 
             MeasureUpdateTime = true;
             // The longest interval keeps the timer from firing an update by itself.
-            updateTimer.Interval = int.MaxValue;
-            originalButton.Text = "Preview";
-            originalButton.Click += new EventHandler(PreviewButton_Click);
+            _updateTimer.Interval = int.MaxValue;
+            _originalButton.Text = "Preview";
+            _originalButton.Click += new EventHandler(PreviewButton_Click);
             // The original button's show-original handlers are removed because it now acts as the
             // Preview button.
-            originalButton.KeyDown -= originalButton_KeyDown;
-            originalButton.MouseDown -= originalButton_MouseDown;
-            originalButton.MouseUp -= originalButton_MouseUp;
+            _originalButton.KeyDown -= HandleOriginalButtonKeyDown;
+            _originalButton.MouseDown -= HandleOriginalButtonMouseDown;
+            _originalButton.MouseUp -= HandleOriginalButtonMouseUp;
 
             Text = "Texture synthesis";
 
@@ -88,14 +88,14 @@ namespace ImageAnalyzerPlugins
             UpdatePreview();
         }
 
-        protected override void okButton_Click(object sender, EventArgs e)
+        protected override void HandleOkButtonClick(object sender, EventArgs e)
         {
             // A running timer means params changed since the last preview, so the result is
             // brought up to date before OK.
-            if (updateTimer.Enabled)
+            if (_updateTimer.Enabled)
                 UpdatePreview();
             
-            base.okButton_Click(sender, e);
+            base.HandleOkButtonClick(sender, e);
         }
     }
 }

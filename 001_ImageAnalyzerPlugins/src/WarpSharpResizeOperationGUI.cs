@@ -14,13 +14,13 @@ namespace ImageAnalyzerPlugins
         public WarpSharpResizeOperationGUI()
         {
             Text = "Warp sharp resize";
-            methodBox.Visible = false;
-            methodLabel.Visible = false;
+            _methodBox.Visible = false;
+            _methodLabel.Visible = false;
             // The controls below move up by the hidden box's height plus 8 pixels, and the form
             // shrinks by the same amount.
-            int margin = methodBox.Height + 8;
-            edgeSharpenBox.Top -= margin;
-            edgeSharpenLabel.Top -= margin;
+            int margin = _methodBox.Height + 8;
+            _edgeSharpenBox.Top -= margin;
+            _edgeSharpenLabel.Top -= margin;
             Height -= margin;
             // Opens at 200%, doubling width and height.
             SetScale(200);

@@ -31,5 +31,9 @@ namespace IxriVia.ImageProcessing {
             }
             return maxi;
         }
+
+        public void Add(BitmapPlane plane) {
+            throw new System.NotImplementedException("stub");
+        }
     }
 }

@@ -75,7 +75,7 @@ namespace IxriVia.ImageProcessing.Forms
             }
             CompareMethodBox.SelectedIndex = _compareMethod;
             AutoCropBox.Checked = _autoCrop;
-            GPULabel.Visible = AMP.Status == AMPStatus.OK;
+            GPULabel.Visible = AMP.Status == AMPStatus.Enabled;
             return ShowDialog() == DialogResult.OK;
         }
 

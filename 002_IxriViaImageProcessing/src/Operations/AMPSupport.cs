@@ -67,5 +67,12 @@ namespace IxriVia.ImageProcessing.Operations
 
         public static AMPStatus Status = AMPStatus.Unknown;
         public static readonly object Sync = new object();
+
+        public static string TracePrefix;
+
+        public static IntPtr ComparePlaneSetup(BitmapPlane image, BitmapPlane fixedImage, ref int keepAlive)
+        {
+            throw new NotImplementedException("stub");
+        }
     }
 }

@@ -198,5 +198,10 @@ namespace IxriVia.ImageProcessing.Operations
         {
             public float[] Filter;
         }
+
+        private void ComputeLocalStdDevX(BitmapPlane srcPlane, BitmapPlane localStdDevX, BitmapPlane workPlane)
+        {
+            throw new System.NotImplementedException("stub");
+        }
     }
 }

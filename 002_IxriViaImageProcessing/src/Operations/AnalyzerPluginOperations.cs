@@ -30,5 +30,10 @@ namespace IxriVia.ImageProcessing.Operations
         {
             ApplyToPlane(SrcPlane, DstPlane);
         }
+
+        private bool analyzerCallback(int command, System.IntPtr data)
+        {
+            throw new System.NotImplementedException("stub");
+        }
     }
 }

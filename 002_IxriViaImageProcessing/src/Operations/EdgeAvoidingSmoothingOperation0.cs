@@ -107,5 +107,16 @@ namespace IxriVia.ImageProcessing.Operations
                 }
             });
         }
+
+        private struct ColorWeight
+        {
+            public float Weight;
+            public float DestColor;
+        }
+
+        private ColorWeight GetColorWeight(float centerColor, float color, float centerEdge, float edge)
+        {
+            throw new System.NotImplementedException("stub");
+        }
     }
 }

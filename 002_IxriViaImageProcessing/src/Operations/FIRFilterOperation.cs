@@ -150,5 +150,15 @@ namespace IxriVia.ImageProcessing.Operations
             var filter = new FIRFilterOperation() { Kernel = Kernel };
             filter.Apply(source, dest);
         }
+
+        private void ApplyToPlaneClamp(BitmapPlane srcPlane, BitmapPlane dstPlane, ROI region)
+        {
+            throw new System.NotImplementedException("stub");
+        }
+
+        private bool ApplyToPlaneClampExternal(BitmapPlane srcPlane, BitmapPlane dstPlane)
+        {
+            throw new System.NotImplementedException("stub");
+        }
     }
 }

@@ -411,12 +411,12 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (left to right)
                     for (int x = 1; x < plane.Width; x++)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Min(plane[x - 1, y], plane[x, y]);
 
                     // Anti-causal direction (right to left)
                     for (int x = plane.Width - 2; x >= 0; x--)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Min(plane[x + 1, y], plane[x, y]);
                 });
 
@@ -425,12 +425,12 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (top to bottom)
                     for (int y = 1; y < plane.Height; y++)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Min(plane[x, y - 1], plane[x, y]);
 
                     // Anti-causal direction (bottom to top)
                     for (int y = plane.Height - 2; y >= 0; y--)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Min(plane[x, y + 1], plane[x, y]);
                 });
             }
@@ -466,12 +466,12 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (left to right)
                     for (int x = 1; x < plane.Width; x++)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Max(plane[x - 1, y], plane[x, y]);
 
                     // Anti-causal direction (right to left)
                     for (int x = plane.Width - 2; x >= 0; x--)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Max(plane[x + 1, y], plane[x, y]);
                 });
 
@@ -480,12 +480,12 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (top to bottom)
                     for (int y = 1; y < plane.Height; y++)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Max(plane[x, y - 1], plane[x, y]);
 
                     // Anti-causal direction (bottom to top)
                     for (int y = plane.Height - 2; y >= 0; y--)
-                        if (!edgePlane[x, y])
+                        if (edgePlane[x, y] == 0)
                             plane[x, y] = Math.Max(plane[x, y + 1], plane[x, y]);
                 });
             }

@@ -25,6 +25,11 @@ namespace IxriVia.ImageProcessing.Operations
             FIRMin,
             FIRMax,
             EdgeDetect,
+            RGB_Vertical,
+            Gray,
+            Gray_Vertical,
+            HorizontalGradient,
+            AutoContrast,
         }
 
         private bool _ownsGammaCorrectedSrcBitmap;
@@ -574,6 +579,15 @@ namespace IxriVia.ImageProcessing.Operations
                     else dstPlane.Assign(_edgePlane, Pool);
                     break;
             }
+        }
+
+        public float ExtraContrast { get; set; }
+        public float GammaCorrectHighlight { get; set; }
+        public float GammaCorrectShadow { get; set; }
+
+        private void CreateVerticalGradient(BitmapPlane plane, float top, float bottom)
+        {
+            throw new System.NotImplementedException("stub");
         }
     }
 }

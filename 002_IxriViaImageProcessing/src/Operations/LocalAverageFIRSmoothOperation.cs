@@ -65,6 +65,11 @@ namespace IxriVia.ImageProcessing.Operations
             // example, a 5x5 window at the corner (0,0) covers 3x3 = 9 pixels.
             return (float)(Sum(x1, y1, x2, y2) / ((x2 - x1 + 1) * (y2 - y1 + 1)));
         }
+
+        public BitmapRectSumLookup(BitmapPlane source)
+        {
+            throw new System.NotImplementedException("stub");
+        }
     }
 
     /// <summary>

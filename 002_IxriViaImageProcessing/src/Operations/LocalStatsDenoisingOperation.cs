@@ -215,5 +215,10 @@ namespace IxriVia.ImageProcessing.Operations
             if (Pool != null)
                 Pool.Put(ref localStats);
         }
+
+        private void WeightedSmoothFilterPlaneExternal(BitmapPlane srcPlane, BitmapPlane dstPlane, BitmapPlane smoothPlane, float weightMultiplyer)
+        {
+            throw new System.NotImplementedException("stub");
+        }
     }
 }

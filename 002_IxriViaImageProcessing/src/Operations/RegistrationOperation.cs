@@ -920,5 +920,15 @@ namespace IxriVia.ImageProcessing.Operations
                 });
             }
         }
+
+        private static float CompareImagesDiff(PlanarBitmap fixedImage, PlanarBitmap image, ROI fixedRect, ROI imageRect)
+        {
+            throw new System.NotImplementedException("stub");
+        }
+
+        public static Vector2i AlignImage(PlanarBitmap[] image, PlanarBitmap[] fixedImage)
+        {
+            throw new System.NotImplementedException("stub");
+        }
     }
 }

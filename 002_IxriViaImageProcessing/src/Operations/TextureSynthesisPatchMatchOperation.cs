@@ -475,5 +475,10 @@ namespace IxriVia.ImageProcessing.Operations
         }
       });
     }
+
+    private float PatchDist(int x, int y, int cx, int cy, float maxDist)
+    {
+      throw new System.NotImplementedException("stub");
+    }
   }
 }
