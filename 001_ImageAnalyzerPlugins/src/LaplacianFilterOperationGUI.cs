@@ -70,7 +70,7 @@ namespace ImageAnalyzerPlugins
                 // (diagonal 5000) at 10 gives a size of 500 pixels.
                 op.LocalMinMaxFilterSize = (float)(Math.Sqrt(RealMath.Sqr((float)DstBitmap.Width) + RealMath.Sqr((float)DstBitmap.Height)) * Params[_localMinMaxFilterParam].Value / 100.0);
                 op.OutlierReductionFilterSize = Params[_outlierReductionFilterParam].Value;
-                op.Operation = IncreaseLocalContrastOperation.OperationType.AutoContrast;
+                op.Operation = IncreaseLocalContrastOperation.OperationType.FIRIncreaseLocalContrast;
                 op.Apply();
             }
 

@@ -31,7 +31,7 @@ namespace IxriVia.ImageProcessing.ImageAnalyzerPlugins
             if (source.Width > dest.Width || source.Height > dest.Height)
                 throw new ArgumentException("The image is larger than its window");
             int bytesPerPixel = dest.PixelFormat == ImageContainer.Format.Format24bppRgb ? 3 : 1;
-            var planes = bytesPerPixel == 1 && source.PlaneCount >= 3 ? new[] { source.ToGrayscalePlane(true) } : source.Planes;
+            var planes = bytesPerPixel == 1 && source.PlaneCount >= 3 ? new[] { source.ToGrayscalePlane(false, null) } : source.Planes;
             var roi = new ROI(0, source.Width - 1, 0, source.Height);
             for (int p = 0; p < bytesPerPixel; p++)
                 planes[Math.Min(p, planes.Length - 1)].GetPixels((byte*)dest.Map, bytesPerPixel - 1 - p, bytesPerPixel, dest.BytesPerLine, roi, source.GammaLUT);

@@ -29,7 +29,6 @@ namespace IxriVia.ImageProcessing.Operations
             Gray,
             Gray_Vertical,
             HorizontalGradient,
-            AutoContrast,
         }
 
         private bool _ownsGammaCorrectedSrcBitmap;
@@ -159,6 +158,17 @@ namespace IxriVia.ImageProcessing.Operations
             {
                 if (value != _operation)
                 {
+                    // The gray modes take their component planes from the gray plane, the others
+                    // from the colour planes, so they are rebuilt.
+                    if (IsGray(value) != IsGray(_operation))
+                    {
+                        if (Pool == null) _minComponentPlane = _maxComponentPlane = null;
+                        else
+                        {
+                            Pool.Put(ref _minComponentPlane);
+                            Pool.Put(ref _maxComponentPlane);
+                        }
+                    }
                     _operation = value;
                     _updateMinMax = true;
                 }
@@ -309,7 +319,9 @@ namespace IxriVia.ImageProcessing.Operations
         /// </summary>
         private void PrepareMinComponentPlane()
         {
-            if (_minComponentPlane == null)
+            if (_minComponentPlane == null && IsGray(Operation))
+                _minComponentPlane = Pool.Clone(_grayPlane);
+            else if (_minComponentPlane == null)
             {
                 _minComponentPlane = Pool.Clone(_gammaCorrectedSrcBitmap.Planes[0]);
                 for (int i = 1; i < _gammaCorrectedSrcBitmap.PlaneCount; i++)
@@ -323,7 +335,9 @@ namespace IxriVia.ImageProcessing.Operations
 
         private void PrepareMaxComponentPlane()
         {
-            if (_maxComponentPlane == null)
+            if (_maxComponentPlane == null && IsGray(Operation))
+                _maxComponentPlane = Pool.Clone(_grayPlane);
+            else if (_maxComponentPlane == null)
             {
                 _maxComponentPlane = Pool.Clone(_gammaCorrectedSrcBitmap.Planes[0]);
                 for (int i = 1; i < _gammaCorrectedSrcBitmap.PlaneCount; i++)
@@ -396,15 +410,22 @@ namespace IxriVia.ImageProcessing.Operations
             // Example: size 100 on an image 60 high gives bands of 60 rows, so both bands cover
             // the whole image.
             int roiHeight = IntMath.EnsureRange(IntMath.Round(LocalMinMaxFilterSize), 1, _gammaCorrectedSrcBitmap.Height);
+            // The horizontal gradient samples bands at the left and right edge instead.
+            bool horizontal = Operation == OperationType.HorizontalGradient;
+            int roiWidth = IntMath.EnsureRange(IntMath.Round(LocalMinMaxFilterSize), 1, _gammaCorrectedSrcBitmap.Width);
             var minTask = Task<BitmapPlane>.Factory.StartNew(() =>
             {
                 PrepareMinComponentPlane();
                 var topMin = _minComponentPlane.Min(ROI.Rectangle(0, 0, _minComponentPlane.Width, roiHeight));
                 var botMin = _minComponentPlane.Min(ROI.Rectangle(0, _minComponentPlane.Height - roiHeight, _minComponentPlane.Width, roiHeight));
                 if (_minPlane == null) _minPlane = Pool.Get(_minComponentPlane.Width, _minComponentPlane.Height);
-                // The whole plane becomes a top-to-bottom ramp between the band extremes, so the
-                // stretch varies only vertically.
-                CreateVerticalGradient(_minPlane, topMin, botMin);
+                if (horizontal)
+                    CreateHorizontalGradient(_minPlane, _minComponentPlane.Min(ROI.Rectangle(0, 0, roiWidth, _minComponentPlane.Height)),
+                        _minComponentPlane.Min(ROI.Rectangle(_minComponentPlane.Width - roiWidth, 0, roiWidth, _minComponentPlane.Height)));
+                else
+                    // The whole plane becomes a top-to-bottom ramp between the band extremes, so the
+                    // stretch varies only vertically.
+                    CreateVerticalGradient(_minPlane, topMin, botMin);
                 return _minPlane;
             });
             var maxTask = Task<BitmapPlane>.Factory.StartNew(() =>
@@ -413,7 +434,11 @@ namespace IxriVia.ImageProcessing.Operations
                 var topMax = _maxComponentPlane.Max(ROI.Rectangle(0, 0, _maxComponentPlane.Width, roiHeight));
                 var botMax = _maxComponentPlane.Max(ROI.Rectangle(0, _maxComponentPlane.Height - roiHeight, _maxComponentPlane.Width, roiHeight));
                 if (_maxPlane == null) _maxPlane = Pool.Get(_maxComponentPlane.Width, _maxComponentPlane.Height);
-                CreateVerticalGradient(_maxPlane, topMax, botMax);
+                if (horizontal)
+                    CreateHorizontalGradient(_maxPlane, _maxComponentPlane.Max(ROI.Rectangle(0, 0, roiWidth, _maxComponentPlane.Height)),
+                        _maxComponentPlane.Max(ROI.Rectangle(_maxComponentPlane.Width - roiWidth, 0, roiWidth, _maxComponentPlane.Height)));
+                else
+                    CreateVerticalGradient(_maxPlane, topMax, botMax);
                 return _maxPlane;
             });
             DstBitmap.New(_gammaCorrectedSrcBitmap.Width, _gammaCorrectedSrcBitmap.Height, _gammaCorrectedSrcBitmap.PlaneCount,
@@ -489,7 +514,8 @@ namespace IxriVia.ImageProcessing.Operations
             if (Operation == OperationType.IIRIncreaseLocalContrast ||
                 Operation == OperationType.IIRMax ||
                 Operation == OperationType.IIRMin ||
-                Operation == OperationType.EdgeDetect)
+                Operation == OperationType.EdgeDetect ||
+                Operation == OperationType.Gray)
             {
                 UpdateEdgePlane();
                 UpdateProgress(10.0f);
@@ -501,8 +527,12 @@ namespace IxriVia.ImageProcessing.Operations
 
             if (Operation == OperationType.IIRIncreaseLocalContrast ||
                 Operation == OperationType.FIRIncreaseLocalContrast ||
-                Operation == OperationType.AutoVerticalGradient)
+                Operation == OperationType.AutoVerticalGradient ||
+                Operation == OperationType.HorizontalGradient ||
+                Operation == OperationType.RGB_Vertical ||
+                IsGray(Operation))
             {
+                if (IsGray(Operation) && _grayPlane == null) _grayPlane = _gammaCorrectedSrcBitmap.ToGrayscalePlane(false, null);
                 Pool.RemoveCandidate(_minPlane);
                 Pool.RemoveCandidate(_maxPlane);
                 Pool.RemoveCandidate(_minComponentPlane);
@@ -515,9 +545,13 @@ namespace IxriVia.ImageProcessing.Operations
                     _updateMinMax = false;
                     switch (Operation)
                     {
-                        case OperationType.IIRIncreaseLocalContrast: UpdateMinMaxIIR(); break;
+                        case OperationType.IIRIncreaseLocalContrast:
+                        case OperationType.Gray: UpdateMinMaxIIR(); break;
                         case OperationType.FIRIncreaseLocalContrast: UpdateMinMaxFIR(); break;
-                        case OperationType.AutoVerticalGradient: UpdateMinMaxAutoGradient(); break;
+                        case OperationType.AutoVerticalGradient:
+                        case OperationType.HorizontalGradient: UpdateMinMaxAutoGradient(); break;
+                        case OperationType.RGB_Vertical:
+                        case OperationType.Gray_Vertical: UpdateMinMaxVertical(); break;
                     }
                     // Component planes are offered back to the pool along with a callback that
                     // clears the field, so a reclaimed plane is never used stale.
@@ -542,6 +576,7 @@ namespace IxriVia.ImageProcessing.Operations
                 Parallel.For(0, _gammaCorrectedSrcBitmap.PlaneCount, (i) =>
                 {
                     LocalHistogramStretch(_gammaCorrectedSrcBitmap.Planes[i], DstBitmap.Planes[i]);
+                    ToneAdjust(DstBitmap.Planes[i]);
                 });
 
                 Pool.PutCandidate(_minPlane, () => Pool.Put(ref _minPlane));
@@ -581,13 +616,106 @@ namespace IxriVia.ImageProcessing.Operations
             }
         }
 
+        /// <summary>
+        /// Contrast added to the stretched image, as ContrastOperation.Contrast (0 is none).
+        /// </summary>
         public float ExtraContrast { get; set; }
+        /// <summary>
+        /// Darkens the highlights of the stretched image: v above 0.5 becomes
+        /// 1 - (2(1 - v))^(1 - GammaCorrectHighlight) / 2. 0 is none.
+        /// </summary>
         public float GammaCorrectHighlight { get; set; }
+        /// <summary>
+        /// Brightens the shadows of the stretched image: v below 0.5 becomes
+        /// (2v)^(1 - GammaCorrectShadow) / 2. 0 is none.
+        /// </summary>
         public float GammaCorrectShadow { get; set; }
 
+        private static bool IsGray(OperationType operation)
+        {
+            return operation == OperationType.Gray || operation == OperationType.Gray_Vertical;
+        }
+
+        /// <summary>
+        /// Shadow and highlight gamma correction, then extra contrast. 0, 0.5 and 1 stay where they
+        /// are, and values outside 0..1 are not changed by the gamma correction.
+        /// </summary>
+        private void ToneAdjust(BitmapPlane plane)
+        {
+            if (GammaCorrectShadow != 0 || GammaCorrectHighlight != 0)
+            {
+                float shadowGamma = 1 - GammaCorrectShadow, highlightGamma = 1 - GammaCorrectHighlight;
+                plane.ProcessElementWise((x, y) =>
+                {
+                    float v = plane[x, y];
+                    if (v > 0 && v <= 0.5f) return RealMath.Pow(v * 2, shadowGamma) * 0.5f;
+                    if (v > 0.5f && v < 1) return 1 - RealMath.Pow((1 - v) * 2, highlightGamma) * 0.5f;
+                    return v;
+                });
+            }
+            ContrastOperation.ApplyContrast(plane, ExtraContrast);
+        }
+
+        /// <summary>
+        /// Min and max that vary only vertically: each row gets the extreme of the rows up to half
+        /// the filter size above and below it, over the whole width.
+        /// </summary>
+        private void UpdateMinMaxVertical()
+        {
+            var minTask = Task<BitmapPlane>.Factory.StartNew(() =>
+            {
+                PrepareMinComponentPlane();
+                if (_minPlane == null) _minPlane = Pool.Get(_minComponentPlane);
+                VerticalExtremeFilter(_minComponentPlane, _minPlane, LocalMinFilterSize, Math.Min);
+                return _minPlane;
+            });
+            var maxTask = Task<BitmapPlane>.Factory.StartNew(() =>
+            {
+                PrepareMaxComponentPlane();
+                if (_maxPlane == null) _maxPlane = Pool.Get(_maxComponentPlane);
+                VerticalExtremeFilter(_maxComponentPlane, _maxPlane, LocalMaxFilterSize, Math.Max);
+                return _maxPlane;
+            });
+            DstBitmap.New(_gammaCorrectedSrcBitmap.Width, _gammaCorrectedSrcBitmap.Height, _gammaCorrectedSrcBitmap.PlaneCount,
+                _gammaCorrectedSrcBitmap.Gamma, Pool);
+            _minPlane = minTask.Result;
+            _maxPlane = maxTask.Result;
+        }
+
+        private static void VerticalExtremeFilter(BitmapPlane srcPlane, BitmapPlane dstPlane, float filterSize, Func<float, float, float> extreme)
+        {
+            var rows = new float[srcPlane.Height];
+            Parallel.For(0, srcPlane.Height, (y) =>
+            {
+                float value = srcPlane[0, y];
+                for (int x = 1; x < srcPlane.Width; x++) value = extreme(value, srcPlane[x, y]);
+                rows[y] = value;
+            });
+            int radius = IntMath.Round(filterSize / 2);
+            Parallel.For(0, srcPlane.Height, (y) =>
+            {
+                float value = rows[y];
+                for (int i = Math.Max(0, y - radius); i <= Math.Min(rows.Length - 1, y + radius); i++) value = extreme(value, rows[i]);
+                for (int x = 0; x < dstPlane.Width; x++) dstPlane[x, y] = value;
+            });
+        }
+
+        /// <summary>
+        /// Fills the plane with a linear ramp from top (first row) to bottom (last row).
+        /// </summary>
         private void CreateVerticalGradient(BitmapPlane plane, float top, float bottom)
         {
-            throw new System.NotImplementedException("stub");
+            float step = plane.Height > 1 ? (bottom - top) / (plane.Height - 1) : 0;
+            plane.ProcessElementWise((x, y) => top + y * step);
+        }
+
+        /// <summary>
+        /// Fills the plane with a linear ramp from left (first column) to right (last column).
+        /// </summary>
+        private void CreateHorizontalGradient(BitmapPlane plane, float left, float right)
+        {
+            float step = plane.Width > 1 ? (right - left) / (plane.Width - 1) : 0;
+            plane.ProcessElementWise((x, y) => left + x * step);
         }
     }
 }
