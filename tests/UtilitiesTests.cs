@@ -1,0 +1,34 @@
+using System.Text.RegularExpressions;
+using IxriVia.Data.Sorting;
+using IxriVia.Utilities;
+using Xunit;
+
+namespace IxriVia.Tests
+{
+    public class UtilitiesTests
+    {
+        [Fact]
+        public unsafe void QuickSelectIsOneBasedFromTheLargest()
+        {
+            float[] values = { 3, 1, 4, 1, 5, 9, 2, 6, 5 };
+            fixed (float* p = values)
+            {
+                Assert.Equal(9f, SortUtils.QuickSelect(p, values.Length - 1, 1));
+                Assert.Equal(4f, SortUtils.QuickSelect(p, values.Length - 1, 5));
+                Assert.Equal(1f, SortUtils.QuickSelect(p, values.Length - 1, 9));
+            }
+        }
+
+        [Fact]
+        public void WildcardMaskFindsImageWindowsByName()
+        {
+            var pattern = StringUtils.WildcardMaskToRegularExpression("img?.*");
+            Assert.Equal(@"^img.{1}\..*", pattern);
+            var re = new Regex(pattern, RegexOptions.IgnoreCase);
+            Assert.True(re.IsMatch("IMG1.tif"));
+            Assert.False(re.IsMatch("img.tif"));
+            Assert.False(re.IsMatch("my img1.tif"));
+            Assert.Equal(".*mask", StringUtils.WildcardMaskToRegularExpression("*mask"));
+        }
+    }
+}
