@@ -228,7 +228,7 @@ namespace IxriVia.ImageProcessing.Forms
                     }
                     // A zero vector means the dropper is off or the cursor is over the dialog, so
                     // no marker is drawn.
-                    if (DropperColor.X != 0 && DropperColor.Y != 0 && DropperColor.Z != 0)
+                    if (DropperColor.X != 0 || DropperColor.Y != 0 || DropperColor.Z != 0)
                     {
                         var p = HS2XY(DropperColor.X, DropperColor.Y);
                         g.DrawEllipse(selpen, p.X - 1, p.Y - 1, 3, 3);
