@@ -5,7 +5,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 using ImageAnalyzerPlugins;
 using IxriVia.ImageProcessing.ImageAnalyzerPlugins;
 
@@ -125,6 +127,24 @@ namespace ImageAnalyzerHost
                 default:
                     return false;
             }
+        }
+
+        /// <summary>
+        /// Stands in for the user when there is none (e.g. under xvfb-run): once a dialog of the
+        /// plug-in shows, user is run on it, e.g. to set values and press OK.
+        /// </summary>
+        public static void WhenDialogShows(Action<Form> user)
+        {
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Modal);
+                if (form == null)
+                    return;
+                timer.Dispose();
+                user(form);
+            };
+            timer.Start();
         }
 
         /// <summary>
