@@ -94,8 +94,8 @@ public class AIDenoisingOperationGUI : BitmapOperationTrackbarForm, IBitmapOpera
     private void SetStatus(string status)
     {
         // Marshals the title change onto the UI thread, since progress may be reported from
-        // another thread.
-        Invoke((Action)(() =>
+        // another thread; BeginInvoke, since the UI thread may be waiting for that thread.
+        BeginInvoke((Action)(() =>
         {
             if (string.IsNullOrEmpty(status))
                 Text = Title;

@@ -107,11 +107,6 @@ namespace IxriVia.ImageProcessing.Forms.Operations
 				}
 				proc.Start();
 
-				// Closing the local client handles means a pipe read sees end of stream if the
-				// helper exits.
-				pipeIn.DisposeLocalCopyOfClientHandle();
-				pipeOut.DisposeLocalCopyOfClientHandle();
-
 				var debugSb = new StringBuilder();
 
 				try
@@ -147,6 +142,12 @@ namespace IxriVia.ImageProcessing.Forms.Operations
 					{
 						throw new Exception("External process failed");
 					}
+
+					// Closing the local client handles means a pipe read sees end of stream if the
+					// helper exits. They stay open until the helper has reported, since under mono
+					// it inherits no handles and opens these copies through /proc.
+					pipeIn.DisposeLocalCopyOfClientHandle();
+					pipeOut.DisposeLocalCopyOfClientHandle();
 
 					int totalRead = 0;
 					while (totalRead < planeImageByteSize * 3)
