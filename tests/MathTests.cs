@@ -32,12 +32,12 @@ namespace IxriVia.Tests
             range.ElementInvert();
             value.Subtract(min);
             value.ElementMult(range);
-            Assert.Equal(new[] { 0.25f, 0.5f, 1f }, value.GetValues());
+            Assert.Equal(new[] { 0.25f, 0.5f, 0.5f }, value.GetValues());
             value.SubtractFrom(1);
             value.Mult(4);
-            value.Add(-1);
-            value.EnsureRange(0, 1.5f);
-            Assert.Equal(new[] { 1.5f, 1f, 0f }, value.GetValues());
+            value.Add(-2.5f);
+            value.EnsureRange(0, 0.25f);
+            Assert.Equal(new[] { 0.25f, 0f, 0f }, value.GetValues());
         }
 
         [Fact]

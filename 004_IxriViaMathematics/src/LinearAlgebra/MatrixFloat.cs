@@ -252,7 +252,8 @@ namespace IxriVia.Mathematics.LinearAlgebra
         {
             Parallel.For(0, NRows, r =>
             {
-                this.Elements[r, 0] = Math.Max(this.Elements[r, 0], value);
+                for (int c = 0; c < NCols; c++)
+                    this.Elements[r, c] = Math.Max(this.Elements[r, c], value);
             });
         }
 

@@ -19,7 +19,7 @@ namespace IxriVia.Mathematics.Optimization
         {
             // Minimizes the weighted sum of squared residuals over the x/y pairs. Param is updated
             // in place and holds the best parameters found.
-            HookeJeevesOptimization.Optimize(param,
+            return HookeJeevesOptimization.Optimize(param,
                 p =>
                 {
                     double s = 0;
@@ -31,7 +31,6 @@ namespace IxriVia.Mathematics.Optimization
                     }
                     return s;
                 }, stepSize, maxFuncEvalCount, minStep);
-            return 0;
         }
 
     }

@@ -94,7 +94,7 @@ namespace IxriVia.Utilities.Exceptions
             {
                 try
                 {
-                    MessageBox.Show("Fatal Error", "Fatal Error. The application will terminate.", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("Fatal Error. The application will terminate.", "Fatal Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
                 catch { }
             }
