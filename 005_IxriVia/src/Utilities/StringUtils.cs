@@ -72,13 +72,5 @@ namespace IxriVia.Utilities
             }
         }
 
-        /// <summary>
-        /// Returns the string as it comes back from the ANSI code page (Encoding.Default), the
-        /// form the host's ANSI window names take; characters it lacks become '?'.
-        /// </summary>
-        public static string EncodeString(this string text)
-        {
-            return Encoding.Default.GetString(Encoding.Default.GetBytes(text));
-        }
     }
 }
