@@ -71,6 +71,5 @@ namespace IxriVia.Utilities
                 sw.Write(text.ToString());
             }
         }
-
     }
 }
