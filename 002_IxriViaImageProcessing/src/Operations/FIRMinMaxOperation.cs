@@ -71,13 +71,11 @@ namespace IxriVia.ImageProcessing.Operations
                             //calculate neighbour pixel coordinate
                             var pos = x + i - halfSize;
 
-                            // Kernel weights are compared against the running value; pixel values
-                            // are not compared with each other here.
-                            if (kernel[i] > min)
+                            // Pixels are compared against the running minimum; the kernel gives
+                            // only the window width.
+                            if (srcPlane[pos, y] > min)
                                 continue;
 
-                            // The result is the sample at the last position whose kernel weight
-                            // does not exceed the value before it.
                             min = srcPlane[pos, y];
                         }
 
@@ -121,8 +119,8 @@ namespace IxriVia.ImageProcessing.Operations
                             //calculate neighbour pixel coordinate
                             var pos = y + i - halfSize;
 
-                            // The same kernel-versus-running-value test as in the horizontal pass.
-                            if (kernel[i] > min)
+                            // The same pixel-versus-running-value test as in the horizontal pass.
+                            if (srcPlane[x, pos] > min)
                                 continue;
 
                             min = srcPlane[x, pos];
@@ -161,8 +159,8 @@ namespace IxriVia.ImageProcessing.Operations
         }
 
         /// <summary>
-        /// Its structure mirrors MinFilterHorizontal exactly, including the start value
-        /// float.MaxValue and the comparison direction.
+        /// Its structure mirrors MinFilterHorizontal, with the start value float.MinValue and the
+        /// comparison reversed.
         /// </summary>
         private static void MaxFilterHorizontal(BitmapPlane srcPlane, BitmapPlane dstPlane, float[] kernel)
         {
@@ -183,7 +181,7 @@ namespace IxriVia.ImageProcessing.Operations
                     for (x = halfSize; x < srcPlane.Width - halfSize; x++)
                     {
                         //reset the value of the filtered pixel
-                        var max = float.MaxValue;
+                        var max = float.MinValue;
 
                         //iterate on all other kernel items
                         for (i = 0; i < kernel.Length; i++)
@@ -191,8 +189,8 @@ namespace IxriVia.ImageProcessing.Operations
                             //calculate neighbour pixel coordinate
                             var pos = x + i - halfSize;
 
-                            // This uses the same test and direction as the min pass.
-                            if (kernel[i] > max)
+                            // This uses the same test as the min pass, reversed.
+                            if (srcPlane[pos, y] < max)
                                 continue;
 
                             max = srcPlane[pos, y];
@@ -229,7 +227,7 @@ namespace IxriVia.ImageProcessing.Operations
                     for (y = halfSize; y < srcPlane.Height - halfSize; y++)
                     {
                         //reset the value of the filtered pixel
-                        var max = float.MaxValue;
+                        var max = float.MinValue;
 
                         //iterate on all other kernel items
                         for (i = 0; i < kernel.Length; i++)
@@ -237,7 +235,7 @@ namespace IxriVia.ImageProcessing.Operations
                             //calculate neighbour pixel coordinate
                             var pos = y + i - halfSize;
 
-                            if (kernel[i] > max)
+                            if (srcPlane[x, pos] < max)
                                 continue;
 
                             max = srcPlane[x, pos];

@@ -24,7 +24,7 @@ namespace IxriVia.ImageProcessing.Operations {
             // One lookup slot is kept per plane and filled lazily, so repeated Apply calls with a
             // new FilterSize reuse the sum tables.
             if (_sumLUT == null)
-                _sumLUT = new BitmapRectSumLookup[this.SrcBitmap.PlaneCount];
+                _sumLUT = new BitmapRectSumLookup[GetSource().PlaneCount];
             base.Apply();
         }
 

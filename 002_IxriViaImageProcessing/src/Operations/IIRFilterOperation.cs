@@ -79,9 +79,9 @@ namespace IxriVia.ImageProcessing.Operations
             // Horizontal blurring
             Parallel.For(0, plane.Height, (y) =>
             {
-                // Causal direction (left to right)
+                // Causal direction (left to right) and down-scale
                 for (int x = 1; x < plane.Width; x++)
-                    plane[x, y] += plane[x - 1, y] * filterSize;
+                    plane[x, y] = (plane[x, y] + plane[x - 1, y] * filterSize) * scale;
 
                 // Anti-causal direction (right to left) and down-scale
                 for (int x = plane.Width - 2; x >= 0; x--)
@@ -91,9 +91,9 @@ namespace IxriVia.ImageProcessing.Operations
             // Vertical blurring
             Parallel.For(0, plane.Width, (x) =>
             {
-                // Causal direction (top to bottom)
+                // Causal direction (top to bottom) and down-scale
                 for (int y = 1; y < plane.Height; y++)
-                    plane[x, y] += plane[x, y - 1] * filterSize;
+                    plane[x, y] = (plane[x, y] + plane[x, y - 1] * filterSize) * scale;
 
                 // Anti-causal direction (bottom to top) and down-scale
                 for (int y = plane.Height - 2; y >= 0; y--)
@@ -137,13 +137,13 @@ namespace IxriVia.ImageProcessing.Operations
                 // xx carries the recursive state along the row, starting from the first pixel's
                 // value.
                 float xx = plane[0, y];
-                for (int x = 1; x < width; x++)
+                for (int x = 0; x < width; x++)
                 {
                     float yx = plane[x, y];
-                    // The pixel is replaced by its difference from the state, and that difference
-                    // then feeds the state update.
+                    // The pixel is replaced by its difference from the state, a running smooth of
+                    // the row as in IIRSmooth.
                     plane[x, y] = yx - xx;
-                    xx = yx + filterSize * (filterSize * xx - plane[x, y]);
+                    xx = (yx + filterSize * xx) * scale;
                 }
                 // The last sample is forced to zero, so the backward recursion below starts from a
                 // zero state. width must be at least 1.
@@ -153,9 +153,9 @@ namespace IxriVia.ImageProcessing.Operations
                 for (int x = width - 2; x >= 0; x--)
                 {
                     float yx = plane[x, y] - xx;
-                    xx = yx + filterSize * (filterSize * xx + plane[x, y]);
+                    xx = (plane[x, y] + filterSize * xx) * scale;
 
-                    // Only the backward pass applies the scale.
+                    // Only the backward pass scales its output.
                     plane[x, y] = yx * scale;
                 }
             });
@@ -175,11 +175,11 @@ namespace IxriVia.ImageProcessing.Operations
             Parallel.For(0, plane.Width, (x) =>
             {
                 float xx = plane[x, 0];
-                for (int y = 1; y < height; y++)
+                for (int y = 0; y < height; y++)
                 {
                     float yx = plane[x, y];
                     plane[x, y] = yx - xx;
-                    xx = yx + filterSize * (filterSize * xx - plane[x, y]);
+                    xx = (yx + filterSize * xx) * scale;
                 }
                 // The bottom sample is zeroed for the same reason as the last column in
                 // ApplyHorizontal.
@@ -189,7 +189,7 @@ namespace IxriVia.ImageProcessing.Operations
                 for (int y = height - 2; y >= 0; y--)
                 {
                     float yx = plane[x, y] - xx;
-                    xx = yx + filterSize * (filterSize * xx + plane[x, y]);
+                    xx = (plane[x, y] + filterSize * xx) * scale;
 
                     plane[x, y] = yx * scale;
                 }
@@ -317,11 +317,11 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (left to right)
                     for (int x = 1; x < plane.Width; x++)
-                        plane[x, y] = Math.Min(plane[x - 1, y], plane[x, y]);
+                        plane[x, y] = Math.Min((plane[x, y] + plane[x - 1, y] * filterSize) * scale, plane[x, y]);
 
                     // Anti-causal direction (right to left)
                     for (int x = plane.Width - 2; x >= 0; x--)
-                        plane[x, y] = Math.Min(plane[x + 1, y], plane[x, y]);
+                        plane[x, y] = Math.Min((plane[x, y] + plane[x + 1, y] * filterSize) * scale, plane[x, y]);
                 });
 
                 // Vertical pass
@@ -329,11 +329,11 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (top to bottom)
                     for (int y = 1; y < plane.Height; y++)
-                        plane[x, y] = Math.Min(plane[x, y - 1], plane[x, y]);
+                        plane[x, y] = Math.Min((plane[x, y] + plane[x, y - 1] * filterSize) * scale, plane[x, y]);
 
                     // Anti-causal direction (bottom to top)
                     for (int y = plane.Height - 2; y >= 0; y--)
-                        plane[x, y] = Math.Min(plane[x, y + 1], plane[x, y]);
+                        plane[x, y] = Math.Min((plane[x, y] + plane[x, y + 1] * filterSize) * scale, plane[x, y]);
                 });
             }
         }
@@ -359,11 +359,11 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (left to right)
                     for (int x = 1; x < plane.Width; x++)
-                        plane[x, y] = Math.Max(plane[x - 1, y], plane[x, y]);
+                        plane[x, y] = Math.Max((plane[x, y] + plane[x - 1, y] * filterSize) * scale, plane[x, y]);
 
                     // Anti-causal direction (right to left)
                     for (int x = plane.Width - 2; x >= 0; x--)
-                        plane[x, y] = Math.Max(plane[x + 1, y], plane[x, y]);
+                        plane[x, y] = Math.Max((plane[x, y] + plane[x + 1, y] * filterSize) * scale, plane[x, y]);
                 });
 
                 // Vertical pass
@@ -371,11 +371,11 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Causal direction (top to bottom)
                     for (int y = 1; y < plane.Height; y++)
-                        plane[x, y] = Math.Max(plane[x, y - 1], plane[x, y]);
+                        plane[x, y] = Math.Max((plane[x, y] + plane[x, y - 1] * filterSize) * scale, plane[x, y]);
 
                     // Anti-causal direction (bottom to top)
                     for (int y = plane.Height - 2; y >= 0; y--)
-                        plane[x, y] = Math.Max(plane[x, y + 1], plane[x, y]);
+                        plane[x, y] = Math.Max((plane[x, y] + plane[x, y + 1] * filterSize) * scale, plane[x, y]);
                 });
             }
         }

@@ -400,7 +400,7 @@ namespace IxriVia.ImageProcessing.Operations
             {
                 PrepareMinComponentPlane();
                 var topMin = _minComponentPlane.Min(ROI.Rectangle(0, 0, _minComponentPlane.Width, roiHeight));
-                var botMin = _minComponentPlane.Min(ROI.Rectangle(0, _minComponentPlane.Height - roiHeight, _minComponentPlane.Width, roiHeight));
+                var botMin = _minComponentPlane.Min(ROI.Rectangle(0, _minComponentPlane.Height - roiHeight, _minComponentPlane.Width, _minComponentPlane.Height));
                 if (_minPlane == null) _minPlane = Pool.Get(_minComponentPlane.Width, _minComponentPlane.Height);
                 // The whole plane becomes a top-to-bottom ramp between the band extremes, so the
                 // stretch varies only vertically.
@@ -411,7 +411,7 @@ namespace IxriVia.ImageProcessing.Operations
             {
                 PrepareMaxComponentPlane();
                 var topMax = _maxComponentPlane.Max(ROI.Rectangle(0, 0, _maxComponentPlane.Width, roiHeight));
-                var botMax = _maxComponentPlane.Max(ROI.Rectangle(0, _maxComponentPlane.Height - roiHeight, _maxComponentPlane.Width, roiHeight));
+                var botMax = _maxComponentPlane.Max(ROI.Rectangle(0, _maxComponentPlane.Height - roiHeight, _maxComponentPlane.Width, _maxComponentPlane.Height));
                 if (_maxPlane == null) _maxPlane = Pool.Get(_maxComponentPlane.Width, _maxComponentPlane.Height);
                 CreateVerticalGradient(_maxPlane, topMax, botMax);
                 return _maxPlane;
@@ -549,7 +549,12 @@ namespace IxriVia.ImageProcessing.Operations
             }
             else
             {
+                // The base Apply sizes the result from SrcBitmap, which is empty or null when the
+                // destination content was taken over above.
+                var srcBitmap = SrcBitmap;
+                SrcBitmap = _gammaCorrectedSrcBitmap;
                 base.Apply();
+                SrcBitmap = srcBitmap;
             }
 
             if (_grayPlane != null) Pool.PutCandidate(_grayPlane, () => Pool.Put(ref _grayPlane));

@@ -68,7 +68,21 @@ namespace IxriVia.ImageProcessing.Operations
 
         public BitmapRectSumLookup(BitmapPlane source)
         {
-            throw new System.NotImplementedException("stub");
+            _width = source.Width;
+            _height = source.Height;
+            _sumLUT = new BitmapPlane(_width, _height);
+            // Each row is summed first; the column sums then run down the columns in parallel.
+            Parallel.For(0, _height, y =>
+            {
+                float sum = 0;
+                for (int x = 0; x < _width; x++)
+                    _sumLUT[x, y] = sum += source[x, y];
+            });
+            Parallel.For(0, _width, x =>
+            {
+                for (int y = 1; y < _height; y++)
+                    _sumLUT[x, y] += _sumLUT[x, y - 1];
+            });
         }
     }
 
@@ -91,7 +105,7 @@ namespace IxriVia.ImageProcessing.Operations
         public override void Apply()
         {
             if (_sumLUT == null)
-                _sumLUT = new BitmapRectSumLookup[SrcBitmap.PlaneCount];
+                _sumLUT = new BitmapRectSumLookup[GetSource().PlaneCount];
             base.Apply();
         }
 
