@@ -1,5 +1,3 @@
-using System;
-
 namespace IxriVia.ImageProcessing.Operations
 {
     /// <summary>
@@ -7,9 +5,13 @@ namespace IxriVia.ImageProcessing.Operations
     /// </summary>
     public static class IIRFilterExtensionsEx
     {
+        /// <summary>
+        /// Highpass with no bias: the result has a mean of about zero, so the brightness of the
+        /// plane is removed.
+        /// </summary>
         public static void IIRHighpass(this BitmapPlane plane, float filterSize, float scale)
         {
-            throw new NotImplementedException("stub");
+            plane.IIRHighpass(filterSize, scale, 0);
         }
     }
 }
