@@ -421,7 +421,7 @@ namespace IxriVia.ImageProcessing.Operations
                 if (_minPlane == null) _minPlane = Pool.Get(_minComponentPlane.Width, _minComponentPlane.Height);
                 if (horizontal)
                     CreateHorizontalGradient(_minPlane, _minComponentPlane.Min(ROI.Rectangle(0, 0, roiWidth, _minComponentPlane.Height)),
-                        _minComponentPlane.Min(ROI.Rectangle(_minComponentPlane.Width - roiWidth, 0, roiWidth, _minComponentPlane.Height)));
+                        _minComponentPlane.Min(ROI.Rectangle(_minComponentPlane.Width - roiWidth, 0, _minComponentPlane.Width, _minComponentPlane.Height)));
                 else
                     // The whole plane becomes a top-to-bottom ramp between the band extremes, so the
                     // stretch varies only vertically.
@@ -436,7 +436,7 @@ namespace IxriVia.ImageProcessing.Operations
                 if (_maxPlane == null) _maxPlane = Pool.Get(_maxComponentPlane.Width, _maxComponentPlane.Height);
                 if (horizontal)
                     CreateHorizontalGradient(_maxPlane, _maxComponentPlane.Max(ROI.Rectangle(0, 0, roiWidth, _maxComponentPlane.Height)),
-                        _maxComponentPlane.Max(ROI.Rectangle(_maxComponentPlane.Width - roiWidth, 0, roiWidth, _maxComponentPlane.Height)));
+                        _maxComponentPlane.Max(ROI.Rectangle(_maxComponentPlane.Width - roiWidth, 0, _maxComponentPlane.Width, _maxComponentPlane.Height)));
                 else
                     CreateVerticalGradient(_maxPlane, topMax, botMax);
                 return _maxPlane;
