@@ -31,5 +31,17 @@ namespace IxriVia.ImageProcessing {
             }
             return maxi;
         }
+
+        /// <summary>
+        /// Counts each pixel in the bin nearest to value * (NBins - 1), so 0..1 spans all bins;
+        /// values outside land in the first or last bin.
+        /// </summary>
+        public void Add(BitmapPlane plane) {
+            int lastBin = NBins - 1;
+            foreach (float value in plane) {
+                int bin = (int)(value * lastBin + 0.5f);
+                Bins[bin < 0 ? 0 : (bin > lastBin ? lastBin : bin)]++;
+            }
+        }
     }
 }

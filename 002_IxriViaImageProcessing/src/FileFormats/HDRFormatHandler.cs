@@ -21,6 +21,66 @@ namespace IxriVia.ImageProcessing.FileFormats
 
         public override string GetLoadFormats() { return "*.hdr"; }
 
+        public override string GetSaveFormats() { return "*.hdr"; }
+
+        /// <summary>
+        /// Writes the first three planes (plane 0 for all three of a grey bitmap) as they are, in
+        /// the standard -Y +X order. Scanlines 8 to 32767 pixels wide use the run-length layout,
+        /// with literal runs only; other widths are written flat.
+        /// </summary>
+        public override void SaveToStream(Stream dest, string formatExt, PlanarBitmap bitmap)
+        {
+            var width = bitmap.Width;
+            using (var writer = new BinaryWriter(dest, Encoding.ASCII))
+            {
+                writer.Write(Encoding.ASCII.GetBytes($"#?RADIANCE\nFORMAT=32-bit_rle_rgbe\n\n-Y {bitmap.Height} +X {width}\n"));
+                var scanLine = new byte[width * 4];
+                for (var y = 0; y < bitmap.Height; y++)
+                {
+                    for (var x = 0; x < width; x++)
+                        ToRGBE(bitmap, x, y, scanLine, x * 4);
+                    if (width < MINELEN || width > MAXELEN)
+                    {
+                        writer.Write(scanLine);
+                        continue;
+                    }
+                    writer.Write(new byte[] { 2, 2, (byte)(width >> 8), (byte)(width & 255) });
+                    for (var i = 0; i < 4; i++)
+                        for (var j = 0; j < width; j += 128)
+                        {
+                            var count = Math.Min(128, width - j);
+                            writer.Write((byte)count);
+                            for (var k = j; k < j + count; k++)
+                                writer.Write(scanLine[k * 4 + i]);
+                        }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shared exponent E = e + 128 with the largest component in [2^(e-1), 2^e), so each
+        /// component is stored as value / 2^e * 256; non-positive pixels become 0.
+        /// </summary>
+        private static void ToRGBE(PlanarBitmap bitmap, int x, int y, byte[] dest, int offset)
+        {
+            var r = bitmap[R][x, y];
+            var g = bitmap[bitmap.PlaneCount < 3 ? R : G][x, y];
+            var b = bitmap[bitmap.PlaneCount < 3 ? R : B][x, y];
+            var max = Math.Max(r, Math.Max(g, b));
+            if (!(max > 1e-32f))
+            {
+                dest[offset + R] = dest[offset + G] = dest[offset + B] = dest[offset + E] = 0;
+                return;
+            }
+            var expo = (int)Math.Ceiling(Math.Log(max, 2));
+            if (max >= Math.Pow(2, expo)) expo++;
+            var scale = 256 / Math.Pow(2, expo);
+            dest[offset + R] = (byte)Math.Min(255, Math.Max(0, r * scale + 0.5));
+            dest[offset + G] = (byte)Math.Min(255, Math.Max(0, g * scale + 0.5));
+            dest[offset + B] = (byte)Math.Min(255, Math.Max(0, b * scale + 0.5));
+            dest[offset + E] = (byte)(expo + 128);
+        }
+
         public override void LoadFromStream(Stream source, string formatExt, PlanarBitmap bitmap, PlanarBitmap.DecodingOptions decodingOptions)
         {
             using (var reader = new BinaryReader(source, Encoding.ASCII))
@@ -116,7 +176,7 @@ namespace IxriVia.ImageProcessing.FileFormats
             {
                 scanLine[0] = 2;
                 scanLine[3] = i;
-                OldDecrunch(scanLine + 1, len - 1, reader);
+                OldDecrunch(scanLine + 4, len - 1, reader);
                 return;
             }
 
@@ -161,10 +221,10 @@ namespace IxriVia.ImageProcessing.FileFormats
                     if ((scanLine[E] << rshift) > len) throw new Exception("Run length exceeds scan line");
                     for (int i = scanLine[E] << rshift; i > 0; i--)
                     {
-                        scanLine[-1] = scanLine[R];
-                        scanLine[R] = scanLine[G];
-                        scanLine[G] = scanLine[B];
-                        scanLine[B] = scanLine[E];
+                        scanLine[R] = scanLine[R - 4];
+                        scanLine[G] = scanLine[G - 4];
+                        scanLine[B] = scanLine[B - 4];
+                        scanLine[E] = scanLine[E - 4];
                         scanLine += 4; len--;
                     }
                     rshift += 8;

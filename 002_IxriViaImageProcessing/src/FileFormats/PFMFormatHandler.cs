@@ -1,10 +1,13 @@
 using System.IO;
+using System.Text;
 
 namespace IxriVia.ImageProcessing.FileFormats
 {
     public class PFMFormatHandler : BitmapFileFormatHandler
     {
         public override string GetLoadFormats() { return "*.pfm"; }
+
+        public override string GetSaveFormats() { return "*.pfm"; }
 
 
         private string ReadLine(BinaryReader reader, byte separator = 0)
@@ -42,6 +45,23 @@ namespace IxriVia.ImageProcessing.FileFormats
                     for (var x = 0; x < width; x++)
                         for (var c = 0; c < planeCount; c++)
                             bitmap[c][x, y] = reader.ReadSingle();
+            }
+        }
+
+        /// <summary>
+        /// Writes the values as they are, little-endian (scale -1), bottom row first: "PF" with
+        /// the first three planes, or "Pf" with plane 0 of a bitmap with fewer planes.
+        /// </summary>
+        public override void SaveToStream(Stream dest, string formatExt, PlanarBitmap bitmap)
+        {
+            var planeCount = bitmap.PlaneCount >= 3 ? 3 : 1;
+            using (var writer = new BinaryWriter(dest))
+            {
+                writer.Write(Encoding.ASCII.GetBytes($"{(planeCount == 3 ? "PF" : "Pf")}\n{bitmap.Width} {bitmap.Height}\n-1.0\n"));
+                for (var y = bitmap.Height - 1; y >= 0; y--)
+                    for (var x = 0; x < bitmap.Width; x++)
+                        for (var c = 0; c < planeCount; c++)
+                            writer.Write(bitmap[c][x, y]);
             }
         }
     }

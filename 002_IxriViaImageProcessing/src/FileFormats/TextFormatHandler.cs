@@ -5,7 +5,7 @@ namespace IxriVia.ImageProcessing.FileFormats
 {
     public class TextFormatHandler : BitmapFileFormatHandler
     {
-        public override string GetLoadFormats() { return "*.txt;.csv"; }
+        public override string GetLoadFormats() { return "*.txt;*.csv"; }
 
         public override string GetSaveFormats() { return "*.txt"; }
 

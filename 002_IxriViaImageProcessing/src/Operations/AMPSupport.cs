@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 
@@ -67,5 +68,54 @@ namespace IxriVia.ImageProcessing.Operations
 
         public static AMPStatus Status = AMPStatus.Unknown;
         public static readonly object Sync = new object();
+
+        /// <summary>
+        /// Starts the trace lines of failed native calls, naming the job that made them.
+        /// </summary>
+        public static string TracePrefix = "AMP";
+
+        /// <summary>
+        /// Notes why a call into ImageProcessingAmp failed and returns the reason. A library that
+        /// cannot be loaded sets Status to Disabled, so later calls take the managed path at once.
+        /// </summary>
+        internal static string ExternalFailed(Exception ex)
+        {
+            if (!(ex is AMPNotSupported)) Status = AMPStatus.Disabled;
+            Trace.WriteLine(TracePrefix + ": " + ex.Message);
+            return ex.Message;
+        }
+
+        /// <summary>
+        /// True for the errors that mean the native call could not be made or did not succeed.
+        /// </summary>
+        internal static bool IsExternalFailure(Exception ex)
+        {
+            return ex is DllNotFoundException || ex is EntryPointNotFoundException || ex is BadImageFormatException || ex is AMPNotSupported;
+        }
+
+        /// <summary>
+        /// Hands both planes to the native comparison and returns its handle. keepAlive becomes 1
+        /// when the native side is ready and 2 when it is not (no library, no device), so that
+        /// AlignImage, which waits for a non-zero value, then compares in managed code.
+        /// </summary>
+        public static unsafe IntPtr ComparePlaneSetup(BitmapPlane image, BitmapPlane fixedImage, ref int keepAlive)
+        {
+            if (Status != AMPStatus.Disabled)
+                try
+                {
+                    var handle = IntPtr.Zero;
+                    fixed (float* pImage = &image.Elements[0, 0], pFixedImage = &fixedImage.Elements[0, 0])
+                        AMPNotSupported.ThrowIfFailed(RegistrationOperation.ComparePlaneSetup(pImage, image.Width, image.Height,
+                            pFixedImage, fixedImage.Width, fixedImage.Height, ref handle, ref keepAlive));
+                    if (keepAlive == 0) keepAlive = 1;
+                    return handle;
+                }
+                catch (Exception ex) when (IsExternalFailure(ex))
+                {
+                    ExternalFailed(ex);
+                }
+            keepAlive = 2;
+            return IntPtr.Zero;
+        }
     }
 }

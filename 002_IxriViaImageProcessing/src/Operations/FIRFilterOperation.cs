@@ -150,5 +150,49 @@ namespace IxriVia.ImageProcessing.Operations
             var filter = new FIRFilterOperation() { Kernel = Kernel };
             filter.Apply(source, dest);
         }
+
+        /// <summary>
+        /// Filters the pixels of region (Right and Bottom included); kernel samples outside the
+        /// plane read the nearest edge pixel.
+        /// </summary>
+        protected void ApplyToPlaneClamp(BitmapPlane srcPlane, BitmapPlane dstPlane, ROI region)
+        {
+            int halfSizeY = Kernel.NRows / 2;
+            int halfSizeX = Kernel.NCols / 2;
+            for (int y = region.Top; y <= region.Bottom; ++y)
+                for (int x = region.Left; x <= region.Right; ++x)
+                {
+                    // Kernel[r, c] weighs the pixel at (x - halfSizeX + c, y - halfSizeY + r), as
+                    // in ApplyToPlaneWarp.
+                    float sum = 0;
+                    for (int r = 0; r < Kernel.NRows; ++r)
+                    {
+                        int py = (y - halfSizeY + r).EnsureRange(0, srcPlane.Height - 1);
+                        for (int c = 0; c < Kernel.NCols; ++c)
+                            sum += Kernel[r, c] * srcPlane[(x - halfSizeX + c).EnsureRange(0, srcPlane.Width - 1), py];
+                    }
+                    dstPlane[x, y] = sum;
+                }
+        }
+
+        /// <summary>
+        /// Runs the native FIRFilterCore over the whole plane. False when it cannot run (no library,
+        /// no device: ExternalOpError says why), and the caller then filters in managed code.
+        /// </summary>
+        protected unsafe bool ApplyToPlaneClampExternal(BitmapPlane srcPlane, BitmapPlane dstPlane)
+        {
+            if (AMP.Status == AMPStatus.Disabled) return false;
+            try
+            {
+                fixed (float* src = &srcPlane.Elements[0, 0], dst = &dstPlane.Elements[0, 0], kernel = &Kernel.Elements[0, 0])
+                    AMPNotSupported.ThrowIfFailed(FIRFilterCore(src, dst, kernel, srcPlane.Width, srcPlane.Height, Kernel.NCols, Kernel.NRows));
+                return true;
+            }
+            catch (Exception ex) when (AMP.IsExternalFailure(ex))
+            {
+                ExternalOpError = AMP.ExternalFailed(ex);
+                return false;
+            }
+        }
     }
 }

@@ -48,7 +48,7 @@ namespace IxriVia.ImageProcessing.Operations
 		{
 			var grayStack = new BitmapPlane[SrcBitmap.Length];
 			Parallel.For(0, SrcBitmap.Length, i =>
-				grayStack[i] = SrcBitmap[i].ConvertToGrayscale());
+				grayStack[i] = SrcBitmap[i].ToGrayscalePlane());
 
 			DstBitmap.New(SrcBitmap[0].Width, SrcBitmap[0].Height, SrcBitmap[0].PlaneCount, SrcBitmap[0].Gamma);
 
@@ -120,7 +120,7 @@ namespace IxriVia.ImageProcessing.Operations
 		{
 			var grayStack = new BitmapPlane[SrcBitmap.Length];
 			Parallel.For(0, SrcBitmap.Length, i =>
-				grayStack[i] = SrcBitmap[i].ConvertToGrayscale());
+				grayStack[i] = SrcBitmap[i].ToGrayscalePlane());
 			var depthMap = new BitmapPlane(SrcBitmap[0].Width, SrcBitmap[0].Height);
 
 			int halfWindow = Math.Min(Math.Min(depthMap.Width, depthMap.Height), SharpnessEstimationAreaSize) / 2;

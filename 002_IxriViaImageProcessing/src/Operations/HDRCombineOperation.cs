@@ -37,7 +37,7 @@ namespace IxriVia.ImageProcessing.Operations
 			if (gam != 1) {
 				// The curves and the blend work in linear light; the original gamma is restored on
 				// the result only.
-				Parallel.For(0, SrcBitmap.Length, i => SrcBitmap[i].SetGamma(1));
+				Parallel.For(0, SrcBitmap.Length, i => SrcBitmap[i].SetGamma(1, true));
 			}
 
 			// create curves
@@ -51,7 +51,7 @@ namespace IxriVia.ImageProcessing.Operations
 			else {
 				CombineImagesDebevec(curves);
 				if (gam != 1)
-					DstBitmap.SetGamma(gam);
+					DstBitmap.SetGamma(gam, true);
 			}
 		}
 

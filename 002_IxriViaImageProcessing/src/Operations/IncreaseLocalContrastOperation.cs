@@ -395,7 +395,7 @@ namespace IxriVia.ImageProcessing.Operations
             {
                 PrepareMinComponentPlane();
                 var topMin = _minComponentPlane.Min(ROI.Rectangle(0, 0, _minComponentPlane.Width, roiHeight));
-                var botMin = _minComponentPlane.Min(ROI.Rectangle(0, _minComponentPlane.Height - roiHeight, _minComponentPlane.Width, roiHeight));
+                var botMin = _minComponentPlane.Min(ROI.Rectangle(0, _minComponentPlane.Height - roiHeight, _minComponentPlane.Width, _minComponentPlane.Height));
                 if (_minPlane == null) _minPlane = Pool.Get(_minComponentPlane.Width, _minComponentPlane.Height);
                 // The whole plane becomes a top-to-bottom ramp between the band extremes, so the
                 // stretch varies only vertically.
@@ -406,7 +406,7 @@ namespace IxriVia.ImageProcessing.Operations
             {
                 PrepareMaxComponentPlane();
                 var topMax = _maxComponentPlane.Max(ROI.Rectangle(0, 0, _maxComponentPlane.Width, roiHeight));
-                var botMax = _maxComponentPlane.Max(ROI.Rectangle(0, _maxComponentPlane.Height - roiHeight, _maxComponentPlane.Width, roiHeight));
+                var botMax = _maxComponentPlane.Max(ROI.Rectangle(0, _maxComponentPlane.Height - roiHeight, _maxComponentPlane.Width, _maxComponentPlane.Height));
                 if (_maxPlane == null) _maxPlane = Pool.Get(_maxComponentPlane.Width, _maxComponentPlane.Height);
                 CreateVerticalGradient(_maxPlane, topMax, botMax);
                 return _maxPlane;
@@ -574,6 +574,16 @@ namespace IxriVia.ImageProcessing.Operations
                     else dstPlane.Assign(_edgePlane, Pool);
                     break;
             }
+        }
+
+        /// <summary>
+        /// Fills each row with the same value, running linearly from top on the first row to
+        /// bottom on the last.
+        /// </summary>
+        private void CreateVerticalGradient(BitmapPlane plane, float top, float bottom)
+        {
+            float step = plane.Height > 1 ? (bottom - top) / (plane.Height - 1) : 0;
+            plane.ProcessElementWise((x, y) => top + step * y);
         }
     }
 }

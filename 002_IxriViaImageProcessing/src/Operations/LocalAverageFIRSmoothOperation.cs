@@ -65,6 +65,23 @@ namespace IxriVia.ImageProcessing.Operations
             // example, a 5x5 window at the corner (0,0) covers 3x3 = 9 pixels.
             return (float)(Sum(x1, y1, x2, y2) / ((x2 - x1 + 1) * (y2 - y1 + 1)));
         }
+
+        public BitmapRectSumLookup(BitmapPlane source)
+        {
+            _width = source.Width;
+            _height = source.Height;
+            _sumLUT = new BitmapPlane(_width, _height);
+            // Each entry is the running sum of its row plus the entry above it.
+            for (int y = 0; y < _height; y++)
+            {
+                double rowSum = 0;
+                for (int x = 0; x < _width; x++)
+                {
+                    rowSum += source[x, y];
+                    _sumLUT[x, y] = (float)(rowSum + (y > 0 ? _sumLUT[x, y - 1] : 0));
+                }
+            }
+        }
     }
 
     /// <summary>

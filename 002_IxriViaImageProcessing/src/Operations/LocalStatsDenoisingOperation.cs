@@ -215,5 +215,26 @@ namespace IxriVia.ImageProcessing.Operations
             if (Pool != null)
                 Pool.Put(ref localStats);
         }
+
+        /// <summary>
+        /// Runs the native LocalStatsDenoisingFilterCore, or WeightedSmoothFilterPlane when it
+        /// cannot run (no library, no device: ExternalOpError says why).
+        /// </summary>
+        private unsafe void WeightedSmoothFilterPlaneExternal(BitmapPlane srcPlane, BitmapPlane dstPlane, BitmapPlane smoothPlane, float weightMultiplyer)
+        {
+            if (AMP.Status != AMPStatus.Disabled)
+                try
+                {
+                    fixed (float* src = &srcPlane.Elements[0, 0], dst = &dstPlane.Elements[0, 0], localStats0 = &smoothPlane.Elements[0, 0], kernel = &_kernel.Elements[0, 0])
+                        AMPNotSupported.ThrowIfFailed(LocalStatsDenoisingFilterCore(src, dst, localStats0, kernel, srcPlane.Width, srcPlane.Height, _kernel.NRows,
+                            SmoothStatWeight * weightMultiplyer, EdgeStatWeight * weightMultiplyer, FilterWeight));
+                    return;
+                }
+                catch (Exception ex) when (AMP.IsExternalFailure(ex))
+                {
+                    ExternalOpError = AMP.ExternalFailed(ex);
+                }
+            WeightedSmoothFilterPlane(srcPlane, dstPlane, smoothPlane, weightMultiplyer);
+        }
     }
 }

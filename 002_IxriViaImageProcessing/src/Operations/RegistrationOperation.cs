@@ -28,7 +28,7 @@ namespace IxriVia.ImageProcessing.Operations
         #endregion Constants
 
         [DllImport("ImageProcessingAmp", EntryPoint = "ComparePlaneSetup")]
-        private static extern unsafe IntPtr ComparePlaneSetup(float* image, int imageWidth, int imageHeight, float* fixedImage, int fixedImageWidth, int fixedImageHeight, ref IntPtr handle, ref int keepAlive);
+        internal static extern unsafe IntPtr ComparePlaneSetup(float* image, int imageWidth, int imageHeight, float* fixedImage, int fixedImageWidth, int fixedImageHeight, ref IntPtr handle, ref int keepAlive);
 
         [DllImport("ImageProcessingAmp", EntryPoint = "ComparePlanePerspectiveTrans_Correlation")]
         private static extern IntPtr ComparePlanePerspectiveTrans_Correlation(IntPtr handle, ref Matrix3x3f transformation, int margin, out double diff);
@@ -309,7 +309,7 @@ namespace IxriVia.ImageProcessing.Operations
             return AlignImage(curPlaning, fixedPlaning, minCompareArea, doShift, shiftPatchFixedImage);
         }
 
-        public static Vector2i AlignImage(PlanarBitmap[] image, PlanarBitmap[] fixedImage, int minCompareArea, bool doShift, bool shiftPatchFixedImage)
+        public static Vector2i AlignImage(PlanarBitmap[] image, PlanarBitmap[] fixedImage, int minCompareArea = 16, bool doShift = true, bool shiftPatchFixedImage = false)
         {
             var frame0 = image[0];
             var fixedFrame0 = fixedImage[0];
@@ -923,6 +923,23 @@ namespace IxriVia.ImageProcessing.Operations
                         }
                 });
             }
+        }
+
+        /// <summary>
+        /// Mean absolute difference, over the common planes, between fixedRect of the fixed image
+        /// and the equally sized imageRect of the image (Right and Bottom included).
+        /// </summary>
+        private static float CompareImagesDiff(PlanarBitmap fixedImage, PlanarBitmap image, ROI fixedRect, ROI imageRect)
+        {
+            int dx = imageRect.Left - fixedRect.Left;
+            int dy = imageRect.Top - fixedRect.Top;
+            int planeCount = Math.Min(fixedImage.PlaneCount, image.PlaneCount);
+            double diff = 0;
+            for (int p = 0; p < planeCount; p++)
+                for (int y = fixedRect.Top; y <= fixedRect.Bottom; y++)
+                    for (int x = fixedRect.Left; x <= fixedRect.Right; x++)
+                        diff += Math.Abs(fixedImage[p][x, y] - image[p][x + dx, y + dy]);
+            return (float)(diff / ((double)fixedRect.Width * fixedRect.Height * planeCount));
         }
     }
 }

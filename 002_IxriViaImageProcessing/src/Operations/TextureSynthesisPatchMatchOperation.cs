@@ -475,5 +475,33 @@ namespace IxriVia.ImageProcessing.Operations
         }
       });
     }
+
+    /// <summary>
+    /// Sum of squared differences over all planes between the patches centred on (x,y) and
+    /// (cx,cy), skipping offsets where either pixel lies outside the image. It stops after the
+    /// patch row that reaches maxDist, as the candidate is then rejected anyway.
+    /// </summary>
+    private float PatchDist(int x, int y, int cx, int cy, float maxDist)
+    {
+      float dist = 0;
+      int width = _workBitmap.Width, height = _workBitmap.Height;
+      for (int yy = -_halfPatchSize; yy <= _halfPatchSize; yy++)
+      {
+        int py = y + yy, cpy = cy + yy;
+        if (py < 0 || py >= height || cpy < 0 || cpy >= height) continue;
+        for (int xx = -_halfPatchSize; xx <= _halfPatchSize; xx++)
+        {
+          int px = x + xx, cpx = cx + xx;
+          if (px < 0 || px >= width || cpx < 0 || cpx >= width) continue;
+          for (int p = 0; p < _workBitmap.PlaneCount; p++)
+          {
+            float d = _workBitmap[p][px, py] - _workBitmap[p][cpx, cpy];
+            dist += d * d;
+          }
+        }
+        if (dist >= maxDist) break;
+      }
+      return dist;
+    }
   }
 }

@@ -89,7 +89,7 @@ namespace IxriVia.ImageProcessing.Operations
       {
         fixed (int* pBitmap = linearBitmap.Map)
           SrcAlphaPlane.GetPixels((byte*) pBitmap, 3, 4, linearBitmap.BytesPerLine,
-            new ROI(0, linearBitmap.Width, 0, linearBitmap.Height), src.GammaLUT);
+            new ROI(0, linearBitmap.Width - 1, 0, linearBitmap.Height), src.GammaLUT);
       }
 
       // Scales by 2, 3 or 4 per pass until both dimensions reach their target. For example, 100 to
