@@ -155,7 +155,7 @@ namespace IxriVia.ImageProcessing.Operations
         /// Filters the pixels of region (Right and Bottom included); kernel samples outside the
         /// plane read the nearest edge pixel.
         /// </summary>
-        protected void ApplyToPlaneClamp(BitmapPlane srcPlane, BitmapPlane dstPlane, ROI region)
+        private void ApplyToPlaneClamp(BitmapPlane srcPlane, BitmapPlane dstPlane, ROI region)
         {
             int halfSizeY = Kernel.NRows / 2;
             int halfSizeX = Kernel.NCols / 2;
@@ -179,7 +179,7 @@ namespace IxriVia.ImageProcessing.Operations
         /// Runs the native FIRFilterCore over the whole plane. False when it cannot run (no library,
         /// no device: ExternalOpError says why), and the caller then filters in managed code.
         /// </summary>
-        protected unsafe bool ApplyToPlaneClampExternal(BitmapPlane srcPlane, BitmapPlane dstPlane)
+        private unsafe bool ApplyToPlaneClampExternal(BitmapPlane srcPlane, BitmapPlane dstPlane)
         {
             if (AMP.Status == AMPStatus.Disabled) return false;
             try

@@ -25,6 +25,11 @@ namespace IxriVia.ImageProcessing.Operations
             FIRMin,
             FIRMax,
             EdgeDetect,
+            RGB_Vertical,
+            Gray,
+            Gray_Vertical,
+            HorizontalGradient,
+            AutoContrast,
         }
 
         private bool _ownsGammaCorrectedSrcBitmap;
@@ -576,14 +581,14 @@ namespace IxriVia.ImageProcessing.Operations
             }
         }
 
-        /// <summary>
-        /// Fills each row with the same value, running linearly from top on the first row to
-        /// bottom on the last.
-        /// </summary>
+        public float ExtraContrast { get; set; }
+        public float GammaCorrectHighlight { get; set; }
+        public float GammaCorrectShadow { get; set; }
+
         private void CreateVerticalGradient(BitmapPlane plane, float top, float bottom)
         {
             float step = plane.Height > 1 ? (bottom - top) / (plane.Height - 1) : 0;
-            plane.ProcessElementWise((x, y) => top + step * y);
+            plane.ProcessElementWise((x, y) => top + y * step);
         }
     }
 }
