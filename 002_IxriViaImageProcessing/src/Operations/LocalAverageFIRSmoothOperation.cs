@@ -71,18 +71,16 @@ namespace IxriVia.ImageProcessing.Operations
             _width = source.Width;
             _height = source.Height;
             _sumLUT = new BitmapPlane(_width, _height);
-            // Each row is summed first; the column sums then run down the columns in parallel.
-            Parallel.For(0, _height, y =>
+            // Each entry is the running sum of its row plus the entry above it.
+            for (int y = 0; y < _height; y++)
             {
-                float sum = 0;
+                double rowSum = 0;
                 for (int x = 0; x < _width; x++)
-                    _sumLUT[x, y] = sum += source[x, y];
-            });
-            Parallel.For(0, _width, x =>
-            {
-                for (int y = 1; y < _height; y++)
-                    _sumLUT[x, y] += _sumLUT[x, y - 1];
-            });
+                {
+                    rowSum += source[x, y];
+                    _sumLUT[x, y] = (float)(rowSum + (y > 0 ? _sumLUT[x, y - 1] : 0));
+                }
+            }
         }
     }
 
@@ -105,7 +103,7 @@ namespace IxriVia.ImageProcessing.Operations
         public override void Apply()
         {
             if (_sumLUT == null)
-                _sumLUT = new BitmapRectSumLookup[GetSource().PlaneCount];
+                _sumLUT = new BitmapRectSumLookup[SrcBitmap.PlaneCount];
             base.Apply();
         }
 
