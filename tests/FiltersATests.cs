@@ -94,10 +94,8 @@ namespace IxriVia.Tests
             for (int y = 0; y < 32; y++)
                 for (int x = 0; x < 32; x++)
                 {
-                    // Distance from the boundary between pixel 9 and 10 / 21 and 22 on each axis.
-                    int dx = Math.Min(Math.Abs(x - 9.5f) < Math.Abs(x - 21.5f) ? (int)Math.Abs(x - 9.5f) : (int)Math.Abs(x - 21.5f), 99);
-                    int dy = Math.Min(Math.Abs(y - 9.5f) < Math.Abs(y - 21.5f) ? (int)Math.Abs(y - 9.5f) : (int)Math.Abs(y - 21.5f), 99);
-                    bool nearOutline = (dx == 0 && y >= 9 && y <= 22) || (dy == 0 && x >= 9 && x <= 22);
+                    // Only the ring of pixels next to the square's boundary may be marked.
+                    bool nearOutline = x >= 9 && x <= 22 && y >= 9 && y <= 22 && !(x >= 11 && x <= 20 && y >= 11 && y <= 20);
                     if (!nearOutline) Assert.True(edges[x, y] == 0, $"edge in a flat area at {x},{y}");
                 }
             // Away from the corners each row and column crosses the outline once on each side.

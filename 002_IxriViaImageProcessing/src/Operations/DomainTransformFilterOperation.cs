@@ -125,17 +125,19 @@ namespace IxriVia.ImageProcessing.Operations
         /// Recursive filter along each row, left to right and back; weight[x] couples pixel x with
         /// pixel x - 1.
         /// </summary>
-        static void FilterRows(BitmapPlane plane, BitmapPlane weight)
+        static unsafe void FilterRows(BitmapPlane plane, BitmapPlane weight)
         {
             int w = plane.Width;
-            var e = plane.Elements;
-            var a = weight.Elements;
             Parallel.For(0, plane.Height, y =>
             {
-                for (int x = 1; x < w; x++)
-                    e[y, x] += a[y, x] * (e[y, x - 1] - e[y, x]);
-                for (int x = w - 2; x >= 0; x--)
-                    e[y, x] += a[y, x + 1] * (e[y, x + 1] - e[y, x]);
+                fixed (float* e = &plane.Elements[y, 0])
+                fixed (float* a = &weight.Elements[y, 0])
+                {
+                    for (int x = 1; x < w; x++)
+                        e[x] += a[x] * (e[x - 1] - e[x]);
+                    for (int x = w - 2; x >= 0; x--)
+                        e[x] += a[x + 1] * (e[x + 1] - e[x]);
+                }
             });
         }
 
@@ -143,21 +145,23 @@ namespace IxriVia.ImageProcessing.Operations
         /// Recursive filter along each column, top to bottom and back; weight[y] couples row y with
         /// row y - 1. Runs over strips of columns, row by row, to read the memory in order.
         /// </summary>
-        static void FilterColumns(BitmapPlane plane, BitmapPlane weight)
+        static unsafe void FilterColumns(BitmapPlane plane, BitmapPlane weight)
         {
             int w = plane.Width, h = plane.Height;
-            var e = plane.Elements;
-            var a = weight.Elements;
             const int strip = 64;
             Parallel.For(0, (w + strip - 1) / strip, s =>
             {
                 int x0 = s * strip, x1 = Math.Min(x0 + strip, w);
-                for (int y = 1; y < h; y++)
-                    for (int x = x0; x < x1; x++)
-                        e[y, x] += a[y, x] * (e[y - 1, x] - e[y, x]);
-                for (int y = h - 2; y >= 0; y--)
-                    for (int x = x0; x < x1; x++)
-                        e[y, x] += a[y + 1, x] * (e[y + 1, x] - e[y, x]);
+                fixed (float* e = &plane.Elements[0, 0])
+                fixed (float* a = &weight.Elements[0, 0])
+                {
+                    for (int y = 1; y < h; y++)
+                        for (int i = y * w + x0, end = y * w + x1; i < end; i++)
+                            e[i] += a[i] * (e[i - w] - e[i]);
+                    for (int y = h - 2; y >= 0; y--)
+                        for (int i = y * w + x0, end = y * w + x1; i < end; i++)
+                            e[i] += a[i + w] * (e[i + w] - e[i]);
+                }
             });
         }
     }

@@ -115,11 +115,46 @@ namespace IxriVia.ImageProcessing.Operations
             return LogDomain ? (float)Math.Exp(value) - LogOffset : value;
         }
 
-        float Remap(float value, float g, float sigma)
+        unsafe BitmapPlane Remap(BitmapPlane plane, float g, float sigma)
         {
-            float d = value - g, ad = Math.Abs(d);
-            float r = ad <= sigma ? (Alpha == 1 ? ad : sigma * (float)Math.Pow(ad / sigma, Alpha)) : sigma + Beta * (ad - sigma);
-            return d < 0 ? g - r : g + r;
+            var result = new BitmapPlane(plane.Width, plane.Height);
+            float alpha = Alpha, beta = Beta;
+            Parallel.For(0, plane.Height, y =>
+            {
+                fixed (float* s = &plane.Elements[y, 0])
+                fixed (float* d = &result.Elements[y, 0])
+                {
+                    for (int x = 0; x < plane.Width; x++)
+                    {
+                        float diff = s[x] - g, ad = Math.Abs(diff);
+                        float r = ad <= sigma ? (alpha == 1 ? ad : sigma * (float)Math.Pow(ad / sigma, alpha)) : sigma + beta * (ad - sigma);
+                        d[x] = diff < 0 ? g - r : g + r;
+                    }
+                }
+            });
+            return result;
+        }
+
+        /// <summary>
+        /// Adds the Laplacian coefficients (current - expanded) of the image remapped around g,
+        /// weighted by how close each pixel's Gaussian value is to g (hat of width step).
+        /// </summary>
+        static unsafe void Accumulate(BitmapPlane laplace, BitmapPlane gauss, BitmapPlane current, BitmapPlane expanded, float g, float step)
+        {
+            Parallel.For(0, laplace.Height, y =>
+            {
+                fixed (float* acc = &laplace.Elements[y, 0])
+                fixed (float* gl = &gauss.Elements[y, 0])
+                fixed (float* c = &current.Elements[y, 0])
+                fixed (float* e = &expanded.Elements[y, 0])
+                {
+                    for (int x = 0; x < laplace.Width; x++)
+                    {
+                        float weight = 1 - Math.Abs(gl[x] - g) / step;
+                        if (weight > 0) acc[x] += weight * (c[x] - e[x]);
+                    }
+                }
+            });
         }
 
         BitmapPlane Filter(BitmapPlane input)
@@ -157,24 +192,13 @@ namespace IxriVia.ImageProcessing.Operations
                 for (int j = 0; j < samples; j++)
                 {
                     float g = lo + j * step;
-                    var current = new BitmapPlane(gauss[start]);
-                    current.ProcessElementWise(v => Remap(v, g, sigma));
+                    var current = Remap(gauss[start], g, sigma);
                     for (int l = start; l <= maxLevel; l++)
                     {
                         var next = Reduce(current);
                         if (l >= minLevel)
                         {
-                            var expanded = Expand(next, current.Width, current.Height);
-                            var gl = gauss[l].Elements;
-                            var acc = laplace[l].Elements;
-                            Parallel.For(0, current.Height, y =>
-                            {
-                                for (int x = 0; x < current.Width; x++)
-                                {
-                                    float weight = 1 - Math.Abs(gl[y, x] - g) / step;
-                                    if (weight > 0) acc[y, x] += weight * (current.Elements[y, x] - expanded.Elements[y, x]);
-                                }
-                            });
+                            Accumulate(laplace[l], gauss[l], current, Expand(next, current.Width, current.Height), g, step);
                         }
                         current = next;
                     }
@@ -195,26 +219,33 @@ namespace IxriVia.ImageProcessing.Operations
         /// Next pyramid level: [1 4 6 4 1] / 16 smoothing both ways, every second pixel, size halved
         /// and rounded up. Pixels outside the plane repeat the border.
         /// </summary>
-        static BitmapPlane Reduce(BitmapPlane src)
+        static unsafe BitmapPlane Reduce(BitmapPlane src)
         {
             int w = src.Width, h = src.Height, w2 = (w + 1) / 2, h2 = (h + 1) / 2;
-            var s = src.Elements;
-            var rows = new float[h, w2];
+            var rows = new BitmapPlane(w2, h);
             Parallel.For(0, h, y =>
             {
-                for (int x = 0; x < w2; x++)
+                fixed (float* s = &src.Elements[y, 0])
+                fixed (float* d = &rows.Elements[y, 0])
                 {
-                    int c = 2 * x;
-                    rows[y, x] = (s[y, Math.Max(c - 2, 0)] + 4 * s[y, Math.Max(c - 1, 0)] + 6 * s[y, c] +
-                                  4 * s[y, Math.Min(c + 1, w - 1)] + s[y, Math.Min(c + 2, w - 1)]) / 16;
+                    for (int x = 0, c = 0; x < w2; x++, c += 2)
+                        d[x] = (s[Math.Max(c - 2, 0)] + 4 * s[Math.Max(c - 1, 0)] + 6 * s[c] + 4 * s[Math.Min(c + 1, w - 1)] + s[Math.Min(c + 2, w - 1)]) / 16;
                 }
             });
             var dst = new BitmapPlane(w2, h2);
             Parallel.For(0, h2, y =>
             {
-                int c = 2 * y, m2 = Math.Max(c - 2, 0), m1 = Math.Max(c - 1, 0), p1 = Math.Min(c + 1, h - 1), p2 = Math.Min(c + 2, h - 1);
-                for (int x = 0; x < w2; x++)
-                    dst.Elements[y, x] = (rows[m2, x] + 4 * rows[m1, x] + 6 * rows[c, x] + 4 * rows[p1, x] + rows[p2, x]) / 16;
+                int c = 2 * y;
+                fixed (float* m2 = &rows.Elements[Math.Max(c - 2, 0), 0])
+                fixed (float* m1 = &rows.Elements[Math.Max(c - 1, 0), 0])
+                fixed (float* c0 = &rows.Elements[c, 0])
+                fixed (float* p1 = &rows.Elements[Math.Min(c + 1, h - 1), 0])
+                fixed (float* p2 = &rows.Elements[Math.Min(c + 2, h - 1), 0])
+                fixed (float* d = &dst.Elements[y, 0])
+                {
+                    for (int x = 0; x < w2; x++)
+                        d[x] = (m2[x] + 4 * m1[x] + 6 * c0[x] + 4 * p1[x] + p2[x]) / 16;
+                }
             });
             return dst;
         }
@@ -223,25 +254,34 @@ namespace IxriVia.ImageProcessing.Operations
         /// Upsamples a pyramid level to width x height: even pixels get (1 6 1) / 8 of the pixels
         /// around their source pixel, odd ones the mean of the two source pixels they lie between.
         /// </summary>
-        static BitmapPlane Expand(BitmapPlane src, int width, int height)
+        static unsafe BitmapPlane Expand(BitmapPlane src, int width, int height)
         {
             int ws = src.Width, hs = src.Height;
-            var s = src.Elements;
-            var rows = new float[hs, width];
+            var rows = new BitmapPlane(width, hs);
             Parallel.For(0, hs, y =>
             {
-                for (int x = 0; x < width; x++)
+                fixed (float* s = &src.Elements[y, 0])
+                fixed (float* d = &rows.Elements[y, 0])
                 {
-                    int m = x >> 1, next = Math.Min(m + 1, ws - 1);
-                    rows[y, x] = (x & 1) == 0 ? (s[y, Math.Max(m - 1, 0)] + 6 * s[y, m] + s[y, next]) / 8 : (s[y, m] + s[y, next]) / 2;
+                    for (int x = 0; x < width; x++)
+                    {
+                        int m = x >> 1, next = Math.Min(m + 1, ws - 1);
+                        d[x] = (x & 1) == 0 ? (s[Math.Max(m - 1, 0)] + 6 * s[m] + s[next]) / 8 : (s[m] + s[next]) / 2;
+                    }
                 }
             });
             var dst = new BitmapPlane(width, height);
             Parallel.For(0, height, y =>
             {
-                int m = y >> 1, next = Math.Min(m + 1, hs - 1), prev = Math.Max(m - 1, 0);
-                for (int x = 0; x < width; x++)
-                    dst.Elements[y, x] = (y & 1) == 0 ? (rows[prev, x] + 6 * rows[m, x] + rows[next, x]) / 8 : (rows[m, x] + rows[next, x]) / 2;
+                int m = y >> 1;
+                fixed (float* prev = &rows.Elements[Math.Max(m - 1, 0), 0])
+                fixed (float* cur = &rows.Elements[m, 0])
+                fixed (float* next = &rows.Elements[Math.Min(m + 1, hs - 1), 0])
+                fixed (float* d = &dst.Elements[y, 0])
+                {
+                    for (int x = 0; x < width; x++)
+                        d[x] = (y & 1) == 0 ? (prev[x] + 6 * cur[x] + next[x]) / 8 : (cur[x] + next[x]) / 2;
+                }
             });
             return dst;
         }
