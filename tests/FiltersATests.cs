@@ -81,6 +81,29 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void LaplacianFilterInTheLogDomainCompressesHdrAndKeepsColourRatios()
+        {
+            // As the HDR file-open job sets it up: linear values over three decades, log domain.
+            var src = new PlanarBitmap();
+            src.New(64, 16, 3, 1);
+            for (int y = 0; y < 16; y++)
+                for (int x = 0; x < 64; x++)
+                {
+                    float v = (float)Math.Pow(1000, x / 63.0) / 1000;
+                    src[0][x, y] = v;
+                    src[1][x, y] = v / 2;
+                    src[2][x, y] = v / 4;
+                }
+            var op = new LaplacianFilterOperation { SrcBitmap = src, DstBitmap = new PlanarBitmap(2.2f), LogDomain = true, Threshold = 0.2f, Alpha = 1, Beta = 0.2f };
+            op.MaxLevel = LaplacianFilterOperation.GetMaxLevels(src[0]) - 2;
+            op.Apply();
+            var dst = op.DstBitmap;
+            Assert.InRange(dst[0][63, 8] / dst[0][0, 8], 2, 100);
+            Assert.Equal(2, dst[0][40, 8] / dst[1][40, 8], 2);
+            Assert.Equal(4, dst[0][40, 8] / dst[2][40, 8], 2);
+        }
+
+        [Fact]
         public void CannyMarksTheOutlineOfASquareOnly()
         {
             var src = new PlanarBitmap();

@@ -11,7 +11,7 @@ namespace IxriVia.ImageProcessing.Operations
     /// result is that of the image remapped around the pixel's own Gaussian pyramid value; this is
     /// computed the fast way, with the pyramids of a handful of sampled values g interpolated.
     /// Colour images are filtered on their gray intensity and each colour plane gets its change
-    /// (in the log domain, the ratio).
+    /// (in the log domain as a factor, which keeps the ratios between the planes).
     /// </summary>
     public class LaplacianFilterOperation : BitmapOperation
     {
@@ -51,7 +51,7 @@ namespace IxriVia.ImageProcessing.Operations
         public static int GetMaxLevels(BitmapPlane plane)
         {
             int levels = 1;
-            for (int size = Math.Min(plane.Width, plane.Height); size > 1; size = (size + 1) / 2) levels++;
+            for (int size = Math.Max(plane.Width, plane.Height); size > 1; size = (size + 1) / 2) levels++;
             return levels;
         }
 
@@ -60,9 +60,10 @@ namespace IxriVia.ImageProcessing.Operations
             var src = GetSource();
             int colorPlanes = Math.Min(src.PlaneCount, 3);
             var intensity = ConvertToGrayscaleOperation.ConvertToGrayscale(src, false, null);
-            intensity.ProcessElementWise(ToDomain);
+            if (LogDomain) intensity.ProcessElementWise(v => (float)Math.Log(Math.Max(v, 0) + LogOffset));
             var filtered = Filter(intensity);
 
+            // Each colour plane gets the intensity's change: added, or in the log domain as a factor.
             var result = new BitmapPlane[src.PlaneCount];
             for (int i = 0; i < result.Length; i++)
             {
@@ -73,7 +74,10 @@ namespace IxriVia.ImageProcessing.Operations
                     Parallel.For(0, plane.Height, y =>
                     {
                         for (int x = 0; x < plane.Width; x++)
-                            plane.Elements[y, x] = FromDomain(ToDomain(plane.Elements[y, x]) + filtered.Elements[y, x] - intensity.Elements[y, x]);
+                        {
+                            float change = filtered.Elements[y, x] - intensity.Elements[y, x];
+                            plane.Elements[y, x] = LogDomain ? plane.Elements[y, x] * (float)Math.Exp(change) : plane.Elements[y, x] + change;
+                        }
                     });
                 }
             }
@@ -103,16 +107,6 @@ namespace IxriVia.ImageProcessing.Operations
 
             DstBitmap.New(result.Length, src.Gamma);
             for (int i = 0; i < result.Length; i++) DstBitmap[i] = result[i];
-        }
-
-        float ToDomain(float value)
-        {
-            return LogDomain ? (float)Math.Log(Math.Max(value, 0) + LogOffset) : value;
-        }
-
-        float FromDomain(float value)
-        {
-            return LogDomain ? (float)Math.Exp(value) - LogOffset : value;
         }
 
         unsafe BitmapPlane Remap(BitmapPlane plane, float g, float sigma)
