@@ -68,7 +68,19 @@ namespace IxriVia.ImageProcessing.Operations
 
         public BitmapRectSumLookup(BitmapPlane source)
         {
-            throw new System.NotImplementedException("stub");
+            _width = source.Width;
+            _height = source.Height;
+            _sumLUT = new BitmapPlane(_width, _height);
+            // Each entry is the running sum of its row plus the entry above it.
+            for (int y = 0; y < _height; y++)
+            {
+                double rowSum = 0;
+                for (int x = 0; x < _width; x++)
+                {
+                    rowSum += source[x, y];
+                    _sumLUT[x, y] = (float)(rowSum + (y > 0 ? _sumLUT[x, y - 1] : 0));
+                }
+            }
         }
     }
 
