@@ -46,7 +46,7 @@ namespace IxriVia.Tests
         [Fact]
         public void DomainTransformSmoothsNoiseAndKeepsStep()
         {
-            // As the dialog sets it up, with its default sliders and no joint image.
+            // As the dialog sets it up, with no joint image and the source's gamma.
             var src = NoisyStep();
             var op = new DomainTransformFilterOperation { SrcBitmap = src, DstBitmap = new PlanarBitmap(2.2f) };
             op.SigmaS = 20;
@@ -55,6 +55,11 @@ namespace IxriVia.Tests
             op.Gamma = src.Gamma;
             op.Apply();
             AssertStepKeptNoiseSmoothed(src, op.DstBitmap);
+
+            // Sharpening adds the detail that the smoothing removes.
+            op.SharpenAmount = 1;
+            op.Apply();
+            Assert.True(Roughness(op.DstBitmap[0]) > Roughness(src[0]) * 1.5f, "not sharpened");
         }
 
         [Fact]
