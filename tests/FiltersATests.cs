@@ -46,7 +46,7 @@ namespace IxriVia.Tests
         [Fact]
         public void DomainTransformSmoothsNoiseAndKeepsStep()
         {
-            // As the dialog sets it up, with its default sliders and no joint image.
+            // As the dialog sets it up, with no joint image and the source's gamma.
             var src = NoisyStep();
             var op = new DomainTransformFilterOperation { SrcBitmap = src, DstBitmap = new PlanarBitmap(2.2f) };
             op.SigmaS = 20;
@@ -55,6 +55,11 @@ namespace IxriVia.Tests
             op.Gamma = src.Gamma;
             op.Apply();
             AssertStepKeptNoiseSmoothed(src, op.DstBitmap);
+
+            // Sharpening adds the detail that the smoothing removes.
+            op.SharpenAmount = 1;
+            op.Apply();
+            Assert.True(Roughness(op.DstBitmap[0]) > Roughness(src[0]) * 1.5f, "not sharpened");
         }
 
         [Fact]
@@ -81,6 +86,29 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void LaplacianFilterInTheLogDomainCompressesHdrAndKeepsColourRatios()
+        {
+            // As the HDR file-open job sets it up: linear values over three decades, log domain.
+            var src = new PlanarBitmap();
+            src.New(64, 16, 3, 1);
+            for (int y = 0; y < 16; y++)
+                for (int x = 0; x < 64; x++)
+                {
+                    float v = (float)Math.Pow(1000, x / 63.0) / 1000;
+                    src[0][x, y] = v;
+                    src[1][x, y] = v / 2;
+                    src[2][x, y] = v / 4;
+                }
+            var op = new LaplacianFilterOperation { SrcBitmap = src, DstBitmap = new PlanarBitmap(2.2f), LogDomain = true, Threshold = 0.2f, Alpha = 1, Beta = 0.2f };
+            op.MaxLevel = LaplacianFilterOperation.GetMaxLevels(src[0]) - 2;
+            op.Apply();
+            var dst = op.DstBitmap;
+            Assert.InRange(dst[0][63, 8] / dst[0][0, 8], 2, 100);
+            Assert.Equal(2, dst[0][40, 8] / dst[1][40, 8], 2);
+            Assert.Equal(4, dst[0][40, 8] / dst[2][40, 8], 2);
+        }
+
+        [Fact]
         public void CannyMarksTheOutlineOfASquareOnly()
         {
             var src = new PlanarBitmap();
@@ -94,10 +122,8 @@ namespace IxriVia.Tests
             for (int y = 0; y < 32; y++)
                 for (int x = 0; x < 32; x++)
                 {
-                    // Distance from the boundary between pixel 9 and 10 / 21 and 22 on each axis.
-                    int dx = Math.Min(Math.Abs(x - 9.5f) < Math.Abs(x - 21.5f) ? (int)Math.Abs(x - 9.5f) : (int)Math.Abs(x - 21.5f), 99);
-                    int dy = Math.Min(Math.Abs(y - 9.5f) < Math.Abs(y - 21.5f) ? (int)Math.Abs(y - 9.5f) : (int)Math.Abs(y - 21.5f), 99);
-                    bool nearOutline = (dx == 0 && y >= 9 && y <= 22) || (dy == 0 && x >= 9 && x <= 22);
+                    // Only the ring of pixels next to the square's boundary may be marked.
+                    bool nearOutline = x >= 9 && x <= 22 && y >= 9 && y <= 22 && !(x >= 11 && x <= 20 && y >= 11 && y <= 20);
                     if (!nearOutline) Assert.True(edges[x, y] == 0, $"edge in a flat area at {x},{y}");
                 }
             // Away from the corners each row and column crosses the outline once on each side.
