@@ -592,7 +592,8 @@ namespace IxriVia.ImageProcessing.Operations
 
         private void CreateVerticalGradient(BitmapPlane plane, float top, float bottom)
         {
-            throw new System.NotImplementedException("stub");
+            float step = plane.Height > 1 ? (bottom - top) / (plane.Height - 1) : 0;
+            plane.ProcessElementWise((x, y) => top + y * step);
         }
     }
 }
