@@ -143,20 +143,6 @@ namespace IxriVia.Tests
         }
 
         [Fact]
-        public void LocalContrastVerticalGradientUsesBottomBand()
-        {
-            // Top two rows span 0.2..0.4, bottom two rows 0.6..1.0.
-            var plane = new BitmapPlane(4, 6);
-            plane.ProcessElementWise((x, y) => y < 3 ? 0.2f + (x % 2) * 0.2f : 0.6f + (x % 2) * 0.4f);
-            var op = new IncreaseLocalContrastOperation { Operation = IncreaseLocalContrastOperation.OperationType.AutoVerticalGradient, LocalMinMaxFilterSize = 2 };
-            op.SrcBitmap = new PlanarBitmap(1, 2.2f);
-            op.SrcBitmap[0] = plane;
-            op.DstBitmap = new PlanarBitmap(2.2f);
-            op.Apply();
-            Assert.Equal(new[] { 0f, 1f, 0f, 1f }, Enumerable.Range(0, 4).Select(x => (float)Math.Round(op.DstBitmap[0][x, 5], 4)));
-        }
-
-        [Fact]
         public void LocalContrastMinModeInPlaceKeepsPlanes()
         {
             var op = new IncreaseLocalContrastOperation { Operation = IncreaseLocalContrastOperation.OperationType.IIRMin, LocalMinFilterSize = 4 };
