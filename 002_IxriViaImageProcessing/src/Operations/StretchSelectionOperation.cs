@@ -128,7 +128,7 @@ namespace IxriVia.ImageProcessing.Operations
                 double selectionArea = 0, cPosTo, cPosFrom, texSum;
                 // first we need to calculate the area about which to normalize
 
-                for (int x = 0; x < _stretchPlane.Width - 1; x++)
+                for (int x = 0; x < _stretchPlane.Width; x++)
                     selectionArea += _stretchPlane[x, y];
                 // Every row needs some selection to absorb the size change.
                 if (selectionArea == 0)

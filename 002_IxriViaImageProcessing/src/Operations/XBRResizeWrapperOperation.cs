@@ -72,9 +72,10 @@ namespace IxriVia.ImageProcessing.Operations
     private static extern unsafe void xbr_filter_hq4x(xbr_params* ctx);
 
     /// <summary>
-    /// The table is held in this instance and refilled by xbr_init_data on every pass.
+    /// The table is held in this instance and refilled by xbr_init_data on every pass. It is an
+    /// int array laid out as xbr_data, since mono loads no value type over 1 MB.
     /// </summary>
-    private xbr_data _xbr_data;
+    private int[] _xbr_data = new int[16777216];
 
     public ScaleAlgorithm Algorithm;
     public BitmapPlane SrcAlphaPlane;
@@ -89,7 +90,7 @@ namespace IxriVia.ImageProcessing.Operations
       {
         fixed (int* pBitmap = linearBitmap.Map)
           SrcAlphaPlane.GetPixels((byte*) pBitmap, 3, 4, linearBitmap.BytesPerLine,
-            new ROI(0, linearBitmap.Width, 0, linearBitmap.Height), src.GammaLUT);
+            new ROI(0, linearBitmap.Width - 1, 0, linearBitmap.Height), src.GammaLUT);
       }
 
       // Scales by 2, 3 or 4 per pass until both dimensions reach their target. For example, 100 to
@@ -104,9 +105,9 @@ namespace IxriVia.ImageProcessing.Operations
         var intermediateMap =
           new LinearBitmap32(linearBitmap.Width * xbr_scale, linearBitmap.Height * xbr_scale);
 
-        fixed (xbr_data* data = &_xbr_data)
+        fixed (int* data = _xbr_data)
         {
-          xbr_init_data(data);
+          xbr_init_data((xbr_data*) data);
           fixed (int* pInput = linearBitmap.Map)
           {
             fixed (int* pOutput = intermediateMap.Map)
@@ -118,7 +119,7 @@ namespace IxriVia.ImageProcessing.Operations
               config.inHeight = linearBitmap.Height;
               config.inPitch = linearBitmap.BytesPerLine;
               config.outPitch = intermediateMap.BytesPerLine;
-              config.data = data;
+              config.data = (xbr_data*) data;
               if (Algorithm == ScaleAlgorithm.XBR)
               {
                 if (xbr_scale == 2)
