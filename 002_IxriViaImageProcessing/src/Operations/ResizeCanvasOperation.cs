@@ -3,13 +3,16 @@ using System;
 namespace IxriVia.ImageProcessing.Operations
 {
     /// <summary>
-    /// Changes the canvas size to NewWidth x NewHeight without resampling.
+    /// Changes the canvas size without resampling: the image stays at the top left, is cropped on
+    /// the right and bottom when the canvas shrinks, and padded there with 0 when it grows.
     /// </summary>
     public class ResizeCanvasOperation : AbstractResizeOperation
     {
         protected override void ApplyToPlane(BitmapPlane srcPlane, BitmapPlane dstPlane)
         {
-            throw new NotImplementedException("stub");
+            dstPlane.New(NewWidth, NewHeight);
+            Array.Clear(dstPlane.Elements, 0, dstPlane.Size);
+            dstPlane.Paste(srcPlane);
         }
     }
 }

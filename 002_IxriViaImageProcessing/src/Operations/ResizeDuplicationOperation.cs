@@ -1,15 +1,16 @@
-using System;
-
 namespace IxriVia.ImageProcessing.Operations
 {
     /// <summary>
-    /// Resizes by duplicating pixels.
+    /// Resizes the canvas and fills it with copies of the image, tiled from the top left.
     /// </summary>
-    public class ResizeDuplicationOperation : AbstractResizeOperation
+    public class ResizeDuplicationOperation : ResizeCanvasOperation
     {
         protected override void ApplyToPlane(BitmapPlane srcPlane, BitmapPlane dstPlane)
         {
-            throw new NotImplementedException("stub");
+            dstPlane.New(NewWidth, NewHeight);
+            for (int y = 0; y < NewHeight; y += srcPlane.Height)
+                for (int x = 0; x < NewWidth; x += srcPlane.Width)
+                    dstPlane.Paste(srcPlane, x, y);
         }
     }
 }
