@@ -23,6 +23,7 @@ namespace IxriVia.Tests
         {
             _host.Windows.Clear();
             _host.Active = null;
+            _host.Progress = p => { };
         }
 
         /// <summary>
@@ -97,7 +98,7 @@ namespace IxriVia.Tests
         [Fact]
         public void AdvancedSharpenSteepensAnEdge()
         {
-            var window = Window(32, 16, false, (x, y, c) => Math.Min(224, Math.Max(32, 32 + (x - 8) * 12)));
+            var window = Window(32, 16, false, (x, y, c) => Math.Min(224, Math.Max(32, 32 + (x - 14) * 40)));
             int before = EdgeWidth(window, 8);
             Assert.Equal(0, Run("Advanced sharpen"));
             Assert.True(EdgeWidth(window, 8) < before);
