@@ -4,8 +4,10 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using ImageAnalyzerHost;
+using IxriVia.ImageProcessing;
 using IxriVia.ImageProcessing.Forms;
 using IxriVia.ImageProcessing.ImageAnalyzerPlugins;
+using IxriVia.ImageProcessing.Operations;
 using Xunit;
 
 namespace IxriVia.Tests
@@ -228,6 +230,37 @@ namespace IxriVia.Tests
             Window(4, 4, false, (x, y, c) => 0);
             _host.Active = _host.Windows[0];
             Assert.Equal(6, _host.RunMenuItem(_host.MenuItems.Count));
+        }
+
+        static PlanarBitmap LocalContrast(IncreaseLocalContrastOperation op, Func<int, int, float> value)
+        {
+            var bitmap = new PlanarBitmap(1, 1f);
+            bitmap[0].New(8, 40);
+            bitmap[0].ProcessElementWise((x, y) => value(x, y));
+            op.DstBitmap = bitmap;
+            op.Apply();
+            return bitmap;
+        }
+
+        [Fact]
+        public void VerticalLocalContrastStretchesEachBandOfRowsOnItsOwn()
+        {
+            var op = new IncreaseLocalContrastOperation { Operation = IncreaseLocalContrastOperation.OperationType.RGB_Vertical, LocalMinMaxFilterSize = 10 };
+            var bitmap = LocalContrast(op, (x, y) => (y < 20 ? 0.1f : 0.6f) + x * 0.02f);
+            Assert.Equal(0f, bitmap[0][0, 5], 3);
+            Assert.Equal(1f, bitmap[0][7, 5], 3);
+            Assert.Equal(0f, bitmap[0][0, 35], 3);
+            Assert.Equal(1f, bitmap[0][7, 35], 3);
+        }
+
+        [Fact]
+        public void ShadowGammaCorrectionBrightensOnlyTheShadowsOfTheStretch()
+        {
+            var op = new IncreaseLocalContrastOperation { Operation = IncreaseLocalContrastOperation.OperationType.RGB_Vertical, LocalMinMaxFilterSize = 100, GammaCorrectShadow = 0.5f };
+            var bitmap = LocalContrast(op, (x, y) => 0.2f + x * 0.04f);
+            // Stretched 2/7 becomes (4/7)^0.5 / 2, 6/7 stays
+            Assert.Equal(0.378f, bitmap[0][2, 9], 3);
+            Assert.Equal(6 / 7f, bitmap[0][6, 9], 3);
         }
     }
 }
