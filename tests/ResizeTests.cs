@@ -1,6 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using IxriVia.ImageProcessing;
+using IxriVia.ImageProcessing.Forms;
 using IxriVia.ImageProcessing.Operations;
 using Xunit;
 
@@ -35,6 +39,7 @@ namespace IxriVia.Tests
         [InlineData("Lanczos2")]
         [InlineData("Sinc")]
         [InlineData("XBR")]
+        [InlineData("Waifu2x")]
         public void EachMethodGivesTheSizeAskedForAndKeepsAFlatImageFlat(string method)
         {
             Func<AbstractResizeOperation> create = () =>
@@ -49,7 +54,12 @@ namespace IxriVia.Tests
                     case "Mirror": return new ResizeDuplicationMirrorOperation();
                     case "Lanczos2": return new ResizeLanczosOperation { FilterFunc = ResizeLanczosOperation.Lanczos2, FilterWindow = 2f };
                     case "Sinc": return new ResizeLanczosOperation { FilterFunc = ResizeLanczosOperation.Sinc, FilterWindow = 8f };
-                    default: return new XBRResizeWrapperOperation();
+                    case "XBR": return new XBRResizeWrapperOperation();
+                    default:
+                        // The stand-in program, copied beside the tests.
+                        Waifu2xResizeWrapperOperation.Waifu2x_caffe_cui_Path = Path.Combine(
+                            Path.GetDirectoryName(typeof(ResizeTests).Assembly.Location), "waifu2x-caffe-cui.exe");
+                        return new Waifu2xResizeWrapperOperation();
                 }
             };
             // Up (XBR by 3 then Lanczos down to 17) and down.
@@ -121,6 +131,55 @@ namespace IxriVia.Tests
             var bitmap = Resize(new StretchSelectionOperation { Selection = selection }, Image(4, 2, (x, y) => x), 6, 2);
             Assert.Equal(6, bitmap.Width);
             Assert.Equal(new[] { 0, 1, 2, 3, 3, 3 }, Enumerable.Range(0, 6).Select(x => (int)Math.Round(bitmap[0][x, 0])));
+        }
+
+        private class ImageChild : IAnalyzerImageChild
+        {
+            public PlanarBitmap ChildBitmap { get; set; }
+            public void InvalidateDisplayBitmap() { }
+        }
+
+        [Fact]
+        public void DenoiseDialogRunsTheDenoiserAndClosesOnOkWhileItRuns()
+        {
+            // A network file beside the assembly makes the (stand-in) denoiser available.
+            string network = Path.Combine(Path.GetDirectoryName(typeof(AIDenoisingOperationGUI).Assembly.Location), "standin.pb");
+            File.WriteAllText(network, "");
+            try
+            {
+                var bitmap = new PlanarBitmap(3, 2.2f);
+                foreach (var plane in bitmap.Planes)
+                {
+                    plane.New(8, 8);
+                    plane[3, 3] = 1;
+                }
+                object result = null;
+                // On a thread of its own, so that a hanging dialog fails the test.
+                var thread = new Thread(() =>
+                {
+                    try
+                    {
+                        var gui = new AIDenoisingOperationGUI();
+                        var ok = (Button)gui.Controls.Find("_okButton", true).Single();
+                        gui.Shown += (s, e) => gui.BeginInvoke(new Action(ok.PerformClick));
+                        result = gui.Execute(new ImageChild { ChildBitmap = bitmap });
+                    }
+                    catch (Exception e)
+                    {
+                        result = e;
+                    }
+                }) { IsBackground = true };
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                Assert.True(thread.Join(60000), "the dialog hangs");
+                Assert.Equal(true, result);
+                // The stand-in denoiser's 3x3 mean spreads the bright pixel.
+                Assert.True(bitmap[1][3, 3] < 0.9f && bitmap[1][4, 4] > 0);
+            }
+            finally
+            {
+                File.Delete(network);
+            }
         }
     }
 }

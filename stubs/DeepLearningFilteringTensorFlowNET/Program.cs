@@ -1,7 +1,7 @@
 // Stand-in for DeepLearningFilteringTensorFlowNET, the external denoiser that 003's
 // ExternalAIDenoisingOperation starts and talks to through anonymous pipes.
-// A plain stand-in: it speaks the same protocol and hands the planes back unchanged; no network is
-// loaded or run. Command line: <input pipe handle> <output pipe handle> ["network.pb"].
+// A plain stand-in: it speaks the same protocol and hands the planes back smoothed by a 3x3 mean;
+// no network is loaded or run. Command line: <input pipe handle> <output pipe handle> ["network.pb"].
 // Input: int width, int height, then three planes of width*height floats. Stdout: "NN% done"
 // lines up to "100% done". Output: the three planes, in the same layout.
 using System;
@@ -27,11 +27,27 @@ namespace DeepLearningFilteringStandIn
                 int height = reader.ReadInt32();
                 byte[] planes = reader.ReadBytes(width * height * 4 * 3);
                 Console.WriteLine("50% done");
+                Smooth(planes, width, height);
                 Console.WriteLine("100% done");
                 Console.Out.Flush();
                 output.Write(planes, 0, planes.Length);
             }
             return 0;
+        }
+
+        private static void Smooth(byte[] planes, int width, int height)
+        {
+            var src = new float[planes.Length / 4];
+            var dst = new float[src.Length];
+            Buffer.BlockCopy(planes, 0, src, 0, planes.Length);
+            for (int i = 0; i < dst.Length; i++)
+            {
+                int p = i / (width * height) * width * height, x = i % width, y = i / width % height;
+                for (int dy = -1; dy <= 1; dy++)
+                    for (int dx = -1; dx <= 1; dx++)
+                        dst[i] += src[p + Math.Min(Math.Max(y + dy, 0), height - 1) * width + Math.Min(Math.Max(x + dx, 0), width - 1)] / 9;
+            }
+            Buffer.BlockCopy(dst, 0, planes, 0, planes.Length);
         }
 
         /// <summary>
