@@ -72,10 +72,9 @@ namespace IxriVia.ImageProcessing.Operations
     private static extern unsafe void xbr_filter_hq4x(xbr_params* ctx);
 
     /// <summary>
-    /// The table is held in this instance and refilled by xbr_init_data on every pass. It is an
-    /// int array laid out as xbr_data, since mono loads no value type over 1 MB.
+    /// The table is held in this instance and refilled by xbr_init_data on every pass.
     /// </summary>
-    private int[] _xbr_data = new int[16777216];
+    private xbr_data _xbr_data;
 
     public ScaleAlgorithm Algorithm;
     public BitmapPlane SrcAlphaPlane;
@@ -105,9 +104,9 @@ namespace IxriVia.ImageProcessing.Operations
         var intermediateMap =
           new LinearBitmap32(linearBitmap.Width * xbr_scale, linearBitmap.Height * xbr_scale);
 
-        fixed (int* data = _xbr_data)
+        fixed (xbr_data* data = &_xbr_data)
         {
-          xbr_init_data((xbr_data*) data);
+          xbr_init_data(data);
           fixed (int* pInput = linearBitmap.Map)
           {
             fixed (int* pOutput = intermediateMap.Map)
@@ -119,7 +118,7 @@ namespace IxriVia.ImageProcessing.Operations
               config.inHeight = linearBitmap.Height;
               config.inPitch = linearBitmap.BytesPerLine;
               config.outPitch = intermediateMap.BytesPerLine;
-              config.data = (xbr_data*) data;
+              config.data = data;
               if (Algorithm == ScaleAlgorithm.XBR)
               {
                 if (xbr_scale == 2)
