@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using IxriVia.ImageProcessing;
@@ -48,14 +49,24 @@ namespace IxriVia.Tests
         }
 
         /// <summary>
-        /// Runs the dialog as the host does, with the user's steps done once it is shown.
+        /// Runs the dialog as the host does, with the user's steps done once it is shown; an
+        /// exception in those steps closes the dialog and fails the test.
         /// </summary>
         static bool Run(IBitmapOperationGUI gui, IAnalyzerImageChild child, Action<Form> user)
         {
             var form = (Form)gui;
-            form.Shown += (s, e) => form.BeginInvoke(new Action(() => user(form)));
+            Exception error = null;
+            form.Shown += (s, e) => form.BeginInvoke(new Action(() =>
+            {
+                try { user(form); }
+                catch (Exception ex) { error = ex; form.Close(); }
+            }));
+            bool ok;
             using (form)
-                return gui.Execute(child);
+                ok = gui.Execute(child);
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
+            return ok;
         }
 
         static T Find<T>(Form form, string name) where T : Control
@@ -142,7 +153,7 @@ namespace IxriVia.Tests
             float pixel = 0;
             Assert.False(Run(new ScriptOperationGUI(), child, f =>
             {
-                Find<TextBox>(f, "_scriptBox").Text = "image[0][0, 0] = 1";
+                Find<TextBox>(f, "_scriptBox").Text = "image[0][0, 0] = 1 +;";
                 Find<Button>(f, "_okButton").PerformClick();
                 message = Find<TextBox>(f, "_messageBox").Text;
                 pixel = child.ChildBitmap[0][0, 0];
