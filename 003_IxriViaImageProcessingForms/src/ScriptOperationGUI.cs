@@ -35,8 +35,8 @@ namespace IxriVia.ImageProcessing.Forms
             "public static void Run(PlanarBitmap image, Func<string, PlanarBitmap> getImage, Func<string, BitmapPlane> getMask, Func<IEnumerable<PlanarBitmap>> openImages, Action<float> progress) {\n" +
             "#line 1\n";
         private const string DefaultScript =
-            "// image: the image to filter, changed in place (planes of values 0..1, plane[x, y])\r\n" +
-            "// getImage(name), getMask(name), openImages(): the other open images and masks\r\n" +
+            "// image: the image, changed in place (planes of values 0..1, plane[x, y])\r\n" +
+            "// getImage(name), getMask(name), openImages(): other images and masks\r\n" +
             "// progress(percent): reports progress\r\n" +
             "foreach (BitmapPlane plane in image.Planes)\r\n" +
             "    for (int y = 0; y < plane.Height; y++)\r\n" +
@@ -61,11 +61,11 @@ namespace IxriVia.ImageProcessing.Forms
             _scriptBox = new TextBox();
             _messageBox = new TextBox();
             _runButton = new Button();
-            SuspendLayout();
             Text = "Script";
             FormBorderStyle = FormBorderStyle.SizableToolWindow;
+            // The buttons are anchored to the bottom, so they move down with the larger size.
             ClientSize = new Size(600, 420);
-            _scriptBox.Bounds = new Rectangle(12, 12, 576, 300);
+            _scriptBox.Bounds = new Rectangle(12, 12, ClientSize.Width - 24, _okButton.Top - 90);
             _scriptBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             _scriptBox.Multiline = true;
             _scriptBox.AcceptsReturn = true;
@@ -75,22 +75,22 @@ namespace IxriVia.ImageProcessing.Forms
             _scriptBox.Font = new Font(FontFamily.GenericMonospace, 9f);
             _scriptBox.Name = "_scriptBox";
             _scriptBox.Text = _lastScript;
-            _messageBox.Bounds = new Rectangle(12, 318, 576, 60);
+            _messageBox.Bounds = new Rectangle(12, _okButton.Top - 72, ClientSize.Width - 24, 60);
             _messageBox.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             _messageBox.Multiline = true;
             _messageBox.ReadOnly = true;
             _messageBox.ScrollBars = ScrollBars.Vertical;
             _messageBox.ForeColor = Color.Red;
             _messageBox.Name = "_messageBox";
-            _runButton.Bounds = new Rectangle(_cancelButton.Right + 6, _cancelButton.Top, 75, 23);
+            _runButton.Bounds = new Rectangle(_cancelButton.Right + 6, _cancelButton.Top, _cancelButton.Width, _cancelButton.Height);
             _runButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             _runButton.Text = "&Run";
             _runButton.Name = "_runButton";
+            _runButton.UseVisualStyleBackColor = true;
             _runButton.Click += HandleRunButtonClick;
             Controls.Add(_scriptBox);
             Controls.Add(_messageBox);
             Controls.Add(_runButton);
-            ResumeLayout(false);
         }
 
         public virtual bool Execute(IAnalyzerImageChild imageChild)
