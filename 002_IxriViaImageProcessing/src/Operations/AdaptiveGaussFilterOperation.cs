@@ -3,6 +3,7 @@ using IxriVia.Mathematics.LinearAlgebra;
 using IxriVia.Win32;
 using System;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace IxriVia.ImageProcessing.Operations
@@ -199,9 +200,108 @@ namespace IxriVia.ImageProcessing.Operations
             public float[] Filter;
         }
 
-        private void ComputeLocalStdDevX(BitmapPlane srcPlane, BitmapPlane localStdDevX, BitmapPlane workPlane)
+        /// <summary>
+        /// Runs a native core; a failure (no library, no device) is kept in ExternalOpError and
+        /// marks AMP disabled, and false sends the caller to the managed path.
+        /// </summary>
+        private bool TryExternal(Func<IntPtr> core)
         {
-            throw new System.NotImplementedException("stub");
+            if (AMP.Status == AMPStatus.Disabled) return false;
+            try
+            {
+                AMPNotSupported.ThrowIfFailed(core());
+                AMP.Status = AMPStatus.Enabled;
+                return true;
+            }
+            catch (Exception ex) when (!(ex is OperationCanceledException))
+            {
+                ExternalOpError = ex.Message;
+                AMP.Status = AMPStatus.Disabled;
+                return false;
+            }
         }
+
+        /// <summary>
+        /// Standard deviation of each pixel along its row in a window of WindowSize: the window
+        /// mean goes to localStdDevX, the squared deviations to workPlane (which may be srcPlane),
+        /// and their window mean, rooted, to localStdDevX. Borders repeat the edge pixels.
+        /// </summary>
+        private unsafe void ComputeLocalStdDevX(BitmapPlane srcPlane, BitmapPlane localStdDevX, BitmapPlane workPlane)
+        {
+            int width = srcPlane.Width, height = srcPlane.Height, half = _windowSize / 2;
+            var kernel = new float[_windowSize];
+            for (int i = 0; i < kernel.Length; i++) kernel[i] = 1f / _windowSize;
+            localStdDevX.New(width, height);
+            if (TryExternal(() =>
+            {
+                fixed (float* src = &srcPlane.Elements[0, 0], dst = &localStdDevX.Elements[0, 0], k = kernel)
+                    return ComputeLocalStdDevX(src, dst, k, width, height, _windowSize);
+            })) return;
+            workPlane.New(width, height);
+            Func<BitmapPlane, int, int, float> windowMean = (plane, x, y) =>
+            {
+                float sum = 0;
+                for (int i = -half; i <= half; i++) sum += kernel[i + half] * plane[(x + i).EnsureRange(0, width - 1), y];
+                return sum;
+            };
+            Parallel.For(0, height, y =>
+            {
+                for (int x = 0; x < width; x++) localStdDevX[x, y] = windowMean(srcPlane, x, y);
+                for (int x = 0; x < width; x++) workPlane[x, y] = (srcPlane[x, y] - localStdDevX[x, y]).Sqr();
+                for (int x = 0; x < width; x++) localStdDevX[x, y] = (float)Math.Sqrt(windowMean(workPlane, x, y));
+            });
+        }
+
+        /// <summary>
+        /// Gauss-smooths each pixel over the window with a horizontal and a vertical sigma of its
+        /// own: up to half the window where the local deviation along that direction is small
+        /// against the strength (Luminance for plane 0, Chrominance for the others; 0 leaves the
+        /// plane as it is), falling off across edges. The filters come from a table of sigmas.
+        /// </summary>
+        protected override unsafe void ApplyToPlane(BitmapPlane srcPlane, BitmapPlane dstPlane, int planeIndex)
+        {
+            var strength = planeIndex == 0 ? LuminanceSmoothStrength : ChrominanceSmoothStrength;
+            int width = srcPlane.Width, height = srcPlane.Height, half = _windowSize / 2;
+            dstPlane.New(width, height);
+            if (TryExternal(() =>
+            {
+                fixed (float* src = &srcPlane.Elements[0, 0], dst = &dstPlane.Elements[0, 0],
+                       devX = &_localStdDevX.Elements[0, 0], devY = &_localStdDevY.Elements[0, 0])
+                    return AdaptiveGaussFilterCore(src, dst, devX, devY, width, height, _windowSize, strength);
+            })) return;
+
+            var lut = new TGaussLUTEntry[GaussLUTSize];
+            for (int s = 0; s < lut.Length; s++)
+            {
+                float sigma = half * s / (lut.Length - 1f), sum = 0;
+                lut[s].Filter = new float[_windowSize];
+                for (int i = -half; i <= half; i++)
+                    sum += lut[s].Filter[i + half] = sigma == 0 ? (i == 0 ? 1 : 0) : (float)Math.Exp(-i * i / (2 * sigma * sigma));
+                for (int i = 0; i < _windowSize; i++) lut[s].Filter[i] /= sum;
+            }
+            // A deviation of strength/1000 halves the sigma.
+            Func<float, float[]> filter = dev => lut[(int)((lut.Length - 1) * strength / (strength + 1000 * dev) + 0.5f)].Filter;
+            Parallel.For(0, height, y =>
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    float[] filterX = filter(_localStdDevX[x, y]), filterY = filter(_localStdDevY[x, y]);
+                    float sum = 0;
+                    for (int j = -half; j <= half; j++)
+                    {
+                        int yy = (y + j).EnsureRange(0, height - 1);
+                        float rowSum = 0;
+                        for (int i = -half; i <= half; i++)
+                            rowSum += filterX[i + half] * srcPlane[(x + i).EnsureRange(0, width - 1), yy];
+                        sum += filterY[j + half] * rowSum;
+                    }
+                    dstPlane[x, y] = sum;
+                }
+                if (ProgressCallback != null)
+                    ProgressCallback(30 + 70f * Interlocked.Increment(ref _progressLines) / _totalLines);
+            });
+        }
+
+        private const int GaussLUTSize = 64;
     }
 }

@@ -114,9 +114,15 @@ namespace IxriVia.ImageProcessing.Operations
             public float DestColor;
         }
 
+        /// <summary>
+        /// The weight falls linearly with the step in colour and in the edge map from the centre,
+        /// scaled by EdgeDetection; a step of 1/EdgeDetection or more gives 0 and ends the ray.
+        /// DestColor is the weighted colour, so the ray's sum over its weights is a weighted mean.
+        /// </summary>
         private ColorWeight GetColorWeight(float centerColor, float color, float centerEdge, float edge)
         {
-            throw new System.NotImplementedException("stub");
+            var weight = Math.Max(0, 1 - (Math.Abs(color - centerColor) + Math.Abs(edge - centerEdge)) * EdgeDetection);
+            return new ColorWeight { Weight = weight, DestColor = weight * color };
         }
     }
 }

@@ -1,4 +1,5 @@
 using IxriVia.Data.Sorting;
+using System.Threading.Tasks;
 
 namespace IxriVia.ImageProcessing.Operations
 {
@@ -55,9 +56,9 @@ namespace IxriVia.ImageProcessing.Operations
                     ++ni;
                 }
             }
-            // Arguments are the last valid index and the middle rank. A full 3x3 window gives
-            // ni=9, last index 8, rank 4.
-            return SortUtils.QuickSelect(neighborhood, ni - 1, ni / 2);       // We only need the median, no other elements.    
+            // Arguments are the last valid index and the 1-based middle rank. A full 3x3 window gives
+            // ni=9, last index 8, rank 5.
+            return SortUtils.QuickSelect(neighborhood, ni - 1, (ni + 1) / 2);       // We only need the median, no other elements.    
         }
 
         public static void Apply(BitmapPlane srcPlane, BitmapPlane dstPlane, int filterSize)
@@ -78,5 +79,16 @@ namespace IxriVia.ImageProcessing.Operations
             ApplyToPlane(srcPlane, dstPlane);
         }
 
+        protected override unsafe void ApplyToPlane(BitmapPlane srcPlane, BitmapPlane dstPlane)
+        {
+            dstPlane.New(srcPlane.Width, srcPlane.Height);
+            Parallel.For(0, srcPlane.Height, y =>
+            {
+                // One sample buffer per row task.
+                float* neighborhood = stackalloc float[FilterSize * FilterSize];
+                for (int x = 0; x < srcPlane.Width; x++)
+                    dstPlane[x, y] = LocalMedian(srcPlane, x, y, neighborhood);
+            });
+        }
     }
 }

@@ -15,6 +15,22 @@ namespace IxriVia.ImageProcessing.Operations
     {
         public float Sigma = 15.0f;
         public Action<float> ProgressCallback;
+
+        /// <summary>
+        /// Filters one plane with 3x3 patches, a 21x21 search window and h = 0.4. Sigma is on the
+        /// 0..255 scale of 8-bit pixels, while the planes hold 0..1.
+        /// </summary>
+        protected override unsafe void ApplyToPlane(BitmapPlane srcPlane, BitmapPlane dstPlane)
+        {
+            dstPlane.New(srcPlane.Width, srcPlane.Height);
+            dstPlane.Fill(0);
+            fixed (float* src = &srcPlane.Elements[0, 0], dst = &dstPlane.Elements[0, 0])
+            {
+                float* srcPtr = src, dstPtr = dst;
+                nlmeans_ipol(1, 10, Sigma / 255, 0.4f, &srcPtr, &dstPtr, 1, srcPlane.Width, srcPlane.Height, ProgressCallback ?? (p => { }));
+            }
+        }
+
         #region Non-local means
         /// <summary>
         /// The LUT covers weight exponents 0..LUTMAX in steps of 1/LUTPRECISION, so it has 30 *

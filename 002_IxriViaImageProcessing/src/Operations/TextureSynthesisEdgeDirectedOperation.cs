@@ -8,7 +8,7 @@ namespace IxriVia.ImageProcessing.Operations
 	public class TextureSynthesisEdgeDirectedOperation : BitmapFlexOperation
 	{
 		/// <summary>
-		/// Mask is not read by the code shown here.
+		/// Non-zero pixels are the hole to fill.
 		/// </summary>
 		public BitmapPlane Mask;
 		/// <summary>
@@ -41,6 +41,39 @@ namespace IxriVia.ImageProcessing.Operations
 
 		LinearBitmap32 _image;
 		byte[] _edgeMap;
+
+		/// <summary>
+		/// Synthesizes the hole on an 8-bit copy of the source, then fills each hole pixel of every
+		/// plane with the source pixel it was picked from.
+		/// </summary>
+		public override void Apply()
+		{
+			_image = new LinearBitmap32(GetSource());
+			// The top byte is the confidence: 0 in the hole, 255 for known pixels.
+			for (int y = 0; y < _image.Height; y++)
+				for (int x = 0; x < _image.Width; x++)
+					_image[x, y, 3] = (byte)(Mask[x, y] != 0 ? 0 : 255);
+			var pickingMap = PickingMap;
+			PickingMap = pickingMap ?? new Vector2i[_image.Size];
+			try
+			{
+				EdgeDirectedTextureSynth();
+				base.Apply();
+			}
+			finally
+			{
+				PickingMap = pickingMap;
+			}
+		}
+
+		protected override void ApplyToPlane(BitmapPlane srcPlane, BitmapPlane dstPlane)
+		{
+			if (dstPlane != srcPlane) dstPlane.Assign(srcPlane);
+			// Picked pixels are never hole pixels, so this also works in place.
+			for (int pos = 0; pos < PickingMap.Length; pos++)
+				if (Mask[pos] != 0)
+					dstPlane[pos] = srcPlane[PickingMap[pos].X, PickingMap[pos].Y];
+		}
 
 		unsafe byte EdgeStrength(int x, int y, Pixel32* map32)
 		{

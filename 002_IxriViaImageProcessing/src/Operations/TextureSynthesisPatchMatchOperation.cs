@@ -391,15 +391,14 @@ namespace IxriVia.ImageProcessing.Operations
       {
         var pickPixel = synthOp.PickingMap[_holes[i].Y * _workMask.Width + _holes[i].X];
 
-        // Clamps the picked source so that its patch stays inside the image. A pick in the low
-        // margin snaps to 0 instead of to _halfPatchSize.
+        // Clamps the picked source so that its patch stays inside the image.
         if (pickPixel.X < _halfPatchSize)
-          pickPixel.X = 0;
+          pickPixel.X = _halfPatchSize;
         else if (pickPixel.X >= _workMask.Width - _halfPatchSize)
           pickPixel.X = _workMask.Width - _halfPatchSize - 1;
 
         if (pickPixel.Y < _halfPatchSize)
-          pickPixel.Y = 0;
+          pickPixel.Y = _halfPatchSize;
         else if (pickPixel.Y >= _workMask.Height - _halfPatchSize)
           pickPixel.Y = _workMask.Height - _halfPatchSize - 1;
 
