@@ -201,8 +201,8 @@ namespace IxriVia.ImageProcessing.Operations
         }
 
         /// <summary>
-        /// Runs a native core; a failure (no library, no device) is kept in ExternalOpError and
-        /// marks AMP disabled, and false sends the caller to the managed path.
+        /// Runs a native core. False when it cannot run (no library, no device: ExternalOpError
+        /// says why), and the caller then takes the managed path.
         /// </summary>
         private bool TryExternal(Func<IntPtr> core)
         {
@@ -210,13 +210,11 @@ namespace IxriVia.ImageProcessing.Operations
             try
             {
                 AMPNotSupported.ThrowIfFailed(core());
-                AMP.Status = AMPStatus.Enabled;
                 return true;
             }
-            catch (Exception ex) when (!(ex is OperationCanceledException))
+            catch (Exception ex) when (AMP.IsExternalFailure(ex))
             {
-                ExternalOpError = ex.Message;
-                AMP.Status = AMPStatus.Disabled;
+                ExternalOpError = AMP.ExternalFailed(ex);
                 return false;
             }
         }
