@@ -9,7 +9,9 @@ namespace IxriVia.ImageProcessing.Operations
     {
         public static void Apply(BitmapPlane src, BitmapPlane dst)
         {
-            throw new NotImplementedException("stub");
+            dst.New(src.Width, src.Height);
+            for (int y = 0; y < src.Height; y++)
+                Array.Copy(src.Elements, (src.Height - 1 - y) * src.Width, dst.Elements, y * src.Width, src.Width);
         }
     }
 }
