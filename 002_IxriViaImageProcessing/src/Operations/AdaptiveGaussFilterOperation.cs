@@ -260,6 +260,11 @@ namespace IxriVia.ImageProcessing.Operations
         {
             var strength = planeIndex == 0 ? LuminanceSmoothStrength : ChrominanceSmoothStrength;
             int width = srcPlane.Width, height = srcPlane.Height, half = _windowSize / 2;
+            if (strength <= 0)
+            {
+                dstPlane.Assign(srcPlane);
+                return;
+            }
             dstPlane.New(width, height);
             if (TryExternal(() =>
             {
