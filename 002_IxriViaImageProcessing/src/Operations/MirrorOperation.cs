@@ -1,4 +1,4 @@
-using System;
+using System.Threading.Tasks;
 
 namespace IxriVia.ImageProcessing.Operations
 {
@@ -9,7 +9,12 @@ namespace IxriVia.ImageProcessing.Operations
     {
         public static void Apply(BitmapPlane src, BitmapPlane dst)
         {
-            throw new NotImplementedException("stub");
+            dst.New(src.Width, src.Height);
+            int last = src.Width - 1;
+            Parallel.For(0, src.Height, y =>
+            {
+                for (int x = 0; x <= last; x++) dst[x, y] = src[last - x, y];
+            });
         }
     }
 }
