@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using IxriVia.Mathematics;
-using IxriVia.Mathematics.LinearAlgebra.Specialized;
 using IxriVia.Mathematics.LinearAlgebra;
 
 namespace IxriVia.ImageProcessing.Operations
@@ -128,7 +127,7 @@ namespace IxriVia.ImageProcessing.Operations
                 double selectionArea = 0, cPosTo, cPosFrom, texSum;
                 // first we need to calculate the area about which to normalize
 
-                for (int x = 0; x < _stretchPlane.Width - 1; x++)
+                for (int x = 0; x < _stretchPlane.Width; x++)
                     selectionArea += _stretchPlane[x, y];
                 // Every row needs some selection to absorb the size change.
                 if (selectionArea == 0)
