@@ -176,11 +176,12 @@ namespace IxriVia.Tests
         [Fact]
         public void HoleFillTextureSynthesisFillsTheSelectionFromTheTexture()
         {
-            var window = Window(40, 40, false, (x, y, c) => x >= 16 && x < 24 && y >= 16 && y < 24 ? 128 : x % 4 < 2 ? 60 : 200);
-            window.Selection = new System.Drawing.Rectangle(16, 16, 8, 8);
+            // Large enough for patches at the default three pyramid levels
+            var window = Window(96, 96, false, (x, y, c) => x >= 44 && x < 52 && y >= 44 && y < 52 ? 128 : x % 4 < 2 ? 60 : 200);
+            window.Selection = new System.Drawing.Rectangle(44, 44, 8, 8);
             Assert.Equal(0, Run("Hole fill texture synthesis"));
-            for (int y = 16; y < 24; y++)
-                for (int x = 16; x < 24; x++)
+            for (int y = 44; y < 52; y++)
+                for (int x = 44; x < 52; x++)
                     Assert.True(Math.Abs(Pixel(window, x, y) - 128) > 40);
         }
 
