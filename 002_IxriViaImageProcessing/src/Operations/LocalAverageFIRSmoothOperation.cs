@@ -103,7 +103,7 @@ namespace IxriVia.ImageProcessing.Operations
         public override void Apply()
         {
             if (_sumLUT == null)
-                _sumLUT = new BitmapRectSumLookup[SrcBitmap.PlaneCount];
+                _sumLUT = new BitmapRectSumLookup[GetSource().PlaneCount];
             base.Apply();
         }
 
