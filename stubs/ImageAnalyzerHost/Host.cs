@@ -120,7 +120,7 @@ namespace ImageAnalyzerHost
                 case CmdGetType.RefreshChildren:
                     // Windows are not drawn, so there is nothing to refresh
                     return true;
-                case CmdGetType.GetMainWindowHandle:
+                case CmdGetMainWindowHandle.ID:
                     // There is no main window, the plug-in's dialogs are top level windows
                     ((CmdGetMainWindowHandle*)data)->Handle = IntPtr.Zero;
                     return true;

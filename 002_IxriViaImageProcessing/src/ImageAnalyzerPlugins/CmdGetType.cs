@@ -8,7 +8,6 @@ namespace IxriVia.ImageProcessing.ImageAnalyzerPlugins
         public const int MakeMenuItem = 1;
         public const int CreateImageWindow = CmdCreateImageWindow.ID;
         public const int GetImageWindow = CmdGetImageWindow.ID;
-        public const int GetMainWindowHandle = CmdGetMainWindowHandle.ID;
         public const int UpdateProgress = CmdUpdateProgress.ID;
         public const int RefreshChildren = CmdRefreshChildren.ID;
         public const int GetImageSettings = CmdGetImageSettings.ID;
