@@ -204,5 +204,28 @@ namespace IxriVia.Tests
             Assert.Equal(2, bitmap.Width);
             Assert.Equal(4f, bitmap[0][1, 1]);
         }
+
+        [Fact]
+        public void MovLoadsTheFirstJpegFrameBehindTheAtoms()
+        {
+            var file = TempFile(".mov");
+            using (var stream = File.Create(file))
+            using (var frame = new Bitmap(120, 80))
+            {
+                using (var graphics = Graphics.FromImage(frame))
+                    graphics.Clear(Color.White);
+                var atoms = new byte[] { 0, 0, 0, 20, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'q', (byte)'t', 32, 32, 0, 0, 0, 0, (byte)'q', (byte)'t', 32, 32,
+                    0, 0, 0, 0, (byte)'m', (byte)'d', (byte)'a', (byte)'t' };
+                stream.Write(atoms, 0, atoms.Length);
+                frame.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+            PlanarBitmap.RegisterFileFormatHandler(new MJPEGFormatHandler());
+            var bitmap = new PlanarBitmap();
+            bitmap.LoadFromFile(file);
+            File.Delete(file);
+            Assert.Equal(120, bitmap.Width);
+            Assert.Equal(80, bitmap.Height);
+            Assert.InRange(bitmap[1][60, 40], 0.97f, 1.01f);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using ImageAnalyzerHost;
@@ -107,14 +108,30 @@ namespace IxriVia.Tests
         }
 
         [Fact]
-        public void DomainTransformSmoothsNoiseAndKeepsTheEdge()
+        public void DomainTransformSmoothsNoiseAndKeepsTheEdgeAndOffersOpenImagesByFileName()
         {
             var random = new Random(1);
             var window = Window(32, 32, false, (x, y, c) => (x < 16 ? 60 : 190) + random.Next(-20, 21));
+            Window(32, 32, false, (x, y, c) => 128);
             double noise = Deviation(window, 2, 14, 2, 30);
-            Assert.Equal(0, Run("Domain transform filter"));
+            string[] jointImages = null;
+            Assert.Equal(0, Run("Domain transform filter", f =>
+            {
+                var combo = f.Controls.Find("_tabPage0", true).Single().Controls.OfType<ComboBox>().First(c => "<none>".Equals(c.Items[0]));
+                jointImages = combo.Items.Cast<object>().Select(combo.GetItemText).ToArray();
+            }));
+            Assert.Contains("window1.png", jointImages);
             Assert.True(Deviation(window, 2, 14, 2, 30) < noise / 2);
             Assert.True(Pixel(window, 18, 16) - Pixel(window, 13, 16) > 90);
+        }
+
+        [Fact]
+        public void LaplacianCtrlCLeavesAnImageTheClipboardCanRead()
+        {
+            Window(32, 32, false, (x, y, c) => x * 8);
+            Assert.Equal(0, Run("Laplacian pyramid filter", f => typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(f, new object[] { new KeyEventArgs(Keys.Control | Keys.C) })));
+            Clipboard.GetImage();
         }
 
         [Fact]

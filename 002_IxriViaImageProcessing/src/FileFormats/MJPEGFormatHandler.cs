@@ -28,7 +28,10 @@ namespace IxriVia.ImageProcessing.FileFormats
                             source.Position = startPos - 4;
                             try
                             {
-                                bitmap.Assign(new System.Drawing.Bitmap(source));
+                                // The decoder takes a stream that starts at the frame.
+                                var frame = new MemoryStream();
+                                source.CopyTo(frame);
+                                bitmap.Assign(new System.Drawing.Bitmap(frame));
                                 source.Position = startPos;
                                 return;
                             }
