@@ -1,5 +1,7 @@
+using System;
 using System.Text.RegularExpressions;
 using IxriVia.Data.Sorting;
+using IxriVia.Threading.Tasks;
 using IxriVia.Utilities;
 using Xunit;
 
@@ -23,12 +25,22 @@ namespace IxriVia.Tests
         public void WildcardMaskFindsImageWindowsByName()
         {
             var pattern = StringUtils.WildcardMaskToRegularExpression("img?.*");
-            Assert.Equal(@"^img.{1}\..*", pattern);
+            Assert.Equal(@"^img.{1}\..*$", pattern);
             var re = new Regex(pattern, RegexOptions.IgnoreCase);
             Assert.True(re.IsMatch("IMG1.tif"));
             Assert.False(re.IsMatch("img.tif"));
             Assert.False(re.IsMatch("my img1.tif"));
-            Assert.Equal(".*mask", StringUtils.WildcardMaskToRegularExpression("*mask"));
+            Assert.Equal(".*mask$", StringUtils.WildcardMaskToRegularExpression("*mask"));
+            Assert.DoesNotMatch(StringUtils.WildcardMaskToRegularExpression("scene.png"), "scene.png.bak");
+            Assert.DoesNotMatch(StringUtils.WildcardMaskToRegularExpression("?mg1.tif"), "my img1.tif");
+        }
+
+        [Fact]
+        public void ParallelWorkerExceptionsReachTheCaller()
+        {
+            Assert.Throws<InvalidOperationException>(() => MyParallel.Invoke(() => { }, () => { throw new InvalidOperationException(); }));
+            var task = Task<int>.Factory.StartNew(() => { throw new InvalidOperationException(); });
+            Assert.Throws<InvalidOperationException>(() => task.Result);
         }
     }
 }

@@ -50,11 +50,11 @@ namespace IxriVia.Utilities
                         break;
                 }
             }
-            // Anchors at the start unless the pattern opens with a wildcard; the end is never
-            // anchored. Example: "a*.txt" becomes "^a.*\.txt". An empty mask throws here.
-            if (result[0] != '.')
+            // Anchors at the start unless the pattern opens with '*', and always at the end.
+            // Example: "a*.txt" becomes "^a.*\.txt$"; an empty mask becomes "^$".
+            if (!result.StartsWith(".*"))
                 result = "^" + result;
-            return result;
+            return result + "$";
         }
         
         /// <summary>

@@ -17,10 +17,10 @@ namespace IxriVia.Win32
         public const int SC_PREVWINDOW = 0xF050;
 
         /// <summary>
-        /// 0x0400 + 29 = 0x041D; 0x041E for the set message.
+        /// 0x0400 + 221 = 0x04DD; 0x04DE for the set message.
         /// </summary>
-        public const int EM_GETSCROLLPOS = (WM_USER + 29);
-        public const int EM_SETSCROLLPOS = (WM_USER + 30);
+        public const int EM_GETSCROLLPOS = (WM_USER + 221);
+        public const int EM_SETSCROLLPOS = (WM_USER + 222);
         public const int SB_BOTH = 3;
 
         public const UInt32 FORMAT_MESSAGE_FROM_HMODULE = 0x00000800;

@@ -8,10 +8,11 @@ namespace IxriVia.Threading.Tasks
     {
         private Thread _thread;
         private TResult _result;
+        private Exception _exception;
 
         public ProcessTask<TResult> StartNew(Func<TResult> func)
         {
-            _thread = new Thread(() => { _result = func(); });
+            _thread = new Thread(() => { try { _result = func(); } catch (Exception e) { _exception = e; } });
             _thread.Start();
             return this;
         }
@@ -20,9 +21,10 @@ namespace IxriVia.Threading.Tasks
         {
             get
             {
-                // Join waits for the thread; an exception thrown in func kills that thread instead
-                // of reaching Result.
+                // Join waits for the thread; an exception thrown in func is kept and thrown here.
                 _thread.Join();
+                if (_exception != null)
+                    throw _exception;
                 return _result;
             }
         }
@@ -108,14 +110,15 @@ namespace IxriVia.Threading.Tasks
                 return;
             
             Thread[] threads = new Thread[actions.Length];
-            // actions[0] runs on the calling thread; the others each get a new thread.
+            Exception invokeException = null;
+            // actions[0] runs on the calling thread; the others each get a new thread, which keeps
+            // its exception for the caller.
             for (int i = 1; i < threads.Length; i++)
             {
                 int threadNum = i;
-                threads[i] = new Thread(delegate() { actions[threadNum](); });
+                threads[i] = new Thread(delegate() { try { actions[threadNum](); } catch (Exception e) { invokeException = e; } });
                 threads[i].Start();
             }
-            Exception invokeException = null;
             try
             {
                 // If this throws, the finally block still waits for all other threads before the
@@ -128,8 +131,8 @@ namespace IxriVia.Threading.Tasks
                 {
                     try
                     {
-                        // Join does not rethrow exceptions from worker threads; such exceptions
-                        // end the thread unhandled.
+                        // Join does not rethrow exceptions from worker threads; the thread keeps
+                        // them in invokeException, thrown after all threads end.
                         threads[i].Join();
                     }
                     catch (Exception e)

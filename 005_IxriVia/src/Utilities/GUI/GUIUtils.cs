@@ -16,8 +16,8 @@ namespace IxriVia.Utilities.GUI
         {
             // Only the first '&' is looked at; "&&" is an escaped literal and is kept.
             int index = text.IndexOf('&');
-            // A trailing '&' makes text[index + 1] throw IndexOutOfRangeException.
-            if ((index >= 0) && (text[index + 1] != '&'))
+            // A trailing '&' is removed as well.
+            if ((index >= 0) && ((index == text.Length - 1) || (text[index + 1] != '&')))
                 text = text.Remove(index, 1);
             return text;
         }

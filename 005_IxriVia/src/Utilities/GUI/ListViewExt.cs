@@ -27,6 +27,8 @@ namespace IxriVia.Utilities.GUI
             listView.FocusedItem = item;
             if (item != null)
             {
+                // Other selected items are cleared first, so the list keeps a single selection.
+                listView.SelectedItems.Clear();
                 item.Selected = true;
                 // Scrolls the list so the newly selected item is visible.
                 item.EnsureVisible();
