@@ -66,9 +66,9 @@ namespace IxriVia.ImageProcessing.FileFormats
                             }
                             else
                             {
-                                // Not JPEG compressed - decode the file directly
+                                // Not JPEG compressed - decode the file directly, from a copy that outlives the reader
                                 source.Position = 0;
-                                tmpBitmap = new System.Drawing.Bitmap(source);
+                                tmpBitmap = new System.Drawing.Bitmap(new MemoryStream(reader.ReadBytes((int)source.Length)));
                             }
                             break;
                         }

@@ -42,7 +42,7 @@ namespace IxriVia.ImageProcessing.FileFormats
                     }
                     else if (count == 3 && val == Header[1])
                         count = 2;
-                    else count = 0;
+                    else count = val == Header[0] ? 1 : 0;
                 }
                 throw new Exception("No image found in stream");
             }

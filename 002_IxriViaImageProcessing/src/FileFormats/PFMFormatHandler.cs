@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace IxriVia.ImageProcessing.FileFormats
@@ -38,13 +40,14 @@ namespace IxriVia.ImageProcessing.FileFormats
                 str = ReadLine(reader);
                 var height = int.Parse(str);
 
-                str = ReadLine(reader); // Read last (and typically useless) header line
+                str = ReadLine(reader); // Scale line: a positive scale marks big-endian floats
+                var bigEndian = !str.StartsWith("-");
 
                 bitmap.New(width, height, planeCount, 2.2f);
                 for (var y = height - 1; y >= 0; y--)
                     for (var x = 0; x < width; x++)
                         for (var c = 0; c < planeCount; c++)
-                            bitmap[c][x, y] = reader.ReadSingle();
+                            bitmap[c][x, y] = bigEndian ? BitConverter.ToSingle(reader.ReadBytes(4).Reverse().ToArray(), 0) : reader.ReadSingle();
             }
         }
 
