@@ -131,6 +131,22 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void ResizeDialogStaysOpenOnNonNumericSize()
+        {
+            var child = Child(4, 2, 0.5f);
+            bool open = false;
+            Assert.False(Run(new BitmapResizeGUI(), child, f =>
+            {
+                Find<TextBox>(f, "_widthPixelsBox").Text = "abc";
+                Find<Button>(f, "_okButton").PerformClick();
+                open = f.DialogResult == DialogResult.None;
+                Find<Button>(f, "_cancelButton").PerformClick();
+            }));
+            Assert.True(open);
+            Assert.Equal(4, child.ChildBitmap.Width);
+        }
+
+        [Fact]
         public void ScriptDialogCompilesAndAppliesScript()
         {
             var child = Child(3, 2, 0.25f);

@@ -265,10 +265,12 @@ namespace IxriVia.ImageProcessing.Forms
     }
     protected void WaitForThreadDone()
     {
-      // Loop because a finishing thread may have replaced itself with a chained one.
-      while(_updateThread != null)
+      // Loop because a finishing thread may have replaced itself with a chained one. The field is
+      // read once per pass, since the worker may clear it at any time.
+      System.Threading.Thread thread;
+      while((thread = _updateThread) != null)
       {
-        _updateThread.Join();
+        thread.Join();
       }
       SetCursor(Cursors.Default);
     }

@@ -260,6 +260,7 @@ namespace IxriVia.ImageProcessing.Forms
                     Win32API.SetICMMode(h, Win32API.ICM_ON);
                     using (var g = Graphics.FromHdc(h))
                         g.DrawImage(_displayBitmap, 0, 0);
+                    e.Graphics.ReleaseHdc(h);
                 }
 #if !DEBUG
                 catch (Exception ex)
@@ -547,7 +548,8 @@ namespace IxriVia.ImageProcessing.Forms
             for (int i = 0; i < Params.Length; i++)
                 if (Params[i].ResetButton == sender)
                 {
-                    Params[i].Value = _defaultValues[i];
+                    if (_defaultValues != null)
+                        Params[i].Value = _defaultValues[i];
                     return;
                 }
         }

@@ -322,8 +322,14 @@ namespace IxriVia.ImageProcessing.Forms
             Cursor.Current = Cursors.WaitCursor;
             try
             {
-                int w = int.Parse(this._widthPixelsBox.Text);
-                int h = int.Parse(this._heightPixelsBox.Text);
+                int w, h;
+                float edgeSharpening;
+                // A box shown red (not a number, or a size below 1) keeps the dialog open.
+                if (!int.TryParse(this._widthPixelsBox.Text, out w) || w <= 0 || !int.TryParse(this._heightPixelsBox.Text, out h) || h <= 0
+                    || (this._edgeSharpenBox.Enabled && !float.TryParse(this._edgeSharpenBox.Text, out edgeSharpening)))
+                {
+                    return;
+                }
                 // An unchanged size returns Cancel, so the caller sees no change and the
                 // remembered settings are not updated.
                 if (w != this._bitmap.Width || h != this._bitmap.Height)

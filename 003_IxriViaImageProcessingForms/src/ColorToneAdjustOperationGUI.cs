@@ -200,6 +200,8 @@ namespace IxriVia.ImageProcessing.Forms
                 // image per paint.
                 if (_backBuffer == null || _backBuffer.Width != Width || _backBuffer.Height != Height)
                 {
+                    if (_backBuffer != null)
+                        _backBuffer.Dispose();
                     _backBuffer = new Bitmap(Width, Height);
                     using (var g = Graphics.FromImage(_backBuffer)) g.Clear(BackColor);
                 }
@@ -231,6 +233,8 @@ namespace IxriVia.ImageProcessing.Forms
                         var p = HS2XY(DropperColor.X, DropperColor.Y);
                         g.DrawEllipse(selpen, p.X - 1, p.Y - 1, 3, 3);
                     }
+                    pen.Dispose();
+                    selpen.Dispose();
                 }
                 e.Graphics.DrawImage(_backBuffer, 0, 0);
             }
@@ -478,7 +482,8 @@ namespace IxriVia.ImageProcessing.Forms
             {
                 // Captures one screen pixel at the cursor and scales it to 0..1. The result is
                 // stored as X = hue, Y = saturation and Z = intensity for the wheel marker.
-                color = ScreenCapture.Capture(-1, pos.X, pos.Y, 1, 1).GetPixel(0, 0);
+                using (var capture = ScreenCapture.Capture(-1, pos.X, pos.Y, 1, 1))
+                    color = capture.GetPixel(0, 0);
                 Vector3f hsi = default(Vector3f);
                 ColorTransformRGB2HSI(color.R / 255f, color.G / 255f,  color.B / 255f, ref hsi.X, ref hsi.Y, ref hsi.Z);
                 _colorPanel.DropperColor = hsi;

@@ -63,6 +63,10 @@ namespace IxriVia.ImageProcessing.Forms
 		{
 			if ((_displayBitmap == null) || (_displayBitmap.Width != _pictureBox.Width) || (_displayBitmap.Height != _pictureBox.Height))
 			{
+				if (_displayBitmap != null)
+				{
+					_displayBitmap.Dispose();
+				}
 				_displayBitmap = new Bitmap(_pictureBox.Width, _pictureBox.Height);
 			}
 
@@ -187,6 +191,10 @@ namespace IxriVia.ImageProcessing.Forms
 			if (disposing && (components != null))
 			{
 				components.Dispose();
+			}
+			if (disposing && (_displayBitmap != null))
+			{
+				_displayBitmap.Dispose();
 			}
 			base.Dispose(disposing);
 		}

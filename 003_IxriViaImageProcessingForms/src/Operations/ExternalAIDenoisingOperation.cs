@@ -97,6 +97,7 @@ namespace IxriVia.ImageProcessing.Forms.Operations
 			proc.StartInfo.RedirectStandardOutput = true;
 			proc.StartInfo.CreateNoWindow = true;
 
+			using (proc)
 			using (var pipeIn = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable))
 			using (var pipeOut = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable))
 			{
@@ -155,7 +156,7 @@ namespace IxriVia.ImageProcessing.Forms.Operations
 						int read = pipeOut.Read(binaryImage, totalRead, planeImageByteSize * 3 - totalRead);
 						if (read <= 0)
 						{
-							break;
+							throw new Exception("External process failed");
 						}
 						totalRead += read;
 					}
