@@ -144,6 +144,19 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void LocalContrastWhiteBalanceStaysOffWithoutASelectionWhenTheOperationChanges()
+        {
+            Window(8, 8, true, (x, y, c) => 100 + x * 10 + c * 5);
+            bool enabled = true;
+            Assert.Equal(0, Run("Increase local contrast", f =>
+            {
+                f.Controls.Find("_tabPage0", true).Single().Controls.OfType<ComboBox>().First().SelectedIndex = 1;
+                enabled = ((BitmapOperationTrackbarForm)f).Params[14].Enabled; // the white balance slider
+            }));
+            Assert.False(enabled);
+        }
+
+        [Fact]
         public void LaplacianFilterCompressesTheDynamicRange()
         {
             var window = Window(32, 32, false, (x, y, c) => (y < 16 ? 20 : 235) + (x % 4 < 2 ? 8 : -8));

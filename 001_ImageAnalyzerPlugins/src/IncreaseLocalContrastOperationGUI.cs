@@ -349,7 +349,8 @@ namespace ImageAnalyzerPlugins
 
         /// <summary>
         /// Enables or disables sliders to suit the chosen operation type. Every slider on tabs 1 to
-        /// 3 (tone mapping, noise, white balance) follows the maximum contrast slider's state.
+        /// 3 (tone mapping, noise, white balance) follows the maximum contrast slider's state; the
+        /// white balance slider also needs a selection mask.
         /// </summary>
         protected void SetOperation(object sender, EventArgs e)
         {
@@ -389,6 +390,7 @@ namespace ImageAnalyzerPlugins
                 Params[paramIndex].Enabled = Params[_maxContrastParam].Enabled;
             foreach (var paramIndex in ParamTabs()[3].Value)
                 Params[paramIndex].Enabled = Params[_maxContrastParam].Enabled;
+            Params[_whiteBalanceAdjustParam].Enabled = Params[_maxContrastParam].Enabled && _whiteBalanceOp.SelectionMask != null;
         }
 
         /// <summary>

@@ -30,12 +30,14 @@ namespace ImageAnalyzerPlugins
     {
         internal static string SelectFile()
         {
-            OpenFileDialog openFileDialog = new OpenFileDialog();
-            openFileDialog.Filter = "High bit depth formats (*.tif;*.png;*.hdr;*.jxr;*.psd)|*.tif;*.tiff;*.png;*.hdr;*.jxr;*.psd|" + PlanarBitmap.GetFileFormatFilter();
-            if (openFileDialog.ShowDialog() != DialogResult.OK)
-                return null;
+            using (OpenFileDialog openFileDialog = new OpenFileDialog())
+            {
+                openFileDialog.Filter = "High bit depth formats (*.tif;*.png;*.hdr;*.jxr;*.psd)|*.tif;*.tiff;*.png;*.hdr;*.jxr;*.psd|" + PlanarBitmap.GetFileFormatFilter();
+                if (openFileDialog.ShowDialog() != DialogResult.OK)
+                    return null;
 
-            return openFileDialog.FileName;
+                return openFileDialog.FileName;
+            }
         }
     }
 
