@@ -153,6 +153,25 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void PerspectiveCompareCountsEveryPixelOutsideTheImage()
+        {
+            // A shift of 10 * 500 px maps every one of the fixed image's 1024 x 1024 pixels outside the
+            // image, one more than a quarter of its 2047 x 2049 pixels. The rows run in parallel, and
+            // no count may be lost.
+            var fixedImage = new BitmapPlane(1024, 1024);
+            var image = new BitmapPlane(2047, 2049);
+            var param = new double[9];
+            param[2] = 10;
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            var correlation = typeof(RegistrationOperation).GetMethod("ComparePlanePerspectiveTrans_Correlation", flags, null,
+                new[] { typeof(BitmapPlane), typeof(BitmapPlane), typeof(double[]), typeof(int) }, null);
+            var absDiff = typeof(RegistrationOperation).GetMethod("ComparePlanePerspectiveTrans_AbsDiff", flags, null,
+                new[] { typeof(BitmapPlane), typeof(BitmapPlane), typeof(double[]), typeof(int), typeof(float) }, null);
+            Assert.Equal(double.PositiveInfinity, (double)correlation.Invoke(null, new object[] { image, fixedImage, param, 0 }));
+            Assert.Equal(double.PositiveInfinity, (double)absDiff.Invoke(null, new object[] { image, fixedImage, param, 0, 1f }));
+        }
+
+        [Fact]
         public void VerticalGradientStretchSamplesTheBottomBand()
         {
             var rows = new[] { 0.2f, 0.4f, 0.3f, 0.3f, 0.5f, 0.5f, 0.5f, 0.5f, 0.6f, 0.8f, 0.7f, 1f };

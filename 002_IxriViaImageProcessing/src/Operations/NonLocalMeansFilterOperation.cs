@@ -195,22 +195,27 @@ namespace IxriVia.ImageProcessing.Operations
                         // unless another patch covers it.
                         if (nw > fTiny)
                         {
-                            for (int h = -tt; h <= tt; h++)
+                            // Patches of neighbouring rows, which run on other threads, add into
+                            // the same pixels, so the sums and counts are updated under a lock.
+                            lock (fpCount)
                             {
-                                int ind = (iDWin + h) * ihwloc + iDWin;
-                                int ei = (y + h) * iWidth + x;
-                                for (int k = -tt; k <= tt; k++)
+                                for (int h = -tt; h <= tt; h++)
                                 {
-                                    int iwloc = ind + k;
-                                    int ib = ei + k;
-                                    // Counts the estimates added to each pixel; the final pass
-                                    // divides by this count.
-                                    fpCount[ib]++;
-
-                                    for (int c = 0; c < iChannels; c++)
+                                    int ind = (iDWin + h) * ihwloc + iDWin;
+                                    int ei = (y + h) * iWidth + x;
+                                    for (int k = -tt; k <= tt; k++)
                                     {
-                                        float* tmp = fpO[c] + ib;
-                                        *tmp += p[c][iwloc] / nw;
+                                        int iwloc = ind + k;
+                                        int ib = ei + k;
+                                        // Counts the estimates added to each pixel; the final pass
+                                        // divides by this count.
+                                        fpCount[ib]++;
+
+                                        for (int c = 0; c < iChannels; c++)
+                                        {
+                                            float* tmp = fpO[c] + ib;
+                                            *tmp += p[c][iwloc] / nw;
+                                        }
                                     }
                                 }
                             }

@@ -228,7 +228,7 @@ namespace IxriVia.ImageProcessing.Operations
                     {
                         if (Bitmaps[i] == fixedBitmap)
                             continue;
-                        var grayScale = Bitmaps[i].ToGrayscalePlane(useGamma: false);
+                        var grayScale = Bitmaps[i].ToGrayscalePlane(useGamma: true);
                         FilterForCompare(grayScale);
                         ResultTransformations[i] = AlignImage(grayScale, fixedGreyScale, ResultTransformations[i]);
                         reportProgress(steps);
@@ -518,7 +518,7 @@ namespace IxriVia.ImageProcessing.Operations
                             p.X = x;
                             var pp = transformation.Transform(p);
                             // The negated comparisons also count NaN coordinates as outside.
-                            if (!(pp.X >= 0) || !(pp.Y >= 0) || pp.X >= image.Width || pp.Y >= image.Height) ++outsideCount;
+                            if (!(pp.X >= 0) || !(pp.Y >= 0) || pp.X >= image.Width || pp.Y >= image.Height) Interlocked.Increment(ref outsideCount);
                             //compare image with fixed image, for non integer positions use linear interpolation
                             sum += fims[x] * image.GetPixelInterpolate(pp.X, pp.Y);
                         }
@@ -548,7 +548,7 @@ namespace IxriVia.ImageProcessing.Operations
                         {
                             p.X = x;
                             var pp = transformation.Transform(p);
-                            if (!(pp.X >= 0) || !(pp.Y >= 0) || pp.X >= image.Width || pp.Y >= image.Height) ++outsideCount;
+                            if (!(pp.X >= 0) || !(pp.Y >= 0) || pp.X >= image.Width || pp.Y >= image.Height) Interlocked.Increment(ref outsideCount);
                             //compare image with fixed image, for non integer positions use linear interpolation
                             sum += (float)Math.Abs(fims[x] - brightness * image.GetPixelInterpolate(pp.X, pp.Y));
                         }

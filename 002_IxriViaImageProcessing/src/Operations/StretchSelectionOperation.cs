@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using IxriVia.Mathematics;
 using IxriVia.Mathematics.LinearAlgebra;
@@ -186,11 +187,11 @@ namespace IxriVia.ImageProcessing.Operations
                     texSum += texVal;
                 }
 
-                // update progress indicator
-                ++_progressLine;
+                // update progress indicator (rows run on several threads, so the count goes up atomically)
+                int progressLine = Interlocked.Increment(ref _progressLine);
                 // Maps row progress into 5..99; a report is sent only after a gain of more than 1
                 // point.
-                float p = 5.0f + (_progressLine * 94.0f / _totalLines);
+                float p = 5.0f + (progressLine * 94.0f / _totalLines);
                 if (p > _prevProgressCallback + 1.0f)  // report max 100 times during operation - normalize evenly
                 {
                     _prevProgressCallback = p;

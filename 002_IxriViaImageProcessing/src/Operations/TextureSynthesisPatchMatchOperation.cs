@@ -424,7 +424,8 @@ namespace IxriVia.ImageProcessing.Operations
       var scaleY = (float) (prevLevelCandidates.Height - 1) / (_candidates.Height - 1);
 
       int holeIndex = 0;
-      Parallel.For(0, _workMask.Height, dstY =>
+      // Rows run in order, so that hole indices follow row-major order as in CollectHolePixels.
+      for (int dstY = 0; dstY < _workMask.Height; dstY++)
       {
         float srcY = dstY * scaleY;
         float srcX = 0;
@@ -454,7 +455,6 @@ namespace IxriVia.ImageProcessing.Operations
                 prevCandidateIndex = 0;
             }
 
-            // Rows run in parallel, so hole indices here are not in row-major order.
             lock (_holes)
             {
               var newHoleIndex = holeIndex++;
@@ -472,7 +472,7 @@ namespace IxriVia.ImageProcessing.Operations
 
           srcX += scaleX;
         }
-      });
+      }
     }
 
     /// <summary>
