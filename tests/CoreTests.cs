@@ -171,6 +171,22 @@ namespace IxriVia.Tests
         }
 
         [Fact]
+        public void LocalContrastWithPoolKeepsTheEdgePlaneBuiltAfterAnEdgeDetectionChange()
+        {
+            // The edge plane of the first run is offered to the pool; after the change it must not
+            // be left there, where its callback would free the new edge plane in mid-run.
+            var src = Make(16, 16, 1, 1f, (p, x, y) => (x < 8 ? 0.2f : 0.7f) + ((x * 5 + y * 3) % 7) * 0.02f);
+            var op = new IncreaseLocalContrastOperation { SrcBitmap = src, DstBitmap = new PlanarBitmap(1f), Pool = new BitmapPlanePool(), LocalMinMaxFilterSize = 8, EdgeDetection = 1 };
+            op.Apply();
+            op.EdgeDetection = 2;
+            op.Apply();
+            var fresh = new IncreaseLocalContrastOperation { SrcBitmap = src, DstBitmap = new PlanarBitmap(1f), LocalMinMaxFilterSize = 8, EdgeDetection = 2 };
+            fresh.Apply();
+            for (int y = 0; y < fresh.DstBitmap.Height; y++)
+                for (int x = 0; x < fresh.DstBitmap.Width; x++) Assert.Equal(fresh.DstBitmap[0][x, y], op.DstBitmap[0][x, y]);
+        }
+
+        [Fact]
         public void HdrOldRunLengthRepeatsThePreviousPixel()
         {
             // 8 wide, so the first pixel (2, 3, 4, e) is read before the old layout is noticed;

@@ -112,6 +112,7 @@ namespace IxriVia.ImageProcessing.Operations
                         };
                     }
                 }
+                bbrColorFile.Dispose();
 
                 Array.Resize(ref _scaleLUT, _lutEntry);
             }

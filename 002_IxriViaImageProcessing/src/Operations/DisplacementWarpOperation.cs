@@ -90,9 +90,9 @@ namespace IxriVia.ImageProcessing.Operations
 
 			// reset allocated memory
 			if (startPos.X - _offset < 0 ||
-				startPos.X + _offset >= HorzDisplacementMap.Width ||
+				startPos.X + _offset + 1 >= HorzDisplacementMap.Width ||
 				startPos.Y - _offset < 0 ||
-				startPos.Y + _offset >= HorzDisplacementMap.Height) {
+				startPos.Y + _offset + 1 >= HorzDisplacementMap.Height) {
 				_prevHorzDisplacementMap.Fill(0);
 				_prevVertDisplacementMap.Fill(0);
 			}

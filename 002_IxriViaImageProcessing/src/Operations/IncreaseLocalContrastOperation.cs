@@ -145,7 +145,8 @@ namespace IxriVia.ImageProcessing.Operations
                     _updateMinMax = true;
                     // The edge map depends on this scale, so it is dropped and rebuilt on the next
                     // Apply.
-                    _edgePlane = null;
+                    if (Pool == null) _edgePlane = null;
+                    else Pool.Put(ref _edgePlane);
                 }
             }
         }
@@ -522,7 +523,7 @@ namespace IxriVia.ImageProcessing.Operations
             }
             else
             {
-                _edgePlane = null;
+                Pool.Put(ref _edgePlane);
             }
 
             if (Operation == OperationType.IIRIncreaseLocalContrast ||

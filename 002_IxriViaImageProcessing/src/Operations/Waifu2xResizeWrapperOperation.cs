@@ -19,8 +19,8 @@ namespace IxriVia.ImageProcessing.Operations
             // The path is looked up in the registry only when the cached path no longer points to
             // an existing file.
             if (!File.Exists(Waifu2x_caffe_cui_Path))
+            using (var regKey = Registry.CurrentUser.CreateSubKey(@"Software\IxriVia\ImageAnalyzer"))
             {
-                var regKey = Registry.CurrentUser.CreateSubKey(@"Software\IxriVia\ImageAnalyzer");
                 Waifu2x_caffe_cui_Path = regKey.GetValue("Waifu2xPath") as string;
                 if (!File.Exists(Waifu2x_caffe_cui_Path))
                 {
@@ -64,7 +64,7 @@ namespace IxriVia.ImageProcessing.Operations
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
 
-                Process.Start(psi).WaitForExit();
+                using (var process = Process.Start(psi)) process.WaitForExit();
 
                 // The tool writes no output file on failure, so the file's existence is the only
                 // success check used here.
@@ -76,7 +76,7 @@ namespace IxriVia.ImageProcessing.Operations
                         // static.
                         ForceCpu = true;
                         psi.Arguments += " -p cpu";
-                        Process.Start(psi).WaitForExit();
+                        using (var process = Process.Start(psi)) process.WaitForExit();
                     }
 
                     if (!File.Exists(tempDstPath))
@@ -84,12 +84,17 @@ namespace IxriVia.ImageProcessing.Operations
                         // Restart hidden waifu2x process, but this time capture stdout (can't redirect while using "hidden" mode)
                         psi.UseShellExecute = false;
                         psi.RedirectStandardOutput = true;
-                        var process = Process.Start(psi);
-                        process.WaitForExit();
+                        // The output is read before waiting, so a full pipe cannot block the tool.
+                        string output;
+                        using (var process = Process.Start(psi))
+                        {
+                            output = process.StandardOutput.ReadToEnd();
+                            process.WaitForExit();
+                        }
 
                         if (!File.Exists(tempDstPath))
                         {
-                            throw new Exception(process.StandardOutput.ReadToEnd());
+                            throw new Exception(output);
                         }
                     }
                 }
