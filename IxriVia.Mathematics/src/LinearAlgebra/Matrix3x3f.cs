@@ -173,20 +173,20 @@ namespace IxriVia.Mathematics.LinearAlgebra
         public unsafe Matrix3x3f Invert()
         {
             Matrix3x3f comp = Complement();
-            double det;
+            double invDet;
             fixed (float* pm1 = &this.M11)
             {
                 float* pm2 = &comp.M11;
-                // Expands the determinant along the first row using its cofactors. Det holds the
+                // Expands the determinant along the first row using its cofactors. invDet holds the
                 // reciprocal, and a singular matrix makes it infinite.
-                det = 1.0 / (pm1[0] * pm2[0] + pm1[1] * pm2[1] + pm1[2] * pm2[2]);
+                invDet = 1.0 / (pm1[0] * pm2[0] + pm1[1] * pm2[1] + pm1[2] * pm2[2]);
             }
             // The transposed cofactor matrix is the adjugate, and dividing it by the determinant
             // gives the inverse.
             Matrix3x3f res = comp.Transpose();
             float* pm = &res.M11;
             for (int i = 0; i < 9; i++)
-                pm[i] = (float)(pm[i] * det);
+                pm[i] = (float)(pm[i] * invDet);
             return res;
         }
 
