@@ -39,7 +39,7 @@ namespace IxriVia.Mathematics.LinearAlgebra
         }
 
         /// <summary>
-        /// Writes values in row-major order starting at M11. Values must hold at most 9 elements.
+        /// Writes values in row-major order starting at M11. values must hold at most 9 elements.
         /// </summary>
         public unsafe void Assign(float[] values)
         {
@@ -54,7 +54,7 @@ namespace IxriVia.Mathematics.LinearAlgebra
 
 
         /// <summary>
-        /// No range check. R and c must each be 0 to 2.
+        /// No range check. r and c must each be 0 to 2.
         /// </summary>
         public unsafe float this[int r, int c]
         {

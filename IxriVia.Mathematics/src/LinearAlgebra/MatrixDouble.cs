@@ -145,7 +145,7 @@ namespace IxriVia.Mathematics.LinearAlgebra
 
                 // Applies the stored row interchange while substituting.
                 b[ip] = b[i];
-                // Ii marks the first nonzero entry of b, so leading zero entries skip the inner
+                // ii marks the first nonzero entry of b, so leading zero entries skip the inner
                 // loop.
                 if (ii >= 0)
                 {
@@ -193,7 +193,7 @@ namespace IxriVia.Mathematics.LinearAlgebra
         /// <summary>
         /// Crout LU decomposition with partial pivoting (rows scaled by their largest element when
         /// choosing the pivot) of this square matrix into lu, in the form LUSolve reads: U on and
-        /// above the diagonal, L below it with an implied unit diagonal. Index[i] receives the row
+        /// above the diagonal, L below it with an implied unit diagonal. index[i] receives the row
         /// swapped with row i. A singular matrix leaves a zero on the diagonal.
         /// </summary>
         public void LUDecomp(MatrixDouble lu, int[] index)

@@ -214,7 +214,7 @@ namespace IxriVia.Mathematics.LinearAlgebra
 
         /// <summary>
         /// Replaces each element with the smaller of itself and the matching element of other.
-        /// Other must be at least as large. Rows are pinned and processed in parallel because they
+        /// other must be at least as large. Rows are pinned and processed in parallel because they
         /// never overlap.
         /// </summary>
         public unsafe void Min(MatrixFloat other)
@@ -272,14 +272,14 @@ namespace IxriVia.Mathematics.LinearAlgebra
 
         public void TransposeTo(MatrixFloat dest)
         {
-            // Dest is resized to the transposed shape before filling.
+            // dest is resized to the transposed shape before filling.
             dest.New(NCols, NRows);
             TransposeTo(dest.Elements);
         }
 
 
         /// <summary>
-        /// Dest must be NCols × NRows. Each parallel row writes its own column of dest.
+        /// dest must be NCols × NRows. Each parallel row writes its own column of dest.
         /// </summary>
         private void TransposeTo(float[,] dest)
         {

@@ -17,13 +17,13 @@ namespace IxriVia.Mathematics.Optimization
         /// <param name="minStep">The minimum step size that needs to be reached for an early termination of the optimization.</param>
         public static double OptimizeCurveParams(double[] x, double[] y, double[] weights, double[] param, Func<double, double[], double> curveFunc, double stepSize, int maxFuncEvalCount, double minStep)
         {
-            // Minimizes the weighted sum of squared residuals over the x/y pairs. Param is updated
+            // Minimizes the weighted sum of squared residuals over the x/y pairs. param is updated
             // in place and holds the best parameters found.
             return HookeJeevesOptimization.Optimize(param,
                 p =>
                 {
                     double s = 0;
-                    // Y and weights are indexed by the same i, so both must be at least as long as
+                    // y and weights are indexed by the same i, so both must be at least as long as
                     // x.
                     for (int i = 0; i < x.Length; i++)
                     {

@@ -7,7 +7,7 @@ namespace IxriVia.Mathematics.Optimization
     public static class HookeJeevesOptimization
     {
         /// <summary>
-        /// Param is changed in place and holds the best point found on return. The evaluation
+        /// param is changed in place and holds the best point found on return. The evaluation
         /// budget is checked only after a full sweep, so it can be exceeded by up to 2·param.Length
         /// + 1 calls.
         /// </summary>
