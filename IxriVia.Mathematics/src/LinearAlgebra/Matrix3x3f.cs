@@ -39,7 +39,7 @@ namespace IxriVia.Mathematics.LinearAlgebra
         }
 
         /// <summary>
-        /// Writes values in row-major order starting at M11. Values must hold at most 9 elements.
+        /// Writes values in row-major order starting at M11. values must hold at most 9 elements.
         /// </summary>
         public unsafe void Assign(float[] values)
         {
@@ -54,7 +54,7 @@ namespace IxriVia.Mathematics.LinearAlgebra
 
 
         /// <summary>
-        /// No range check. R and c must each be 0 to 2.
+        /// No range check. r and c must each be 0 to 2.
         /// </summary>
         public unsafe float this[int r, int c]
         {
@@ -173,20 +173,20 @@ namespace IxriVia.Mathematics.LinearAlgebra
         public unsafe Matrix3x3f Invert()
         {
             Matrix3x3f comp = Complement();
-            double det;
+            double invDet;
             fixed (float* pm1 = &this.M11)
             {
                 float* pm2 = &comp.M11;
-                // Expands the determinant along the first row using its cofactors. Det holds the
+                // Expands the determinant along the first row using its cofactors. invDet holds the
                 // reciprocal, and a singular matrix makes it infinite.
-                det = 1.0 / (pm1[0] * pm2[0] + pm1[1] * pm2[1] + pm1[2] * pm2[2]);
+                invDet = 1.0 / (pm1[0] * pm2[0] + pm1[1] * pm2[1] + pm1[2] * pm2[2]);
             }
             // The transposed cofactor matrix is the adjugate, and dividing it by the determinant
             // gives the inverse.
             Matrix3x3f res = comp.Transpose();
             float* pm = &res.M11;
             for (int i = 0; i < 9; i++)
-                pm[i] = (float)(pm[i] * det);
+                pm[i] = (float)(pm[i] * invDet);
             return res;
         }
 
