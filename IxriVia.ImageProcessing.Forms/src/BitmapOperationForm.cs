@@ -144,7 +144,7 @@ namespace IxriVia.ImageProcessing.Forms
       {
         if(_backgroundDstBitmap == null)
         {
-          _backgroundDstBitmap = new PlanarBitmap(2.2f); // for filtered bitmap
+          _backgroundDstBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma); // for filtered bitmap
         }
         Utils.Swap(ref _backgroundDstBitmap,ref DstBitmap);
       }

@@ -523,7 +523,7 @@ namespace IxriVia.ImageProcessing.Forms
                 for(int i = 0; i < Params.Length; i++)
                     if (Params[i].TrackBar == sender)
                     {
-                        Params[i].SetValue(Params[i].TrackBar.Value / 100.0f, false, true);
+                        Params[i].SetValue(Params[i].TrackBar.Value / OperationParam.TrackBarScale, false, true);
                         break;
                     }
                 StartUpdateTimer();
