@@ -128,7 +128,7 @@ namespace IxriVia.ImageProcessing.Forms
             // has set it.
             this._bitmap = imageChild.ChildBitmap;
             // Fills the {0} placeholder with width/height. For example, 640x480 gives about 1.333.
-            this._lockRationBox.Text = string.Format(this._lockRationBox.Text, (float)this._bitmap.Width / (float)this._bitmap.Height);
+            this._lockRatioBox.Text = string.Format(this._lockRatioBox.Text, (float)this._bitmap.Width / (float)this._bitmap.Height);
             // Keeps the TextChanged handlers from recomputing the other boxes while the start
             // values are filled in.
             this._updating = true;
@@ -142,7 +142,7 @@ namespace IxriVia.ImageProcessing.Forms
             // Setting the method first lets its handler uncheck the lock for Stretch selection.
             // The next line then restores the remembered lock state.
             this._methodBox.SelectedIndex = Math.Max(0, _methodIndex);
-            this._lockRationBox.Checked = _lockRatio;
+            this._lockRatioBox.Checked = _lockRatio;
             this._updating = false;
             return this.ShowDialog() == DialogResult.OK;
         }
@@ -177,7 +177,7 @@ namespace IxriVia.ImageProcessing.Forms
                     textBox.ForeColor = Color.Black;
                     // One decimal place. For example, 320 pixels of 640 gives "50.0".
                     this._widthPctBox.Text = string.Format("{0:F1}", 100f * (float)widthPixels / (float)this._bitmap.Width);
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         this._heightPctBox.Text = this._widthPctBox.Text;
                         // The height comes from the source ratio, not from the rounded percent.
@@ -208,7 +208,7 @@ namespace IxriVia.ImageProcessing.Forms
                 {
                     textBox.ForeColor = Color.Black;
                     this._heightPctBox.Text = string.Format("{0:F1}", 100f * (float)heightPixels / (float)this._bitmap.Height);
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         this._widthPctBox.Text = this._heightPctBox.Text;
                         this._widthPixelsBox.Text = Math.Max(1, IntMath.Round((float)heightPixels / (float)this._bitmap.Height * this._bitmap.Width)).ToString();
@@ -241,7 +241,7 @@ namespace IxriVia.ImageProcessing.Forms
                     {
                         this._widthPixelsBox.Text = Math.Max(1, IntMath.Round((widthPct / 100) * this._bitmap.Width)).ToString();
                     }
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         // The same text is copied, so both percents stay identical while the ratio
                         // is locked.
@@ -274,7 +274,7 @@ namespace IxriVia.ImageProcessing.Forms
                 {
                     textBox.ForeColor = Color.Black;
                     this._heightPixelsBox.Text = Math.Max(1, IntMath.Round((heightPct / 100) * this._bitmap.Height)).ToString();
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         this._widthPctBox.Text = this._heightPctBox.Text;
                         this._widthPixelsBox.Text = Math.Max(1, IntMath.Round((heightPct / 100) * this._bitmap.Width)).ToString();
@@ -314,7 +314,7 @@ namespace IxriVia.ImageProcessing.Forms
             {
                 // Stretch selection needs independent width and height. Unchecking does not
                 // recompute the boxes, because the check box has no handler.
-                this._lockRationBox.Checked = false;
+                this._lockRatioBox.Checked = false;
             }
         }
         private void HandleOkButtonClick(object sender, EventArgs e)
@@ -334,7 +334,7 @@ namespace IxriVia.ImageProcessing.Forms
                 // remembered settings are not updated.
                 if (w != this._bitmap.Width || h != this._bitmap.Height)
                 {
-                    _lockRatio = this._lockRationBox.Checked;
+                    _lockRatio = this._lockRatioBox.Checked;
                     _methodIndex = this._methodBox.SelectedIndex;
                     // Builds a new operation on each click, with parameters taken from the
                     // controls at this moment.
@@ -392,7 +392,7 @@ namespace IxriVia.ImageProcessing.Forms
             this._heightPixelsBox = new System.Windows.Forms.TextBox();
             this._label5 = new System.Windows.Forms.Label();
             this._heightPctBox = new System.Windows.Forms.TextBox();
-            this._lockRationBox = new System.Windows.Forms.CheckBox();
+            this._lockRatioBox = new System.Windows.Forms.CheckBox();
             this._label6 = new System.Windows.Forms.Label();
             this._methodLabel = new System.Windows.Forms.Label();
             this._methodBox = new System.Windows.Forms.ComboBox();
@@ -505,17 +505,17 @@ namespace IxriVia.ImageProcessing.Forms
             this._heightPctBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._heightPctBox.TextChanged += new System.EventHandler(this.HandleHeightPctBoxTextChanged);
             // 
-            // _lockRationBox
+            // _lockRatioBox
             // 
-            this._lockRationBox.AutoSize = true;
-            this._lockRationBox.Checked = true;
-            this._lockRationBox.CheckState = System.Windows.Forms.CheckState.Checked;
-            this._lockRationBox.Location = new System.Drawing.Point(12, 67);
-            this._lockRationBox.Name = "_lockRationBox";
-            this._lockRationBox.Size = new System.Drawing.Size(161, 17);
-            this._lockRationBox.TabIndex = 4;
-            this._lockRationBox.Text = "Lock width/height ratio r={0}";
-            this._lockRationBox.UseVisualStyleBackColor = true;
+            this._lockRatioBox.AutoSize = true;
+            this._lockRatioBox.Checked = true;
+            this._lockRatioBox.CheckState = System.Windows.Forms.CheckState.Checked;
+            this._lockRatioBox.Location = new System.Drawing.Point(12, 67);
+            this._lockRatioBox.Name = "_lockRatioBox";
+            this._lockRatioBox.Size = new System.Drawing.Size(161, 17);
+            this._lockRatioBox.TabIndex = 4;
+            this._lockRatioBox.Text = "Lock width/height ratio r={0}";
+            this._lockRatioBox.UseVisualStyleBackColor = true;
             // 
             // _label6
             // 
@@ -574,7 +574,7 @@ namespace IxriVia.ImageProcessing.Forms
             this.Controls.Add(this._edgeSharpenLabel);
             this.Controls.Add(this._methodBox);
             this.Controls.Add(this._methodLabel);
-            this.Controls.Add(this._lockRationBox);
+            this.Controls.Add(this._lockRatioBox);
             this.Controls.Add(this._heightPctBox);
             this.Controls.Add(this._widthPctBox);
             this.Controls.Add(this._label5);
@@ -639,6 +639,6 @@ namespace IxriVia.ImageProcessing.Forms
         protected ComboBox _methodBox;
         protected TextBox _edgeSharpenBox;
         protected Label _edgeSharpenLabel;
-        protected CheckBox _lockRationBox;
+        protected CheckBox _lockRatioBox;
     }
 }
