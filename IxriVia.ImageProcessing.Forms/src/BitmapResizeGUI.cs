@@ -383,17 +383,17 @@ namespace IxriVia.ImageProcessing.Forms
         {
             this._okButton = new System.Windows.Forms.Button();
             this._cancelButton = new System.Windows.Forms.Button();
-            this._label1 = new System.Windows.Forms.Label();
+            this._widthLabel = new System.Windows.Forms.Label();
             this._widthPixelsBox = new System.Windows.Forms.TextBox();
-            this._label2 = new System.Windows.Forms.Label();
+            this._heightPctLabel = new System.Windows.Forms.Label();
             this._widthPctBox = new System.Windows.Forms.TextBox();
-            this._label3 = new System.Windows.Forms.Label();
-            this._label4 = new System.Windows.Forms.Label();
+            this._widthPixelsLabel = new System.Windows.Forms.Label();
+            this._heightLabel = new System.Windows.Forms.Label();
             this._heightPixelsBox = new System.Windows.Forms.TextBox();
-            this._label5 = new System.Windows.Forms.Label();
+            this._heightPixelsLabel = new System.Windows.Forms.Label();
             this._heightPctBox = new System.Windows.Forms.TextBox();
             this._lockRatioBox = new System.Windows.Forms.CheckBox();
-            this._label6 = new System.Windows.Forms.Label();
+            this._widthPctLabel = new System.Windows.Forms.Label();
             this._methodLabel = new System.Windows.Forms.Label();
             this._methodBox = new System.Windows.Forms.ComboBox();
             this._edgeSharpenBox = new System.Windows.Forms.TextBox();
@@ -422,14 +422,14 @@ namespace IxriVia.ImageProcessing.Forms
             this._cancelButton.Text = "Cancel";
             this._cancelButton.UseVisualStyleBackColor = true;
             // 
-            // _label1
+            // _widthLabel
             // 
-            this._label1.AutoSize = true;
-            this._label1.Location = new System.Drawing.Point(12, 18);
-            this._label1.Name = "_label1";
-            this._label1.Size = new System.Drawing.Size(38, 13);
-            this._label1.TabIndex = 2;
-            this._label1.Text = "Width:";
+            this._widthLabel.AutoSize = true;
+            this._widthLabel.Location = new System.Drawing.Point(12, 18);
+            this._widthLabel.Name = "_widthLabel";
+            this._widthLabel.Size = new System.Drawing.Size(38, 13);
+            this._widthLabel.TabIndex = 2;
+            this._widthLabel.Text = "Width:";
             // 
             // _widthPixelsBox
             // 
@@ -440,14 +440,14 @@ namespace IxriVia.ImageProcessing.Forms
             this._widthPixelsBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._widthPixelsBox.TextChanged += new System.EventHandler(this.HandleWidthPixelsBoxTextChanged);
             // 
-            // _label2
+            // _heightPctLabel
             // 
-            this._label2.AutoSize = true;
-            this._label2.Location = new System.Drawing.Point(232, 44);
-            this._label2.Name = "_label2";
-            this._label2.Size = new System.Drawing.Size(15, 13);
-            this._label2.TabIndex = 2;
-            this._label2.Text = "%";
+            this._heightPctLabel.AutoSize = true;
+            this._heightPctLabel.Location = new System.Drawing.Point(232, 44);
+            this._heightPctLabel.Name = "_heightPctLabel";
+            this._heightPctLabel.Size = new System.Drawing.Size(15, 13);
+            this._heightPctLabel.TabIndex = 2;
+            this._heightPctLabel.Text = "%";
             // 
             // _widthPctBox
             // 
@@ -459,23 +459,23 @@ namespace IxriVia.ImageProcessing.Forms
             this._widthPctBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._widthPctBox.TextChanged += new System.EventHandler(this.HandleWidthPctBoxTextChanged);
             // 
-            // _label3
+            // _widthPixelsLabel
             // 
-            this._label3.AutoSize = true;
-            this._label3.Location = new System.Drawing.Point(132, 18);
-            this._label3.Name = "_label3";
-            this._label3.Size = new System.Drawing.Size(33, 13);
-            this._label3.TabIndex = 2;
-            this._label3.Text = "pixels";
+            this._widthPixelsLabel.AutoSize = true;
+            this._widthPixelsLabel.Location = new System.Drawing.Point(132, 18);
+            this._widthPixelsLabel.Name = "_widthPixelsLabel";
+            this._widthPixelsLabel.Size = new System.Drawing.Size(33, 13);
+            this._widthPixelsLabel.TabIndex = 2;
+            this._widthPixelsLabel.Text = "pixels";
             // 
-            // _label4
+            // _heightLabel
             // 
-            this._label4.AutoSize = true;
-            this._label4.Location = new System.Drawing.Point(12, 44);
-            this._label4.Name = "_label4";
-            this._label4.Size = new System.Drawing.Size(41, 13);
-            this._label4.TabIndex = 2;
-            this._label4.Text = "Height:";
+            this._heightLabel.AutoSize = true;
+            this._heightLabel.Location = new System.Drawing.Point(12, 44);
+            this._heightLabel.Name = "_heightLabel";
+            this._heightLabel.Size = new System.Drawing.Size(41, 13);
+            this._heightLabel.TabIndex = 2;
+            this._heightLabel.Text = "Height:";
             // 
             // _heightPixelsBox
             // 
@@ -486,14 +486,14 @@ namespace IxriVia.ImageProcessing.Forms
             this._heightPixelsBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._heightPixelsBox.TextChanged += new System.EventHandler(this.HandleHeightPixelsBoxTextChanged);
             // 
-            // _label5
+            // _heightPixelsLabel
             // 
-            this._label5.AutoSize = true;
-            this._label5.Location = new System.Drawing.Point(132, 44);
-            this._label5.Name = "_label5";
-            this._label5.Size = new System.Drawing.Size(33, 13);
-            this._label5.TabIndex = 2;
-            this._label5.Text = "pixels";
+            this._heightPixelsLabel.AutoSize = true;
+            this._heightPixelsLabel.Location = new System.Drawing.Point(132, 44);
+            this._heightPixelsLabel.Name = "_heightPixelsLabel";
+            this._heightPixelsLabel.Size = new System.Drawing.Size(33, 13);
+            this._heightPixelsLabel.TabIndex = 2;
+            this._heightPixelsLabel.Text = "pixels";
             // 
             // _heightPctBox
             // 
@@ -517,14 +517,14 @@ namespace IxriVia.ImageProcessing.Forms
             this._lockRatioBox.Text = "Lock width/height ratio r={0}";
             this._lockRatioBox.UseVisualStyleBackColor = true;
             // 
-            // _label6
+            // _widthPctLabel
             // 
-            this._label6.AutoSize = true;
-            this._label6.Location = new System.Drawing.Point(232, 18);
-            this._label6.Name = "_label6";
-            this._label6.Size = new System.Drawing.Size(15, 13);
-            this._label6.TabIndex = 2;
-            this._label6.Text = "%";
+            this._widthPctLabel.AutoSize = true;
+            this._widthPctLabel.Location = new System.Drawing.Point(232, 18);
+            this._widthPctLabel.Name = "_widthPctLabel";
+            this._widthPctLabel.Size = new System.Drawing.Size(15, 13);
+            this._widthPctLabel.TabIndex = 2;
+            this._widthPctLabel.Text = "%";
             // 
             // _methodLabel
             // 
@@ -577,14 +577,14 @@ namespace IxriVia.ImageProcessing.Forms
             this.Controls.Add(this._lockRatioBox);
             this.Controls.Add(this._heightPctBox);
             this.Controls.Add(this._widthPctBox);
-            this.Controls.Add(this._label5);
-            this.Controls.Add(this._label3);
-            this.Controls.Add(this._label6);
-            this.Controls.Add(this._label2);
+            this.Controls.Add(this._heightPixelsLabel);
+            this.Controls.Add(this._widthPixelsLabel);
+            this.Controls.Add(this._widthPctLabel);
+            this.Controls.Add(this._heightPctLabel);
             this.Controls.Add(this._heightPixelsBox);
-            this.Controls.Add(this._label4);
+            this.Controls.Add(this._heightLabel);
             this.Controls.Add(this._widthPixelsBox);
-            this.Controls.Add(this._label1);
+            this.Controls.Add(this._widthLabel);
             this.Controls.Add(this._cancelButton);
             this.Controls.Add(this._okButton);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
@@ -625,16 +625,16 @@ namespace IxriVia.ImageProcessing.Forms
 
         private Button _okButton;
         private Button _cancelButton;
-        private Label _label1;
+        private Label _widthLabel;
         private TextBox _widthPixelsBox;
-        private Label _label2;
+        private Label _heightPctLabel;
         private TextBox _widthPctBox;
-        private Label _label3;
-        private Label _label4;
+        private Label _widthPixelsLabel;
+        private Label _heightLabel;
         private TextBox _heightPixelsBox;
-        private Label _label5;
+        private Label _heightPixelsLabel;
         private TextBox _heightPctBox;
-        private Label _label6;
+        private Label _widthPctLabel;
         protected Label _methodLabel;
         protected ComboBox _methodBox;
         protected TextBox _edgeSharpenBox;
