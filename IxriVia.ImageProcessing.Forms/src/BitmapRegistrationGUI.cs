@@ -29,12 +29,12 @@ namespace IxriVia.ImageProcessing.Forms
         private Button okButton;
         private Button cancelButton;
         private CheckBox AutoCropBox;
-        protected Label methodLabel;
+        protected Label allowedTransformationsLabel;
         protected ComboBox AllowedTransformationsBox;
         protected ComboBox DownsamplingLevelsBox;
-        protected Label label7;
+        protected Label downsamplingLevelsLabel;
         protected ComboBox CompareMethodBox;
-        protected Label label1;
+        protected Label compareMethodLabel;
         private Label GPULabel;
 
         /// <summary>
@@ -137,12 +137,12 @@ namespace IxriVia.ImageProcessing.Forms
             this.okButton = new System.Windows.Forms.Button();
             this.cancelButton = new System.Windows.Forms.Button();
             this.AutoCropBox = new System.Windows.Forms.CheckBox();
-            this.methodLabel = new System.Windows.Forms.Label();
+            this.allowedTransformationsLabel = new System.Windows.Forms.Label();
             this.AllowedTransformationsBox = new System.Windows.Forms.ComboBox();
             this.DownsamplingLevelsBox = new System.Windows.Forms.ComboBox();
-            this.label7 = new System.Windows.Forms.Label();
+            this.downsamplingLevelsLabel = new System.Windows.Forms.Label();
             this.CompareMethodBox = new System.Windows.Forms.ComboBox();
-            this.label1 = new System.Windows.Forms.Label();
+            this.compareMethodLabel = new System.Windows.Forms.Label();
             this.GPULabel = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
@@ -180,14 +180,14 @@ namespace IxriVia.ImageProcessing.Forms
             this.AutoCropBox.Text = "Auto crop";
             this.AutoCropBox.UseVisualStyleBackColor = true;
             // 
-            // methodLabel
+            // allowedTransformationsLabel
             // 
-            this.methodLabel.AutoSize = true;
-            this.methodLabel.Location = new System.Drawing.Point(12, 15);
-            this.methodLabel.Name = "methodLabel";
-            this.methodLabel.Size = new System.Drawing.Size(121, 13);
-            this.methodLabel.TabIndex = 7;
-            this.methodLabel.Text = "Allowed transformations:";
+            this.allowedTransformationsLabel.AutoSize = true;
+            this.allowedTransformationsLabel.Location = new System.Drawing.Point(12, 15);
+            this.allowedTransformationsLabel.Name = "allowedTransformationsLabel";
+            this.allowedTransformationsLabel.Size = new System.Drawing.Size(121, 13);
+            this.allowedTransformationsLabel.TabIndex = 7;
+            this.allowedTransformationsLabel.Text = "Allowed transformations:";
             // 
             // AllowedTransformationsBox
             // 
@@ -218,14 +218,14 @@ namespace IxriVia.ImageProcessing.Forms
             this.DownsamplingLevelsBox.Size = new System.Drawing.Size(112, 21);
             this.DownsamplingLevelsBox.TabIndex = 1;
             // 
-            // label7
+            // downsamplingLevelsLabel
             // 
-            this.label7.AutoSize = true;
-            this.label7.Location = new System.Drawing.Point(12, 45);
-            this.label7.Name = "label7";
-            this.label7.Size = new System.Drawing.Size(109, 13);
-            this.label7.TabIndex = 10;
-            this.label7.Text = "Downsampling levels:";
+            this.downsamplingLevelsLabel.AutoSize = true;
+            this.downsamplingLevelsLabel.Location = new System.Drawing.Point(12, 45);
+            this.downsamplingLevelsLabel.Name = "downsamplingLevelsLabel";
+            this.downsamplingLevelsLabel.Size = new System.Drawing.Size(109, 13);
+            this.downsamplingLevelsLabel.TabIndex = 10;
+            this.downsamplingLevelsLabel.Text = "Downsampling levels:";
             // 
             // CompareMethodBox
             // 
@@ -236,14 +236,14 @@ namespace IxriVia.ImageProcessing.Forms
             this.CompareMethodBox.Size = new System.Drawing.Size(112, 21);
             this.CompareMethodBox.TabIndex = 2;
             // 
-            // label1
+            // compareMethodLabel
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(12, 75);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(90, 13);
-            this.label1.TabIndex = 12;
-            this.label1.Text = "Compare method:";
+            this.compareMethodLabel.AutoSize = true;
+            this.compareMethodLabel.Location = new System.Drawing.Point(12, 75);
+            this.compareMethodLabel.Name = "compareMethodLabel";
+            this.compareMethodLabel.Size = new System.Drawing.Size(90, 13);
+            this.compareMethodLabel.TabIndex = 12;
+            this.compareMethodLabel.Text = "Compare method:";
             // 
             // GPULabel
             // 
@@ -266,11 +266,11 @@ namespace IxriVia.ImageProcessing.Forms
             this.ClientSize = new System.Drawing.Size(294, 173);
             this.Controls.Add(this.GPULabel);
             this.Controls.Add(this.CompareMethodBox);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.compareMethodLabel);
             this.Controls.Add(this.DownsamplingLevelsBox);
-            this.Controls.Add(this.label7);
+            this.Controls.Add(this.downsamplingLevelsLabel);
             this.Controls.Add(this.AllowedTransformationsBox);
-            this.Controls.Add(this.methodLabel);
+            this.Controls.Add(this.allowedTransformationsLabel);
             this.Controls.Add(this.AutoCropBox);
             this.Controls.Add(this.cancelButton);
             this.Controls.Add(this.okButton);
