@@ -17,12 +17,12 @@ namespace IxriVia.ImageProcessing.Forms
     {
         private readonly ColorToneAdjustOperation _op = new ColorToneAdjustOperation();
         /// <summary>
-        /// Field initializers run in declaration order, so _h, _s and _i take successive values.
-        /// This happens before the base constructor runs.
+        /// Field initializers run in declaration order, so _hueParam, _saturationParam and
+        /// _intensityParam take successive values. This happens before the base constructor runs.
         /// </summary>
-        private readonly int _h = FirstParamValue;
-        private readonly int _s = NextParamValue;
-        private readonly int _i = NextParamValue;
+        private readonly int _hueParam = FirstParamValue;
+        private readonly int _saturationParam = NextParamValue;
+        private readonly int _intensityParam = NextParamValue;
 
         /// <summary>
         /// -1 means no tone is loaded yet. Because of it, the setter's change check lets ActiveTone
@@ -51,14 +51,14 @@ namespace IxriVia.ImageProcessing.Forms
                     // This must be set before the Params writes below. Those writes fire
                     // ValueChanged handlers, which store into ToneAdjustments[_activeTone].
                     _activeTone = value;
-                    Params[_h].Value = _op.ToneAdjustments[_activeTone].AdjustHue;
-                    Params[_s].Value = _op.ToneAdjustments[_activeTone].AdjustSaturation;
-                    Params[_i].Value = _op.ToneAdjustments[_activeTone].AdjustIntensity;
+                    Params[_hueParam].Value = _op.ToneAdjustments[_activeTone].AdjustHue;
+                    Params[_saturationParam].Value = _op.ToneAdjustments[_activeTone].AdjustSaturation;
+                    Params[_intensityParam].Value = _op.ToneAdjustments[_activeTone].AdjustIntensity;
                     float r, g, b;
                     // The label background shows the tone's base hue at mid saturation and
                     // intensity. Components in 0..1 are scaled to 0..255.
                     ColorTransformHSI2RGB(_op.ToneAdjustments[_activeTone].ToneHue, 0.5f, 0.5f, out r, out g, out b);
-                    Params[_h].Label.BackColor = Color.FromArgb((byte)(r * 255), (byte)(g * 255), (byte)(b * 255));
+                    Params[_hueParam].Label.BackColor = Color.FromArgb((byte)(r * 255), (byte)(g * 255), (byte)(b * 255));
                     // The panel raises ActiveToneChanged, which sets this property again. The
                     // equality check ends that round trip.
                     _colorPanel.ActiveTone = _activeTone;
@@ -313,56 +313,56 @@ namespace IxriVia.ImageProcessing.Forms
             // Single-plane images are rejected before any controls are set up.
             if (imageChild.ChildBitmap.PlaneCount == 1) throw new Exception("Only color images supported");
             Text = "Color tone adjustment";
-            Params[_h].Label.Text = "Hue:";
-            Params[_h].Label.Click += (s, e) => {
+            Params[_hueParam].Label.Text = "Hue:";
+            Params[_hueParam].Label.Click += (s, e) => {
                 // Clicking the Hue label cycles through the tones and wraps back to the first.
                 ActiveTone = (ActiveTone + 1) % _op.ToneAdjustments.Length;
             };
-            Params[_h].Label.Cursor = Cursors.Hand;
+            Params[_hueParam].Label.Cursor = Cursors.Hand;
             // This range matches the -0.5..0.5 wrap applied when dragging on the wheel.
-            Params[_h].Min = -0.5f;
-            Params[_h].Max = 0.5f;
-            Params[_h].TrackBarStep = 0.05f;
-            Params[_h].Format = "0.00";
-            Params[_h].ValueChanged += () =>
+            Params[_hueParam].Min = -0.5f;
+            Params[_hueParam].Max = 0.5f;
+            Params[_hueParam].TrackBarStep = 0.05f;
+            Params[_hueParam].Format = "0.00";
+            Params[_hueParam].ValueChanged += () =>
             {
-                _op.ToneAdjustments[_activeTone].AdjustHue = Params[_h].Value;
+                _op.ToneAdjustments[_activeTone].AdjustHue = Params[_hueParam].Value;
                 _colorPanel.Invalidate();
             };
-            Params[_s].Label.Text = "Saturation:";
-            Params[_s].Min = 0;
-            Params[_s].Max = 10;
-            Params[_s].TrackBarMax = 2;
-            Params[_s].TrackBarStep = 0.2f;
-            Params[_s].Format = "0.00";
-            Params[_s].ValueChanged += () =>
+            Params[_saturationParam].Label.Text = "Saturation:";
+            Params[_saturationParam].Min = 0;
+            Params[_saturationParam].Max = 10;
+            Params[_saturationParam].TrackBarMax = 2;
+            Params[_saturationParam].TrackBarStep = 0.2f;
+            Params[_saturationParam].Format = "0.00";
+            Params[_saturationParam].ValueChanged += () =>
             {
-                _op.ToneAdjustments[_activeTone].AdjustSaturation = Params[_s].Value;
+                _op.ToneAdjustments[_activeTone].AdjustSaturation = Params[_saturationParam].Value;
                 _colorPanel.Invalidate();
             };
-            Params[_i].Label.Text = "Intensity:";
-            Params[_i].Min = 0;
-            Params[_i].Max = 10;
-            Params[_i].TrackBarMax = 2;
-            Params[_i].TrackBarStep = 0.2f;
-            Params[_i].Format = "0.00";
-            Params[_i].ValueChanged += () =>
+            Params[_intensityParam].Label.Text = "Intensity:";
+            Params[_intensityParam].Min = 0;
+            Params[_intensityParam].Max = 10;
+            Params[_intensityParam].TrackBarMax = 2;
+            Params[_intensityParam].TrackBarStep = 0.2f;
+            Params[_intensityParam].Format = "0.00";
+            Params[_intensityParam].ValueChanged += () =>
             {
-                _op.ToneAdjustments[_activeTone].AdjustIntensity = Params[_i].Value;
+                _op.ToneAdjustments[_activeTone].AdjustIntensity = Params[_intensityParam].Value;
                 _colorPanel.Invalidate();
             };
 
             _colorPanel = new ColorPanel();
-            _colorPanel.Width = Params[_h].TrackBar.Width;
+            _colorPanel.Width = Params[_hueParam].TrackBar.Width;
             _colorPanel.Height = _colorPanel.Width;
             _colorPanel.ToneAdjustments = _op.ToneAdjustments;
             // After a drag, the sliders take the tone's values and a preview update is scheduled.
             // The drag also switches the dropper off.
             _colorPanel.AdjustmentsChanged += () =>
             {
-                Params[_h].Value = _op.ToneAdjustments[_activeTone].AdjustHue;
-                Params[_s].Value = _op.ToneAdjustments[_activeTone].AdjustSaturation;
-                Params[_i].Value = _op.ToneAdjustments[_activeTone].AdjustIntensity;
+                Params[_hueParam].Value = _op.ToneAdjustments[_activeTone].AdjustHue;
+                Params[_saturationParam].Value = _op.ToneAdjustments[_activeTone].AdjustSaturation;
+                Params[_intensityParam].Value = _op.ToneAdjustments[_activeTone].AdjustIntensity;
                 StartUpdateTimer();
                 DisableDropper();
             };
@@ -376,8 +376,8 @@ namespace IxriVia.ImageProcessing.Forms
             // The button is placed in the panel's container, so AddControl must have run first.
             _dropperBtn.Parent = _colorPanel.Parent;
             _dropperBtn.Top = _colorPanel.Top;
-            _dropperBtn.Left = Params[_h].ValueBox.Left;
-            _dropperBtn.Width = Params[_h].ValueBox.Width;
+            _dropperBtn.Left = Params[_hueParam].ValueBox.Left;
+            _dropperBtn.Width = Params[_hueParam].ValueBox.Width;
             _dropperBtn.BringToFront();
             _dropperBtn.Click += HandleDropperBtnClick;
 
@@ -413,9 +413,10 @@ namespace IxriVia.ImageProcessing.Forms
         protected override void SetParameters(List<float> values)
         {
             base.SetParameters(values);
-            // The tone values start right after the _i slot. For example, with _i = 2 and 4 tones,
-            // at least 16 values are needed. Shorter lists leave the tones unchanged.
-            var i = _i + 1;
+            // The tone values start right after the _intensityParam slot. For example, with
+            // _intensityParam = 2 and 4 tones, at least 16 values are needed. Shorter lists leave the
+            // tones unchanged.
+            var i = _intensityParam + 1;
             if (values.Count >= i + _op.ToneAdjustments.Length * 3 + 1)
             {
                 for (int j = 0; j < _op.ToneAdjustments.Length; j++)
