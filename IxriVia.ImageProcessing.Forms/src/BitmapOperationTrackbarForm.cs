@@ -473,22 +473,22 @@ namespace IxriVia.ImageProcessing.Forms
             var idx = _tabControl.TabPages.IndexOf(tabPage);
             if (_comboBoxes == null)
                 _comboBoxes = new List<ComboBox>();
-            var r = new Label();
-            r.Parent = tabPage;
-            r.Top = TabPageBottom(idx);
-            r.Left = _label0.Left;
-            r.AutoSize = true;
-            r.Text = text;
-            r.BringToFront();
+            var label = new Label();
+            label.Parent = tabPage;
+            label.Top = TabPageBottom(idx);
+            label.Left = _label0.Left;
+            label.AutoSize = true;
+            label.Text = text;
+            label.BringToFront();
             var c = new ComboBox();
             c.Parent = tabPage;
-            c.Top = r.Top;
+            c.Top = label.Top;
             c.Width = _valueBox0.Width * 3;
             c.Left = _valueBox0.Right - c.Width;
             c.DropDownStyle = ComboBoxStyle.DropDownList;
             c.SelectedIndexChanged += StartUpdateTimer;
             c.BringToFront();
-            c.Tag = r;
+            c.Tag = label;
             _comboBoxes.Add(c);
             _lastControl[idx] = c;
             return c;
@@ -731,10 +731,10 @@ namespace IxriVia.ImageProcessing.Forms
             pb.Parent = this;
             pb.Maximum = 100;
             pb.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            BitmapOperationForm.ProgressCallback += new Action<float>(c =>
+            BitmapOperationForm.ProgressCallback += new Action<float>(progress =>
             {
-                pb.Value = c.Round();
-                if (c >= 100)
+                pb.Value = progress.Round();
+                if (progress >= 100)
                 {
                     if (_hideProgressBarTask == null)
                         _hideProgressBarTask = new TaskFactory().StartNew(() =>
@@ -767,11 +767,11 @@ namespace IxriVia.ImageProcessing.Forms
 
             FormBorderStyle = FormBorderStyle.Sizable;
             MouseWheel += _previewPanel.HandleParentMouseWheel;
-            LayoutEventHandler x = null;
-            x = (s, e) =>
+            LayoutEventHandler firstLayoutHandler = null;
+            firstLayoutHandler = (s, e) =>
             {
                 Layout -= HandleLayout;
-                Layout -= x;
+                Layout -= firstLayoutHandler;
                 if (_firstShow)
                 {
                     _firstShow = false;
@@ -781,7 +781,7 @@ namespace IxriVia.ImageProcessing.Forms
                 _previewPanel.ChildBitmap = ImageChild.ChildBitmap;
                 _previewPanel.AutoZoom();
             };
-            Layout += x;
+            Layout += firstLayoutHandler;
         }
     }
 }
