@@ -128,7 +128,7 @@ namespace IxriVia.ImageProcessing.Forms
             // has set it.
             this._bitmap = imageChild.ChildBitmap;
             // Fills the {0} placeholder with width/height. For example, 640x480 gives about 1.333.
-            this._lockRationBox.Text = string.Format(this._lockRationBox.Text, (float)this._bitmap.Width / (float)this._bitmap.Height);
+            this._lockRatioBox.Text = string.Format(this._lockRatioBox.Text, (float)this._bitmap.Width / (float)this._bitmap.Height);
             // Keeps the TextChanged handlers from recomputing the other boxes while the start
             // values are filled in.
             this._updating = true;
@@ -142,7 +142,7 @@ namespace IxriVia.ImageProcessing.Forms
             // Setting the method first lets its handler uncheck the lock for Stretch selection.
             // The next line then restores the remembered lock state.
             this._methodBox.SelectedIndex = Math.Max(0, _methodIndex);
-            this._lockRationBox.Checked = _lockRatio;
+            this._lockRatioBox.Checked = _lockRatio;
             this._updating = false;
             return this.ShowDialog() == DialogResult.OK;
         }
@@ -177,7 +177,7 @@ namespace IxriVia.ImageProcessing.Forms
                     textBox.ForeColor = Color.Black;
                     // One decimal place. For example, 320 pixels of 640 gives "50.0".
                     this._widthPctBox.Text = string.Format("{0:F1}", 100f * (float)widthPixels / (float)this._bitmap.Width);
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         this._heightPctBox.Text = this._widthPctBox.Text;
                         // The height comes from the source ratio, not from the rounded percent.
@@ -208,7 +208,7 @@ namespace IxriVia.ImageProcessing.Forms
                 {
                     textBox.ForeColor = Color.Black;
                     this._heightPctBox.Text = string.Format("{0:F1}", 100f * (float)heightPixels / (float)this._bitmap.Height);
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         this._widthPctBox.Text = this._heightPctBox.Text;
                         this._widthPixelsBox.Text = Math.Max(1, IntMath.Round((float)heightPixels / (float)this._bitmap.Height * this._bitmap.Width)).ToString();
@@ -241,7 +241,7 @@ namespace IxriVia.ImageProcessing.Forms
                     {
                         this._widthPixelsBox.Text = Math.Max(1, IntMath.Round((widthPct / 100) * this._bitmap.Width)).ToString();
                     }
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         // The same text is copied, so both percents stay identical while the ratio
                         // is locked.
@@ -274,7 +274,7 @@ namespace IxriVia.ImageProcessing.Forms
                 {
                     textBox.ForeColor = Color.Black;
                     this._heightPixelsBox.Text = Math.Max(1, IntMath.Round((heightPct / 100) * this._bitmap.Height)).ToString();
-                    if (this._lockRationBox.Checked)
+                    if (this._lockRatioBox.Checked)
                     {
                         this._widthPctBox.Text = this._heightPctBox.Text;
                         this._widthPixelsBox.Text = Math.Max(1, IntMath.Round((heightPct / 100) * this._bitmap.Width)).ToString();
@@ -314,7 +314,7 @@ namespace IxriVia.ImageProcessing.Forms
             {
                 // Stretch selection needs independent width and height. Unchecking does not
                 // recompute the boxes, because the check box has no handler.
-                this._lockRationBox.Checked = false;
+                this._lockRatioBox.Checked = false;
             }
         }
         private void HandleOkButtonClick(object sender, EventArgs e)
@@ -334,7 +334,7 @@ namespace IxriVia.ImageProcessing.Forms
                 // remembered settings are not updated.
                 if (w != this._bitmap.Width || h != this._bitmap.Height)
                 {
-                    _lockRatio = this._lockRationBox.Checked;
+                    _lockRatio = this._lockRatioBox.Checked;
                     _methodIndex = this._methodBox.SelectedIndex;
                     // Builds a new operation on each click, with parameters taken from the
                     // controls at this moment.
@@ -383,17 +383,17 @@ namespace IxriVia.ImageProcessing.Forms
         {
             this._okButton = new System.Windows.Forms.Button();
             this._cancelButton = new System.Windows.Forms.Button();
-            this._label1 = new System.Windows.Forms.Label();
+            this._widthLabel = new System.Windows.Forms.Label();
             this._widthPixelsBox = new System.Windows.Forms.TextBox();
-            this._label2 = new System.Windows.Forms.Label();
+            this._heightPctLabel = new System.Windows.Forms.Label();
             this._widthPctBox = new System.Windows.Forms.TextBox();
-            this._label3 = new System.Windows.Forms.Label();
-            this._label4 = new System.Windows.Forms.Label();
+            this._widthPixelsLabel = new System.Windows.Forms.Label();
+            this._heightLabel = new System.Windows.Forms.Label();
             this._heightPixelsBox = new System.Windows.Forms.TextBox();
-            this._label5 = new System.Windows.Forms.Label();
+            this._heightPixelsLabel = new System.Windows.Forms.Label();
             this._heightPctBox = new System.Windows.Forms.TextBox();
-            this._lockRationBox = new System.Windows.Forms.CheckBox();
-            this._label6 = new System.Windows.Forms.Label();
+            this._lockRatioBox = new System.Windows.Forms.CheckBox();
+            this._widthPctLabel = new System.Windows.Forms.Label();
             this._methodLabel = new System.Windows.Forms.Label();
             this._methodBox = new System.Windows.Forms.ComboBox();
             this._edgeSharpenBox = new System.Windows.Forms.TextBox();
@@ -422,14 +422,14 @@ namespace IxriVia.ImageProcessing.Forms
             this._cancelButton.Text = "Cancel";
             this._cancelButton.UseVisualStyleBackColor = true;
             // 
-            // _label1
+            // _widthLabel
             // 
-            this._label1.AutoSize = true;
-            this._label1.Location = new System.Drawing.Point(12, 18);
-            this._label1.Name = "_label1";
-            this._label1.Size = new System.Drawing.Size(38, 13);
-            this._label1.TabIndex = 2;
-            this._label1.Text = "Width:";
+            this._widthLabel.AutoSize = true;
+            this._widthLabel.Location = new System.Drawing.Point(12, 18);
+            this._widthLabel.Name = "_widthLabel";
+            this._widthLabel.Size = new System.Drawing.Size(38, 13);
+            this._widthLabel.TabIndex = 2;
+            this._widthLabel.Text = "Width:";
             // 
             // _widthPixelsBox
             // 
@@ -440,14 +440,14 @@ namespace IxriVia.ImageProcessing.Forms
             this._widthPixelsBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._widthPixelsBox.TextChanged += new System.EventHandler(this.HandleWidthPixelsBoxTextChanged);
             // 
-            // _label2
+            // _heightPctLabel
             // 
-            this._label2.AutoSize = true;
-            this._label2.Location = new System.Drawing.Point(232, 44);
-            this._label2.Name = "_label2";
-            this._label2.Size = new System.Drawing.Size(15, 13);
-            this._label2.TabIndex = 2;
-            this._label2.Text = "%";
+            this._heightPctLabel.AutoSize = true;
+            this._heightPctLabel.Location = new System.Drawing.Point(232, 44);
+            this._heightPctLabel.Name = "_heightPctLabel";
+            this._heightPctLabel.Size = new System.Drawing.Size(15, 13);
+            this._heightPctLabel.TabIndex = 2;
+            this._heightPctLabel.Text = "%";
             // 
             // _widthPctBox
             // 
@@ -459,23 +459,23 @@ namespace IxriVia.ImageProcessing.Forms
             this._widthPctBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._widthPctBox.TextChanged += new System.EventHandler(this.HandleWidthPctBoxTextChanged);
             // 
-            // _label3
+            // _widthPixelsLabel
             // 
-            this._label3.AutoSize = true;
-            this._label3.Location = new System.Drawing.Point(132, 18);
-            this._label3.Name = "_label3";
-            this._label3.Size = new System.Drawing.Size(33, 13);
-            this._label3.TabIndex = 2;
-            this._label3.Text = "pixels";
+            this._widthPixelsLabel.AutoSize = true;
+            this._widthPixelsLabel.Location = new System.Drawing.Point(132, 18);
+            this._widthPixelsLabel.Name = "_widthPixelsLabel";
+            this._widthPixelsLabel.Size = new System.Drawing.Size(33, 13);
+            this._widthPixelsLabel.TabIndex = 2;
+            this._widthPixelsLabel.Text = "pixels";
             // 
-            // _label4
+            // _heightLabel
             // 
-            this._label4.AutoSize = true;
-            this._label4.Location = new System.Drawing.Point(12, 44);
-            this._label4.Name = "_label4";
-            this._label4.Size = new System.Drawing.Size(41, 13);
-            this._label4.TabIndex = 2;
-            this._label4.Text = "Height:";
+            this._heightLabel.AutoSize = true;
+            this._heightLabel.Location = new System.Drawing.Point(12, 44);
+            this._heightLabel.Name = "_heightLabel";
+            this._heightLabel.Size = new System.Drawing.Size(41, 13);
+            this._heightLabel.TabIndex = 2;
+            this._heightLabel.Text = "Height:";
             // 
             // _heightPixelsBox
             // 
@@ -486,14 +486,14 @@ namespace IxriVia.ImageProcessing.Forms
             this._heightPixelsBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._heightPixelsBox.TextChanged += new System.EventHandler(this.HandleHeightPixelsBoxTextChanged);
             // 
-            // _label5
+            // _heightPixelsLabel
             // 
-            this._label5.AutoSize = true;
-            this._label5.Location = new System.Drawing.Point(132, 44);
-            this._label5.Name = "_label5";
-            this._label5.Size = new System.Drawing.Size(33, 13);
-            this._label5.TabIndex = 2;
-            this._label5.Text = "pixels";
+            this._heightPixelsLabel.AutoSize = true;
+            this._heightPixelsLabel.Location = new System.Drawing.Point(132, 44);
+            this._heightPixelsLabel.Name = "_heightPixelsLabel";
+            this._heightPixelsLabel.Size = new System.Drawing.Size(33, 13);
+            this._heightPixelsLabel.TabIndex = 2;
+            this._heightPixelsLabel.Text = "pixels";
             // 
             // _heightPctBox
             // 
@@ -505,26 +505,26 @@ namespace IxriVia.ImageProcessing.Forms
             this._heightPctBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Right;
             this._heightPctBox.TextChanged += new System.EventHandler(this.HandleHeightPctBoxTextChanged);
             // 
-            // _lockRationBox
+            // _lockRatioBox
             // 
-            this._lockRationBox.AutoSize = true;
-            this._lockRationBox.Checked = true;
-            this._lockRationBox.CheckState = System.Windows.Forms.CheckState.Checked;
-            this._lockRationBox.Location = new System.Drawing.Point(12, 67);
-            this._lockRationBox.Name = "_lockRationBox";
-            this._lockRationBox.Size = new System.Drawing.Size(161, 17);
-            this._lockRationBox.TabIndex = 4;
-            this._lockRationBox.Text = "Lock width/height ratio r={0}";
-            this._lockRationBox.UseVisualStyleBackColor = true;
+            this._lockRatioBox.AutoSize = true;
+            this._lockRatioBox.Checked = true;
+            this._lockRatioBox.CheckState = System.Windows.Forms.CheckState.Checked;
+            this._lockRatioBox.Location = new System.Drawing.Point(12, 67);
+            this._lockRatioBox.Name = "_lockRatioBox";
+            this._lockRatioBox.Size = new System.Drawing.Size(161, 17);
+            this._lockRatioBox.TabIndex = 4;
+            this._lockRatioBox.Text = "Lock width/height ratio r={0}";
+            this._lockRatioBox.UseVisualStyleBackColor = true;
             // 
-            // _label6
+            // _widthPctLabel
             // 
-            this._label6.AutoSize = true;
-            this._label6.Location = new System.Drawing.Point(232, 18);
-            this._label6.Name = "_label6";
-            this._label6.Size = new System.Drawing.Size(15, 13);
-            this._label6.TabIndex = 2;
-            this._label6.Text = "%";
+            this._widthPctLabel.AutoSize = true;
+            this._widthPctLabel.Location = new System.Drawing.Point(232, 18);
+            this._widthPctLabel.Name = "_widthPctLabel";
+            this._widthPctLabel.Size = new System.Drawing.Size(15, 13);
+            this._widthPctLabel.TabIndex = 2;
+            this._widthPctLabel.Text = "%";
             // 
             // _methodLabel
             // 
@@ -574,17 +574,17 @@ namespace IxriVia.ImageProcessing.Forms
             this.Controls.Add(this._edgeSharpenLabel);
             this.Controls.Add(this._methodBox);
             this.Controls.Add(this._methodLabel);
-            this.Controls.Add(this._lockRationBox);
+            this.Controls.Add(this._lockRatioBox);
             this.Controls.Add(this._heightPctBox);
             this.Controls.Add(this._widthPctBox);
-            this.Controls.Add(this._label5);
-            this.Controls.Add(this._label3);
-            this.Controls.Add(this._label6);
-            this.Controls.Add(this._label2);
+            this.Controls.Add(this._heightPixelsLabel);
+            this.Controls.Add(this._widthPixelsLabel);
+            this.Controls.Add(this._widthPctLabel);
+            this.Controls.Add(this._heightPctLabel);
             this.Controls.Add(this._heightPixelsBox);
-            this.Controls.Add(this._label4);
+            this.Controls.Add(this._heightLabel);
             this.Controls.Add(this._widthPixelsBox);
-            this.Controls.Add(this._label1);
+            this.Controls.Add(this._widthLabel);
             this.Controls.Add(this._cancelButton);
             this.Controls.Add(this._okButton);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
@@ -625,20 +625,20 @@ namespace IxriVia.ImageProcessing.Forms
 
         private Button _okButton;
         private Button _cancelButton;
-        private Label _label1;
+        private Label _widthLabel;
         private TextBox _widthPixelsBox;
-        private Label _label2;
+        private Label _heightPctLabel;
         private TextBox _widthPctBox;
-        private Label _label3;
-        private Label _label4;
+        private Label _widthPixelsLabel;
+        private Label _heightLabel;
         private TextBox _heightPixelsBox;
-        private Label _label5;
+        private Label _heightPixelsLabel;
         private TextBox _heightPctBox;
-        private Label _label6;
+        private Label _widthPctLabel;
         protected Label _methodLabel;
         protected ComboBox _methodBox;
         protected TextBox _edgeSharpenBox;
         protected Label _edgeSharpenLabel;
-        protected CheckBox _lockRationBox;
+        protected CheckBox _lockRatioBox;
     }
 }
