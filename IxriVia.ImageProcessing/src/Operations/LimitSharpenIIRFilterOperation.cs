@@ -20,17 +20,17 @@ namespace IxriVia.ImageProcessing.Operations {
                 maxPlane = new BitmapPlane(srcPlane);
                 IIRMinMaxOperation.MaxFilter(maxPlane, MinMaxFilterSize);
             }, () => {
-                var icp = new IIRHighpassOperation();
-                icp.Scale = FilterStrength;
-                icp.FilterSize = SharpenFilterSize;
+                var highpass = new IIRHighpassOperation();
+                highpass.Scale = FilterStrength;
+                highpass.FilterSize = SharpenFilterSize;
                 highpassPlane = new BitmapPlane(srcPlane);
-                icp.Apply(highpassPlane);
+                highpass.Apply(highpassPlane);
             });
 
             dstPlane.New(srcPlane.Width, srcPlane.Height);
             Parallel.For(0, dstPlane.Height, y => {
                 fixed (float* srcRowPtr = &srcPlane.Elements[y, 0])
-                fixed (float* dststRowPtr = &dstPlane.Elements[y, 0])
+                fixed (float* dstRowPtr = &dstPlane.Elements[y, 0])
                 fixed (float* minRowPtr = &minPlane.Elements[y, 0])
                 fixed (float* maxRowPtr = &maxPlane.Elements[y, 0])
                 fixed (float* highpassRowPtr = &highpassPlane.Elements[y, 0]) {
@@ -38,7 +38,7 @@ namespace IxriVia.ImageProcessing.Operations {
                     // and maximum. Overshoot at edges stops at the surrounding extremes instead of
                     // forming halos.
                     for (int x = 0; x < dstPlane.Width; x++)
-                        dststRowPtr[x] = RealMath.EnsureRange(srcRowPtr[x] + highpassRowPtr[x], minRowPtr[x], maxRowPtr[x]);
+                        dstRowPtr[x] = RealMath.EnsureRange(srcRowPtr[x] + highpassRowPtr[x], minRowPtr[x], maxRowPtr[x]);
                 }
             });
         }
