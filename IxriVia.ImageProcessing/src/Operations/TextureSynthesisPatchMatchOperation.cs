@@ -26,8 +26,8 @@ namespace IxriVia.ImageProcessing.Operations
     private PatchMatch[] _holes;
     private LinearBitmap32 _candidates;
 
-    private const int EdgeCanditate = -2;
-    private const int ValidCanditate = -1;
+    private const int EdgeCandidate = -2;
+    private const int ValidCandidate = -1;
 
     /// <summary>
     /// Fills the non-zero pixels of Mask in DstBitmap. Works coarse to fine: the smallest level is
@@ -165,7 +165,7 @@ namespace IxriVia.ImageProcessing.Operations
     /// </summary>
     private void TryCandidate(int holeIndex, int cx, int cy)
     {
-      if (_candidates[cx, cy] != ValidCanditate) return;
+      if (_candidates[cx, cy] != ValidCandidate) return;
       if (cx == _holes[holeIndex].CandidateX && cy == _holes[holeIndex].CandidateY) return;
 
       var d = PatchDist(_holes[holeIndex].X, _holes[holeIndex].Y, cx, cy, _holes[holeIndex].CandidateDist);
@@ -281,7 +281,7 @@ namespace IxriVia.ImageProcessing.Operations
     private void CreateCandidateMap()
     {
       _candidates = new LinearBitmap32(_workMask.Width, _workMask.Height);
-      _candidates.Fill(EdgeCanditate);
+      _candidates.Fill(EdgeCandidate);
       int candidateCount = 0;
       // avoid overflow when sampling, so exclude half patch size from the edge
       Parallel.For(_halfPatchSize, _candidates.Height - _halfPatchSize, y =>
@@ -294,7 +294,7 @@ namespace IxriVia.ImageProcessing.Operations
               if (_workMask[x + xx, y + yy] != 0)
                 isValid = false;
           if (!isValid) continue;
-          _candidates[x, y] = ValidCanditate;
+          _candidates[x, y] = ValidCandidate;
           candidateCount++;
         }
       });
@@ -353,7 +353,7 @@ namespace IxriVia.ImageProcessing.Operations
         {
           x = rnd.Next(_workMask.Width);
           y = rnd.Next(_workMask.Height);
-        } while (_candidates[x, y] != ValidCanditate);
+        } while (_candidates[x, y] != ValidCandidate);
 
         _holes[i].CandidateX = x;
         _holes[i].CandidateY = y;
