@@ -37,21 +37,21 @@ namespace IxriVia.ImageProcessing.Operations
 
         public float SmoothStatWeight = 10;
         public float EdgeStatWeight = 10;
-        private float _chrominanceMultiplyer = 1;
+        private float _chrominanceMultiplier = 1;
 
-        public float ChrominanceMultiplyer
+        public float ChrominanceMultiplier
         {
             get
             {
-                return _chrominanceMultiplyer;
+                return _chrominanceMultiplier;
             }
             set
             {
                 // Invalidates only when the value crosses 1, because that is what switches the
                 // YCbCr conversion, and so the planes that _smoothStat describes.
-                if ((_chrominanceMultiplyer == 1) != (value == 1))
+                if ((_chrominanceMultiplier == 1) != (value == 1))
                     SourceChanged();
-                _chrominanceMultiplyer = value;
+                _chrominanceMultiplier = value;
             }
         }
 
@@ -101,7 +101,7 @@ namespace IxriVia.ImageProcessing.Operations
             ColorSpaceConversionOperation reconvert = null;
             // Chrominance weighting needs separate luma and chroma planes, so RGB is converted to
             // YCbCr here and converted back at the end.
-            if (ChrominanceMultiplyer != 1 && DstBitmap.PlaneCount == 3)
+            if (ChrominanceMultiplier != 1 && DstBitmap.PlaneCount == 3)
             {
                 reconvert = new ColorSpaceConversionOperation();
                 reconvert.Trans = ColorSpaceConversionOperation.YCbCrTransform;
@@ -158,14 +158,14 @@ namespace IxriVia.ImageProcessing.Operations
             dstPlane.New(srcPlane.Width, srcPlane.Height, Pool);
             // Plane 0 is luma when converted, so only the other planes are scaled by the
             // chrominance multiplier.
-            WeightedSmoothFilterPlaneExternal(srcPlane, dstPlane, _smoothStat[planeIndex], planeIndex == 0 ? 1 : _chrominanceMultiplyer);
+            WeightedSmoothFilterPlaneExternal(srcPlane, dstPlane, _smoothStat[planeIndex], planeIndex == 0 ? 1 : _chrominanceMultiplier);
         }
 
         /// <summary>
         /// Each weight combines a spatial Gaussian term with local smoothness and gradient terms;
         /// the output blends the weighted mean back towards the source by FilterWeight.
         /// </summary>
-        private void WeightedSmoothFilterPlane(BitmapPlane srcPlane, BitmapPlane dstPlane, BitmapPlane smoothPlane, float weightMultiplyer)
+        private void WeightedSmoothFilterPlane(BitmapPlane srcPlane, BitmapPlane dstPlane, BitmapPlane smoothPlane, float weightMultiplier)
         {
             var localStats = new PlanarBitmap(3, 1);
             localStats[0] = Pool == null ? new BitmapPlane(smoothPlane) : Pool.Clone(smoothPlane);
@@ -174,7 +174,7 @@ namespace IxriVia.ImageProcessing.Operations
             fir.DstBitmap = new PlanarBitmap(2.2f);
             // A centred difference kernel; the transpose that follows gives the vertical gradient.
             fir.Kernel = new MatrixFloat(new float[,] {
-                { -EdgeStatWeight * weightMultiplyer, 0, EdgeStatWeight * weightMultiplyer }
+                { -EdgeStatWeight * weightMultiplier, 0, EdgeStatWeight * weightMultiplier }
             });
             fir.Apply();
             localStats[1] = fir.DstBitmap[0];
@@ -182,15 +182,15 @@ namespace IxriVia.ImageProcessing.Operations
             fir.Kernel.Transpose();
             fir.Apply();
             localStats[2] = fir.DstBitmap[0];
-            localStats[0].Mult(SmoothStatWeight * weightMultiplyer);
+            localStats[0].Mult(SmoothStatWeight * weightMultiplier);
             var halfSizeX = _kernel.NCols / 2;
             var halfSizeY = _kernel.NRows / 2;
             Parallel.For(0, srcPlane.Height, y =>
             {
                 for (int x = 0; x < srcPlane.Width; x++)
                 {
-                    var sum1 = 0f;
-                    var sum2 = 0f;
+                    var weightSum = 0f;
+                    var weightedValueSum = 0f;
                     for (int i = -halfSizeY; i <= halfSizeY; i++)
                     {
                         // Clamping to the edges repeats the border pixels for neighbours that fall
@@ -203,13 +203,13 @@ namespace IxriVia.ImageProcessing.Operations
                             (localStats[0][xj, yi] +
                             localStats[1][xj, yi] * (srcPlane[x, y] - srcPlane[xj, yi]) +
                             localStats[2][xj, yi] * (srcPlane[x, y] - srcPlane[xj, yi]));
-                            sum1 += weight;
-                            sum2 += weight * srcPlane[xj, yi];
+                            weightSum += weight;
+                            weightedValueSum += weight * srcPlane[xj, yi];
                         }
                     }
-                    // If every weight is zero, sum1 is zero and the division produces NaN or
+                    // If every weight is zero, weightSum is zero and the division produces NaN or
                     // infinity.
-                    dstPlane[x, y] = RealMath.Interpolate(srcPlane[x, y], sum2 / sum1, FilterWeight);
+                    dstPlane[x, y] = RealMath.Interpolate(srcPlane[x, y], weightedValueSum / weightSum, FilterWeight);
                 }
             });
             if (Pool != null)
@@ -220,21 +220,21 @@ namespace IxriVia.ImageProcessing.Operations
         /// Runs the native LocalStatsDenoisingFilterCore, or WeightedSmoothFilterPlane when it
         /// cannot run (no library, no device: ExternalOpError says why).
         /// </summary>
-        private unsafe void WeightedSmoothFilterPlaneExternal(BitmapPlane srcPlane, BitmapPlane dstPlane, BitmapPlane smoothPlane, float weightMultiplyer)
+        private unsafe void WeightedSmoothFilterPlaneExternal(BitmapPlane srcPlane, BitmapPlane dstPlane, BitmapPlane smoothPlane, float weightMultiplier)
         {
             if (AMP.Status != AMPStatus.Disabled)
                 try
                 {
                     fixed (float* src = &srcPlane.Elements[0, 0], dst = &dstPlane.Elements[0, 0], localStats0 = &smoothPlane.Elements[0, 0], kernel = &_kernel.Elements[0, 0])
                         AMPNotSupported.ThrowIfFailed(LocalStatsDenoisingFilterCore(src, dst, localStats0, kernel, srcPlane.Width, srcPlane.Height, _kernel.NRows,
-                            SmoothStatWeight * weightMultiplyer, EdgeStatWeight * weightMultiplyer, FilterWeight));
+                            SmoothStatWeight * weightMultiplier, EdgeStatWeight * weightMultiplier, FilterWeight));
                     return;
                 }
                 catch (Exception ex) when (AMP.IsExternalFailure(ex))
                 {
                     ExternalOpError = AMP.ExternalFailed(ex);
                 }
-            WeightedSmoothFilterPlane(srcPlane, dstPlane, smoothPlane, weightMultiplyer);
+            WeightedSmoothFilterPlane(srcPlane, dstPlane, smoothPlane, weightMultiplier);
         }
     }
 }
