@@ -16,8 +16,8 @@ namespace IxriVia.ImageProcessing.Operations
 
         public unsafe override void Apply()
         {
-            var ipBitmap = GetSource();
-            var grayPlane = ipBitmap.ToGrayscalePlane(false, Pool);
+            var srcBitmap = GetSource();
+            var grayPlane = srcBitmap.ToGrayscalePlane(false, Pool);
             // Two smoothings of the same gray plane are made; their difference is a band-pass
             // detail signal that leaves out the finest noise.
             BitmapPlane highFreqLimited = Pool == null ? new BitmapPlane(grayPlane) : Pool.Clone(grayPlane);
@@ -28,21 +28,21 @@ namespace IxriVia.ImageProcessing.Operations
             var scale = FilterStrength * (1 + FilterSize) / (FilterSize * FilterSize);
             Parallel.For(0, grayPlane.Height, y =>
             {
-                fixed (float* p00 = &grayPlane.Elements[y, 0])
-                fixed (float* p0 = &highFreqLimited.Elements[y, 0])
+                fixed (float* grayRowPtr = &grayPlane.Elements[y, 0])
+                fixed (float* limitedRowPtr = &highFreqLimited.Elements[y, 0])
                     for (int x = 0; x < grayPlane.Width; x++)
-                        p00[x] = (p0[x] - p00[x]) * scale;
+                        grayRowPtr[x] = (limitedRowPtr[x] - grayRowPtr[x]) * scale;
             });
             if (highFreqLimited != grayPlane)
                 Pool?.Put(highFreqLimited);
             ApplyNoiseThreshold(grayPlane);
-            if (DstBitmap != ipBitmap)
+            if (DstBitmap != srcBitmap)
             {
                 // Allocates the destination from the pool before the copy; without a pool, Assign
                 // is relied on to size it.
                 if (Pool != null)
-                    DstBitmap.New(ipBitmap.Width, ipBitmap.Height, ipBitmap.PlaneCount, ipBitmap.Gamma, Pool);
-                DstBitmap.Assign(ipBitmap);
+                    DstBitmap.New(srcBitmap.Width, srcBitmap.Height, srcBitmap.PlaneCount, srcBitmap.Gamma, Pool);
+                DstBitmap.Assign(srcBitmap);
             }
             if (float.IsNaN(MinMaxLimitFilterSize))
             {
@@ -64,12 +64,12 @@ namespace IxriVia.ImageProcessing.Operations
                     IIRMinMaxOperation.MaxFilter(maxPlane, MinMaxLimitFilterSize);
                     Parallel.For(0, grayPlane.Height, y =>
                     {
-                        fixed (float* p00 = &DstBitmap[p].Elements[y, 0])
-                        fixed (float* p0 = &grayPlane.Elements[y, 0])
+                        fixed (float* dstRowPtr = &DstBitmap[p].Elements[y, 0])
+                        fixed (float* detailRowPtr = &grayPlane.Elements[y, 0])
                         fixed (float* pMin = &minPlane.Elements[y, 0])
                         fixed (float* pMax = &maxPlane.Elements[y, 0])
                             for (int x = 0; x < grayPlane.Width; x++)
-                                p00[x] = (p00[x] + p0[x]).EnsureRange(pMin[x] - MinMaxExtendValue, pMax[x] + MinMaxExtendValue);
+                                dstRowPtr[x] = (dstRowPtr[x] + detailRowPtr[x]).EnsureRange(pMin[x] - MinMaxExtendValue, pMax[x] + MinMaxExtendValue);
                     });
                     Pool?.Put(minPlane);
                     Pool?.Put(maxPlane);
