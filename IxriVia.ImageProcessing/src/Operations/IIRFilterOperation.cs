@@ -134,29 +134,29 @@ namespace IxriVia.ImageProcessing.Operations
             // For all rows...
             Parallel.For(0, plane.Height, (y) =>
             {
-                // xx carries the recursive state along the row, starting from the first pixel's
+                // state carries the recursion along the row, starting from the first pixel's
                 // value.
-                float xx = plane[0, y];
+                float state = plane[0, y];
                 for (int x = 0; x < width; x++)
                 {
-                    float yx = plane[x, y];
+                    float value = plane[x, y];
                     // The pixel is replaced by its difference from the state, a running smooth of
                     // the row as in IIRSmooth.
-                    plane[x, y] = yx - xx;
-                    xx = (yx + filterSize * xx) * scale;
+                    plane[x, y] = value - state;
+                    state = (value + filterSize * state) * scale;
                 }
                 // The last sample is forced to zero, so the backward recursion below starts from a
                 // zero state. width must be at least 1.
                 plane[width - 1, y] = 0.0f;
 
-                xx = plane[width - 1, y];
+                state = plane[width - 1, y];
                 for (int x = width - 2; x >= 0; x--)
                 {
-                    float yx = plane[x, y] - xx;
-                    xx = (plane[x, y] + filterSize * xx) * scale;
+                    float value = plane[x, y] - state;
+                    state = (plane[x, y] + filterSize * state) * scale;
 
                     // Only the backward pass scales its output.
-                    plane[x, y] = yx * scale;
+                    plane[x, y] = value * scale;
                 }
             });
 
@@ -174,24 +174,24 @@ namespace IxriVia.ImageProcessing.Operations
             // Columns are independent, so each runs as its own task. height must be at least 1.
             Parallel.For(0, plane.Width, (x) =>
             {
-                float xx = plane[x, 0];
+                float state = plane[x, 0];
                 for (int y = 0; y < height; y++)
                 {
-                    float yx = plane[x, y];
-                    plane[x, y] = yx - xx;
-                    xx = (yx + filterSize * xx) * scale;
+                    float value = plane[x, y];
+                    plane[x, y] = value - state;
+                    state = (value + filterSize * state) * scale;
                 }
                 // The bottom sample is zeroed for the same reason as the last column in
                 // ApplyHorizontal.
                 plane[x, height - 1] = 0.0f;
-                xx = plane[x, height - 1];
+                state = plane[x, height - 1];
 
                 for (int y = height - 2; y >= 0; y--)
                 {
-                    float yx = plane[x, y] - xx;
-                    xx = (plane[x, y] + filterSize * xx) * scale;
+                    float value = plane[x, y] - state;
+                    state = (plane[x, y] + filterSize * state) * scale;
 
-                    plane[x, y] = yx * scale;
+                    plane[x, y] = value * scale;
                 }
             });
         }
