@@ -11,20 +11,20 @@ namespace IxriVia.ImageProcessing.Operations
         /// including (x,y).
         /// </summary>
         private BitmapPlane _sumLUT;
-        private int _width, _height, _h;
+        private int _width, _height, _halfSize;
         private float _meanScale;
         public BitmapPlane SumLUT { get { return _sumLUT; } }
 
         public int FilterSize
         {
             // Only odd sizes are possible; even values round up, so 4 behaves as 5.
-            get { return _h * 2 + 1; }
+            get { return _halfSize * 2 + 1; }
             set
             {
-                _h = value / 2;
+                _halfSize = value / 2;
                 // This is the reciprocal of the full window area, which is used only when the
                 // window lies completely inside the plane.
-                _meanScale = 1f / (_h * 2 + 1).Sqr();
+                _meanScale = 1f / (_halfSize * 2 + 1).Sqr();
             }
         }
         /// <summary>
@@ -49,17 +49,17 @@ namespace IxriVia.ImageProcessing.Operations
         public float LocalMean(int x, int y)
         {
             // This is the fast path for interior pixels, where the window is full size.
-            if (x >= _h && y >= _h && x < _width - _h && y < _height - _h)
+            if (x >= _halfSize && y >= _halfSize && x < _width - _halfSize && y < _height - _halfSize)
             {
-                return (float)(Sum(x - _h, y - _h, x + _h, y + _h) * _meanScale);
+                return (float)(Sum(x - _halfSize, y - _halfSize, x + _halfSize, y + _halfSize) * _meanScale);
             }
-            var x1 = x - _h;
+            var x1 = x - _halfSize;
             if (x1 < 0) x1 = 0;
-            var y1 = y - _h;
+            var y1 = y - _halfSize;
             if (y1 < 0) y1 = 0;
-            var x2 = x + _h;
+            var x2 = x + _halfSize;
             if (x2 >= _width) x2 = _width - 1;
-            var y2 = y + _h;
+            var y2 = y + _halfSize;
             if (y2 >= _height) y2 = _height - 1;
             // Near the edges the window is clipped, so the divisor is the clipped area; for
             // example, a 5x5 window at the corner (0,0) covers 3x3 = 9 pixels.
