@@ -120,8 +120,7 @@ namespace IxriVia.ImageProcessing.Operations
                     {
                         // The patch radius shrinks near borders so the patch stays inside the
                         // image. At x=0 or y=0 tt is 0 and the patch is the single pixel.
-                        int d_min = Math.Min(iDWin, Math.Min(iWidth - 1 - x, Math.Min(iHeight - 1 - y, Math.Min(x, y))));
-                        int tt = d_min;
+                        int tt = Math.Min(iDWin, Math.Min(iWidth - 1 - x, Math.Min(iHeight - 1 - y, Math.Min(x, y))));
                         // The search window is clipped by tt so that every compared patch of
                         // radius tt also lies inside the image. It always contains (x,y) itself.
                         int imin = Math.Max(x - iDBloc, tt);
@@ -213,8 +212,8 @@ namespace IxriVia.ImageProcessing.Operations
 
                                         for (int c = 0; c < iChannels; c++)
                                         {
-                                            float* tmp = fpO[c] + ib;
-                                            *tmp += p[c][iwloc] / nw;
+                                            float* outPtr = fpO[c] + ib;
+                                            *outPtr += p[c][iwloc] / nw;
                                         }
                                     }
                                 }
@@ -234,8 +233,8 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     for (int c = 0; c < iChannels; c++)
                     {
-                        float* tmp = fpO[c] + ind;
-                        *tmp = *tmp / fpCount[ind];
+                        float* outPtr = fpO[c] + ind;
+                        *outPtr = *outPtr / fpCount[ind];
                     }
                 }
                 else
@@ -351,7 +350,7 @@ namespace IxriVia.ImageProcessing.Operations
             // accounts for this.
             for (int channel = 0; channel < channels; ++channel)
             {
-                dist += fiL2FloatDist((float*)u0[channel], (float*)u1[channel],
+                dist += fiL2FloatDist(u0[channel], u1[channel],
                                      i0, j0, i1, j1, radius, width0, width1);
             }
 
