@@ -138,8 +138,8 @@ namespace IxriVia.ImageProcessing.Operations
 
             // The fixed image pyramid is shared by all bitmaps, so its downsampled levels are
             // built once and reused.
-            var fixedPlaning = new PlanarBitmap[MaxShiftLevels];
-            fixedPlaning[0] = (PlanarBitmap)fixedBitmap;
+            var fixedPyramid = new PlanarBitmap[MaxShiftLevels];
+            fixedPyramid[0] = (PlanarBitmap)fixedBitmap;
             Array.Resize(ref ResultTransformations, Bitmaps.Length);
 
             for (int bmpIdx = 0; bmpIdx < Bitmaps.Length; bmpIdx++)
@@ -149,11 +149,11 @@ namespace IxriVia.ImageProcessing.Operations
                     ResultTransformations[bmpIdx] = Matrix3x3f.Identity;
                     continue;
                 }
-                var curPlaning = new PlanarBitmap[MaxShiftLevels];
-                curPlaning[0] = Bitmaps[bmpIdx];
+                var curPyramid = new PlanarBitmap[MaxShiftLevels];
+                curPyramid[0] = Bitmaps[bmpIdx];
 
                 //the first alignment is always only a translation
-                var shift = AlignImage(curPlaning, fixedPlaning, 16,
+                var shift = AlignImage(curPyramid, fixedPyramid, 16,
                     ApplyTransformations && AllowedTransformations == Transformations.Translation, false);
                 // The arguments appear to be rotation, x scale, y scale and translation. Here that
                 // means no rotation, unit scale and the pixel shift found.
@@ -171,17 +171,17 @@ namespace IxriVia.ImageProcessing.Operations
                 // The downsampled pass runs only if both sides keep at least 64 px. For example,
                 // 1024x768 with factor 3 gives 128x96 and qualifies, while 400x300 gives 50x37 and
                 // does not.
-                bool halfFactor = (fixedGreyScale.Width >> factor) >= 64 && (fixedGreyScale.Height >> factor) >= 64;
+                bool canDownsample = (fixedGreyScale.Width >> factor) >= 64 && (fixedGreyScale.Height >> factor) >= 64;
                 int steps = 4;
-                if (halfFactor)
+                if (canDownsample)
                 {
-                    int steps2 = 4;
+                    int downsampledSteps = 4;
                     // With automatic downsampling the coarse pass counts 1 progress step and the
                     // full-resolution refinement counts 3, so each bitmap still adds up to the 4
                     // steps reserved for it.
                     if (DownsamplingLevels == 0)
                     {
-                        steps2 = 1;
+                        downsampledSteps = 1;
                         steps = 3;
                     }
                     var scaling = 1f / (1 << factor);
@@ -189,11 +189,11 @@ namespace IxriVia.ImageProcessing.Operations
                     // downsampling factor keeps the allowed shift the same in full-resolution
                     // pixels. It must be restored afterwards, as the line after the loop does.
                     MaxShiftLevels -= factor;
-                    var grayScaleHalf = new BitmapPlane(IntMath.Round(fixedGreyScale.Width * scaling), IntMath.Round(fixedGreyScale.Height * scaling));
+                    var fixedGreyScaleDownsampled = new BitmapPlane(IntMath.Round(fixedGreyScale.Width * scaling), IntMath.Round(fixedGreyScale.Height * scaling));
                     var scaleMat = new Matrix3x3f(0, 1 / scaling, 1 / scaling, 0, 0);
-                    TransformImageAffine(fixedGreyScale, grayScaleHalf, scaleMat);
-                    FilterForCompare(grayScaleHalf);
-                    var tmp = new PlanarBitmap(2.2f);
+                    TransformImageAffine(fixedGreyScale, fixedGreyScaleDownsampled, scaleMat);
+                    FilterForCompare(fixedGreyScaleDownsampled);
+                    var downsampledImage = new PlanarBitmap(2.2f);
                     for (int i = 0; i < Bitmaps.Length; i++)
                     {
                         if (Bitmaps[i] == fixedBitmap)
@@ -202,18 +202,18 @@ namespace IxriVia.ImageProcessing.Operations
                         var gammaBitmap = new PlanarBitmap(1, Bitmaps[i].Gamma);
                         gammaBitmap.Planes[0] = Bitmaps[i].ToGrayscalePlane(useGamma: true);
 
-                        tmp.New(IntMath.Round(gammaBitmap.Width * scaling), IntMath.Round(gammaBitmap.Height * scaling),
+                        downsampledImage.New(IntMath.Round(gammaBitmap.Width * scaling), IntMath.Round(gammaBitmap.Height * scaling),
                             1, gammaBitmap.Gamma);
-                        TransformImageAffine(gammaBitmap, tmp, scaleMat);
-                        FilterForCompare(tmp[0]);
+                        TransformImageAffine(gammaBitmap, downsampledImage, scaleMat);
+                        FilterForCompare(downsampledImage[0]);
 
                         // The starting guess is at full resolution. Conjugating it with scaleMat
                         // expresses it in downsampled pixel coordinates, and the outer product
                         // maps the result back. With factor 3, a full-size shift of 40 px becomes
                         // 5 px during the search.
                         ResultTransformations[i] = scaleMat *
-                            AlignImage(tmp[0], grayScaleHalf, (scaleMat.Invert() * ResultTransformations[i] * scaleMat)) * scaleMat.Invert();
-                        reportProgress(steps2);
+                            AlignImage(downsampledImage[0], fixedGreyScaleDownsampled, (scaleMat.Invert() * ResultTransformations[i] * scaleMat)) * scaleMat.Invert();
+                        reportProgress(downsampledSteps);
 
                     }
                     MaxShiftLevels += factor;
@@ -221,7 +221,7 @@ namespace IxriVia.ImageProcessing.Operations
                 // A full-resolution refinement runs when no downsampled pass was possible, or when
                 // the downsampling level was chosen automatically and only served as a starting
                 // point.
-                if (!halfFactor || DownsamplingLevels == 0)
+                if (!canDownsample || DownsamplingLevels == 0)
                 {
                     FilterForCompare(fixedGreyScale);
                     for (int i = 0; i < Bitmaps.Length; i++)
@@ -298,11 +298,11 @@ namespace IxriVia.ImageProcessing.Operations
         {
             //the macro calc won't allow too large downsampling levels
             maxLevels = Math.Min(10, maxLevels);
-            var curPlaning = new PlanarBitmap[maxLevels];
-            curPlaning[0] = image;
-            var fixedPlaning = new PlanarBitmap[maxLevels];
-            fixedPlaning[0] = fixedImage;
-            return AlignImage(curPlaning, fixedPlaning, minCompareArea, doShift, shiftPatchFixedImage);
+            var curPyramid = new PlanarBitmap[maxLevels];
+            curPyramid[0] = image;
+            var fixedPyramid = new PlanarBitmap[maxLevels];
+            fixedPyramid[0] = fixedImage;
+            return AlignImage(curPyramid, fixedPyramid, minCompareArea, doShift, shiftPatchFixedImage);
         }
 
         public static Vector2i AlignImage(PlanarBitmap[] image, PlanarBitmap[] fixedImage, int minCompareArea = 16, bool doShift = true, bool shiftPatchFixedImage = false)
