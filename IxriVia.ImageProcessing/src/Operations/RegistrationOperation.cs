@@ -139,7 +139,7 @@ namespace IxriVia.ImageProcessing.Operations
             // The fixed image pyramid is shared by all bitmaps, so its downsampled levels are
             // built once and reused.
             var fixedPyramid = new PlanarBitmap[MaxShiftLevels];
-            fixedPyramid[0] = (PlanarBitmap)fixedBitmap;
+            fixedPyramid[0] = fixedBitmap;
             Array.Resize(ref ResultTransformations, Bitmaps.Length);
 
             for (int bmpIdx = 0; bmpIdx < Bitmaps.Length; bmpIdx++)
@@ -389,7 +389,7 @@ namespace IxriVia.ImageProcessing.Operations
                         image[1].Assign(fixedFrame0);
                     else
                         image[1].Assign(frame0);
-                    image[1].PasteImage(frame0, (int)-result.X, (int)-result.Y);
+                    image[1].PasteImage(frame0, -result.X, -result.Y);
                     // The downsampled levels no longer match the shifted frame and are cleared so
                     // that a later call rebuilds them.
                     frame0.TakeOver(image[1]);
@@ -661,7 +661,7 @@ namespace IxriVia.ImageProcessing.Operations
             int margin = Math.Min(grayFixedImage.Width, grayFixedImage.Height) / 8;
             // The shift limit is the smaller of 2^MaxShiftLevels and the margin, in normalized
             // units. With 8 levels and a 75 px margin that is 75 / 500 = 0.15.
-            var maxShift = (float)Math.Min(1 << MaxShiftLevels, margin) / TranslationNormalization;
+            var maxShift = Math.Min(1 << MaxShiftLevels, margin) / TranslationNormalization;
 
             double deltaI = 0.001;
             // Block until the setup task has set keepAlive. Otherwise the cost functions would
