@@ -87,7 +87,6 @@ namespace IxriVia.ImageProcessing.Operations
       {
         _horzFilter.Apply(scaledEdgeMap, HorzDisplacementMap);
 
-        // This comment was already in the code.
         if (MaxDisplacement < HorzDisplacementMap.Width)
           HorzDisplacementMap.EnsureRange(-MaxDisplacement, MaxDisplacement);
 
