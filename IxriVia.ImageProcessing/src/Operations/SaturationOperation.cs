@@ -63,7 +63,7 @@ namespace IxriVia.ImageProcessing.Operations
                 if (Vibrance <= 1.0f)
                 {
                     float s = Saturation * Vibrance;
-                    int Width=srcBitmap.Width;
+                    int width=srcBitmap.Width;
                     Parallel.For(0, srcBitmap.Height,(y)=>
                     {
                         fixed (float* pr = &srcBitmap[0].Elements[y, 0])
@@ -78,7 +78,7 @@ namespace IxriVia.ImageProcessing.Operations
                                         {
                                             fixed (float* db = &DstBitmap[2].Elements[y, 0])
                                             {
-                                                for (int x = 0; x < Width; x++)
+                                                for (int x = 0; x < width; x++)
                                                 {
                                                     float r = pr[x];
                                                     float g = pg[x];
