@@ -184,14 +184,14 @@ namespace IxriVia.ImageProcessing.Operations
 				while (holeSize > 0)
 				{
 					// Select best neighborhood
-					int bestHI = 0;
+					int bestHoleIndex = 0;
 					int bestConf = 0;
 					for (pos = 0; pos < holeSize; pos++)
 					{
 						if (holePixels[pos].NeighbourhoodConfidence > bestConf)
 						{
 							bestConf = holePixels[pos].NeighbourhoodConfidence;
-							bestHI = pos;
+							bestHoleIndex = pos;
 						}
 					}
 					// Zero means no remaining hole has any known pixel within TexelRadius, so
@@ -202,7 +202,7 @@ namespace IxriVia.ImageProcessing.Operations
 					}
 
 					// Make local copy of hole
-					var bestHole = holePixels[bestHI];
+					var bestHole = holePixels[bestHoleIndex];
 					
 					// Initialize best match info
 					Vector2i bestMatchPos = new Vector2i();
