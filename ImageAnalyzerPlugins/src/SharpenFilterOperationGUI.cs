@@ -140,54 +140,54 @@ namespace ImageAnalyzerPlugins
             _operation.DstBitmap = DstBitmap;
 
 
-            IIRSharpenOperation op1 = _operation as IIRSharpenOperation;
-            if (op1 != null)
+            IIRSharpenOperation iirSharpenOp = _operation as IIRSharpenOperation;
+            if (iirSharpenOp != null)
             {
-                op1.FilterStrength = Params[0].Value;
-                op1.FilterSize = Params[1].Value;
+                iirSharpenOp.FilterStrength = Params[0].Value;
+                iirSharpenOp.FilterSize = Params[1].Value;
                 // The setting is shown in percent; 5 on the slider becomes a threshold of 0.05.
-                op1.Threshold = Params[2].Value * .01f;
+                iirSharpenOp.Threshold = Params[2].Value * .01f;
             }
 
 
-            WarpSharpFilterOperation op2 = _operation as WarpSharpFilterOperation;
-            if (op2 != null)
+            WarpSharpFilterOperation warpSharpOp = _operation as WarpSharpFilterOperation;
+            if (warpSharpOp != null)
             {
-                op2.DisplacementScale = Params[0].Value;
-                op2.EdgeMapSmoothing = Params[1].Value;
-                op2.MaxDisplacement = Params[2].Value;
+                warpSharpOp.DisplacementScale = Params[0].Value;
+                warpSharpOp.EdgeMapSmoothing = Params[1].Value;
+                warpSharpOp.MaxDisplacement = Params[2].Value;
             }
 
-            LimitSharpenFIRFilterOperation op3 = _operation as LimitSharpenFIRFilterOperation;
-            if (op3 != null)
+            LimitSharpenFIRFilterOperation limitSharpenFIROp = _operation as LimitSharpenFIRFilterOperation;
+            if (limitSharpenFIROp != null)
             {
-                op3.FilterStrength = Params[0].Value;
+                limitSharpenFIROp.FilterStrength = Params[0].Value;
                 // Iterations is a count, so the float setting is rounded; 2.6 becomes 3.
-                op3.Iterations = IxriVia.Mathematics.IntMath.Round(Params[1].Value);
+                limitSharpenFIROp.Iterations = IxriVia.Mathematics.IntMath.Round(Params[1].Value);
             }
 
-            LimitSharpenIIRFilterOperation op4 = _operation as LimitSharpenIIRFilterOperation;
-            if (op4 != null)
+            LimitSharpenIIRFilterOperation limitSharpenIIROp = _operation as LimitSharpenIIRFilterOperation;
+            if (limitSharpenIIROp != null)
             {
-                op4.FilterStrength = Params[0].Value;
-                op4.SharpenFilterSize = Params[1].Value;
-                op4.MinMaxFilterSize = Params[2].Value;
+                limitSharpenIIROp.FilterStrength = Params[0].Value;
+                limitSharpenIIROp.SharpenFilterSize = Params[1].Value;
+                limitSharpenIIROp.MinMaxFilterSize = Params[2].Value;
             }
 
-            SharpenSmoothFilter op5 = _operation as SharpenSmoothFilter;
-            if (op5 != null)
+            SharpenSmoothFilter sharpenSmoothOp = _operation as SharpenSmoothFilter;
+            if (sharpenSmoothOp != null)
             {
-                op5.SharpenFilterStrength = Params[0].Value;
-                op5.SharpenFilterSize = Params[1].Value;
-                op5.SmoothFilterSize = Params[2].Value;
+                sharpenSmoothOp.SharpenFilterStrength = Params[0].Value;
+                sharpenSmoothOp.SharpenFilterSize = Params[1].Value;
+                sharpenSmoothOp.SmoothFilterSize = Params[2].Value;
             }
 
-            XSharpenFilterOperation op6 = _operation as XSharpenFilterOperation;
-            if (op6 != null)
+            XSharpenFilterOperation xSharpenOp = _operation as XSharpenFilterOperation;
+            if (xSharpenOp != null)
             {
                 // X sharpen takes whole-number strength, so 1.5 rounds to an integer before use.
-                op6.FilterStrength = IxriVia.Mathematics.IntMath.Round(Params[0].Value);
-                op6.Iterations = IxriVia.Mathematics.IntMath.Round(Params[1].Value);
+                xSharpenOp.FilterStrength = IxriVia.Mathematics.IntMath.Round(Params[0].Value);
+                xSharpenOp.Iterations = IxriVia.Mathematics.IntMath.Round(Params[1].Value);
             }
 
             _operation.Apply();
