@@ -54,8 +54,8 @@ namespace ImageAnalyzerPlugins
 
             OperationParam param = Params[_sigmaSParam];
             param.Label.Text = "Filter spatial standard deviation:";
-            ToolTip ToolTip = new ToolTip();
-            ToolTip.SetToolTip(param.Label, "(sigma_s)");
+            ToolTip toolTip = new ToolTip();
+            toolTip.SetToolTip(param.Label, "(sigma_s)");
             param.Min = 0f;
             param.Max = 100000f;
             param.TrackBarMax = 100f;
@@ -65,7 +65,7 @@ namespace ImageAnalyzerPlugins
 
             param = Params[_sigmaRParam];
             param.Label.Text = "Filter range standard deviation:";
-            ToolTip.SetToolTip(param.Label, "(sigma_r)");
+            toolTip.SetToolTip(param.Label, "(sigma_r)");
             param.Min = 0.00001f;
             param.Max = 100000f;
             param.TrackBarMax = 2f;

@@ -37,10 +37,10 @@ namespace ImageAnalyzerPlugins
 
         public override bool Execute(IAnalyzerImageChild imageChild)
         {
-            ToolTip ToolTip = new ToolTip();
-            ToolTip.SetToolTip(Params[_thresholdParam].Label, "(sigma_r)");
-            ToolTip.SetToolTip(Params[_alphaParam].Label, "(alpha)");
-            ToolTip.SetToolTip(Params[_betaParam].Label, "(beta)");
+            ToolTip toolTip = new ToolTip();
+            toolTip.SetToolTip(Params[_thresholdParam].Label, "(sigma_r)");
+            toolTip.SetToolTip(Params[_alphaParam].Label, "(alpha)");
+            toolTip.SetToolTip(Params[_betaParam].Label, "(beta)");
 
             // Two levels fewer than the image supports are offered to the user.
             int maxLevels = LaplacianFilterOperation.GetMaxLevels(imageChild.ChildBitmap[0]) - 2;

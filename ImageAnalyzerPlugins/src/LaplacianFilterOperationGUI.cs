@@ -180,8 +180,8 @@ namespace ImageAnalyzerPlugins
                 PrevValues[_gammaAdjustParam] = (float)_srcGamma;
 
             _fastPreviewBox = new CheckBox();
-            ToolTip ToolTip = new ToolTip();
-            ToolTip.SetToolTip(_fastPreviewBox, "Fast low resolution preview");
+            ToolTip toolTip = new ToolTip();
+            toolTip.SetToolTip(_fastPreviewBox, "Fast low resolution preview");
             _fastPreviewBox.Text = "Preview";
             _fastPreviewBox.Parent = this;
             _fastPreviewBox.Top = _okButton.Top;
