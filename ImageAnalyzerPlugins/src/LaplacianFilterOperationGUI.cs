@@ -42,7 +42,7 @@ namespace ImageAnalyzerPlugins
         {
             // Resets progress before the run; the callback throws AbortException when
             // BreakOperation is set, so a cancelled update stops here too.
-            _operation.ProgressCallback((float)0);
+            _operation.ProgressCallback(0);
             base.UpdateImage();
 
             _operation.SrcBitmap = SrcBitmap;
@@ -92,7 +92,7 @@ namespace ImageAnalyzerPlugins
             }
             // Gamma is stored on the bitmap as metadata after all pixel passes.
             DstBitmap.Gamma = Params[_gammaAdjustParam].Value;
-            _operation.ProgressCallback((float)100);
+            _operation.ProgressCallback(100);
         }
 
         public virtual bool Execute(IAnalyzerImageChild imageChild)
@@ -172,12 +172,12 @@ namespace ImageAnalyzerPlugins
             param.Format = "0.00";
             // The source gamma is remembered so Reset restores it instead of a fixed default.
             _srcGamma = imageChild.ChildBitmap.Gamma;
-            param.Value = (float)_srcGamma;
+            param.Value = _srcGamma;
 
             // Seeding the previous value with the image's own gamma keeps a stored gamma from an
             // earlier image from being reused.
             if (PrevValues != null)
-                PrevValues[_gammaAdjustParam] = (float)_srcGamma;
+                PrevValues[_gammaAdjustParam] = _srcGamma;
 
             _fastPreviewBox = new CheckBox();
             ToolTip toolTip = new ToolTip();
@@ -219,7 +219,7 @@ namespace ImageAnalyzerPlugins
         protected override void HandleResetButtonClick(object sender, EventArgs e)
         {
             base.HandleResetButtonClick(sender, e);
-            Params[_gammaAdjustParam].Value = (float)_srcGamma;
+            Params[_gammaAdjustParam].Value = _srcGamma;
         }
 
         protected override void HandleOkButtonClick(object sender, EventArgs e)
