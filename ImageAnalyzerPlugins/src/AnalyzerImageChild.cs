@@ -158,8 +158,7 @@ namespace ImageAnalyzerPlugins
             {
                 //Reset image memory to 0:
                 int imageMemSize = ImageContainer.Height*ImageContainer.BytesPerLine;
-                byte[] buffer = new byte[imageMemSize];
-                Marshal.Copy(buffer, 0, ImageContainer.Map, imageMemSize);
+                Marshal.Copy(new byte[imageMemSize], 0, ImageContainer.Map, imageMemSize);
             }
 
             UpdateImageContainer();

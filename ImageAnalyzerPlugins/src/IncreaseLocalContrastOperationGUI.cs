@@ -90,14 +90,13 @@ namespace ImageAnalyzerPlugins
                     _weightGreenParam, 
                     _weightBlueParam 
                 };
-            var result = new[]
+            return new[]
                 {
                     new KeyValuePair<string, int[]>("Exposure", exposure),
                     new KeyValuePair<string, int[]>("Tone mapping", toneMapping),
                     new KeyValuePair<string, int[]>("Noise and details", noise), 
                     new KeyValuePair<string, int[]>("White balance", whiteBalance), 
                 };
-            return result;
         }
 
         ComboBox _operationCombo;
