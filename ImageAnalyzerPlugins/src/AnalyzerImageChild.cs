@@ -31,7 +31,7 @@ namespace ImageAnalyzerPlugins
 
             if (childBitmap == null)
             {
-                childBitmap = new PlanarBitmap(2.2f);
+                childBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 PluginTypes.Assign(childBitmap, ImageContainer, CSharpWrapper.GetImageAnalyzerGamma());
             }
 
@@ -62,7 +62,7 @@ namespace ImageAnalyzerPlugins
 
             foreach (CmdGetImageWindow window in enumerator)
             {
-                PlanarBitmap result = new PlanarBitmap(2.2f);
+                PlanarBitmap result = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 ImageContainer imgcont = window.Image;
                 if(contentsType == ChildContents.Mask)
                 {
@@ -142,7 +142,7 @@ namespace ImageAnalyzerPlugins
         {
             foreach (CmdGetImageWindow window in new CSharpWrapper.ImageChildEnumerator().ChildWindows())
             {
-                PlanarBitmap result = new PlanarBitmap(2.2f);
+                PlanarBitmap result = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 PluginTypes.Assign(result, window.Image, ChildBitmap.Gamma);
                 result.Name = Marshal.PtrToStringAnsi(window.Name);
 

@@ -271,7 +271,7 @@ namespace ImageAnalyzerPlugins
         {
             // 2.2 is used whenever the host does not answer or returns a settings block too small
             // to hold the gamma field.
-            var gamma = 2.2f;
+            var gamma = BitmapGammaLookup.DefaultMonitorGamma;
             var imageSettings = new CmdGetImageSettings();
             // Size tells the host how large the buffer is, and the host writes back how much it
             // filled. Gamma is read only if at least two floats were filled.
