@@ -46,21 +46,21 @@ namespace ImageAnalyzerPlugins
         /// </summary>
         private unsafe PlanarBitmap GetImageChild(string nameMask, ChildContents contentsType)
         {
-            IEnumerable<CmdGetImageWindow> enumerator = new CSharpWrapper.ImageChildEnumerator().ChildWindows();
+            IEnumerable<CmdGetImageWindow> windows = new CSharpWrapper.ImageChildEnumerator().ChildWindows();
             if (!string.IsNullOrEmpty(nameMask))
             {
                 string pattern = StringUtils.WildcardMaskToRegularExpression(nameMask);
                 Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
                 // The wildcard is tested against the file name only, without case, so a directory
                 // in the window name never affects the match.
-                enumerator = enumerator.Where(child => regex.IsMatch(Path.GetFileName(Marshal.PtrToStringAnsi(child.Name))));
+                windows = windows.Where(child => regex.IsMatch(Path.GetFileName(Marshal.PtrToStringAnsi(child.Name))));
             }
             else
             {
-                enumerator = enumerator.Where(child => child.Image.Map == ImageContainer.Map);
+                windows = windows.Where(child => child.Image.Map == ImageContainer.Map);
             }
 
-            foreach (CmdGetImageWindow window in enumerator)
+            foreach (CmdGetImageWindow window in windows)
             {
                 PlanarBitmap result = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 ImageContainer imgcont = window.Image;
