@@ -47,7 +47,7 @@ namespace ImageAnalyzerPlugins
         WhiteBalanceOperation _whiteBalanceOp = new WhiteBalanceOperation();
         IncreaseLocalContrastOperation _localContrastOp = new IncreaseLocalContrastOperation();
         SaturationOperation _saturationOp = new SaturationOperation();
-        ColorTemperatureOperation _tempOp = new ColorTemperatureOperation();
+        ColorTemperatureOperation _colorTemperatureOp = new ColorTemperatureOperation();
         AdaptiveGaussFilterOperation _noiseFilterOp = new AdaptiveGaussFilterOperation();
         double _srcGamma;
 
@@ -230,11 +230,11 @@ namespace ImageAnalyzerPlugins
             // value.
             if (Params[_colorTemperatureParam].Value != 6550)
             {
-                if (calcPlanesChanged) _tempOp.SourceChanged();
-                _tempOp.SrcBitmap = _localContrastOp.SrcBitmap;
-                _tempOp.DstBitmap = DstBitmap;
-                _tempOp.ColorTemperature = Params[_colorTemperatureParam].Value;
-                AddProcess(localProgress => _tempOp.Apply(), 2);
+                if (calcPlanesChanged) _colorTemperatureOp.SourceChanged();
+                _colorTemperatureOp.SrcBitmap = _localContrastOp.SrcBitmap;
+                _colorTemperatureOp.DstBitmap = DstBitmap;
+                _colorTemperatureOp.ColorTemperature = Params[_colorTemperatureParam].Value;
+                AddProcess(localProgress => _colorTemperatureOp.Apply(), 2);
                 _localContrastOp.SrcBitmap = null;
             }
             calcPlanesChanged = calcPlanesChanged || Params[_colorTemperatureParam].Changed;

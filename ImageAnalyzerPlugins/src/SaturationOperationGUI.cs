@@ -13,7 +13,7 @@ namespace ImageAnalyzerPlugins
     class SaturationOperationGUI : BitmapOperationTrackbarForm, IBitmapOperationGUI
     {
         SaturationOperation _saturationOp = new SaturationOperation();
-        ColorTemperatureOperation _tempOp = new ColorTemperatureOperation();
+        ColorTemperatureOperation _colorTemperatureOp = new ColorTemperatureOperation();
 
         protected override int ParamCount()
         {
@@ -37,9 +37,9 @@ namespace ImageAnalyzerPlugins
             // default set in Execute.
             if (Params[2].Value != 6550)
             {
-                _tempOp.DstBitmap = DstBitmap;
-                _tempOp.ColorTemperature = Params[2].Value;
-                _tempOp.Apply();
+                _colorTemperatureOp.DstBitmap = DstBitmap;
+                _colorTemperatureOp.ColorTemperature = Params[2].Value;
+                _colorTemperatureOp.Apply();
             }
         }
 
