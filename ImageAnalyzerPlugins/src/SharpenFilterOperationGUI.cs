@@ -192,7 +192,7 @@ namespace ImageAnalyzerPlugins
 
             _operation.Apply();
             // The GPU tag shows only when Apply left the status at Enabled.
-            GPUTagVisible = AMP.Status == AMPStatus.Enabled ? true : false ;
+            GPUTagVisible = AMP.Status == AMPStatus.Enabled;
         }
     }
 }
