@@ -114,21 +114,21 @@ namespace ImageAnalyzerPlugins
                 CSharpWrapper.CreateImageChild(new PlanarBitmap(userMask, 1) { Name = userMask.Name });
                 if (opacityMask != null)
                 {
-                    var opm = layer.Channels.First(l => l.ID == -1).Rect;
+                    var opacityRc = layer.Channels.First(l => l.ID == -1).Rect;
                     var maskRc = layer.Channels.First(l => l.ID == -2).Rect;
 
                     // If the user mask does not cover the layer rectangle, it is moved onto a
                     // plane of the layer's size first, so the paste below stays aligned.
-                    if(opm != maskRc && !maskRc.Contains(opm))
+                    if(opacityRc != maskRc && !maskRc.Contains(opacityRc))
                     {
-                        BitmapPlane cope = new BitmapPlane(opm.Width, opm.Height);
-                        cope.Paste(userMask, maskRc.Left - opm.Left, maskRc.Top - opm.Top);
-                        userMask = cope;
-                        maskRc = opm;
+                        BitmapPlane alignedMask = new BitmapPlane(opacityRc.Width, opacityRc.Height);
+                        alignedMask.Paste(userMask, maskRc.Left - opacityRc.Left, maskRc.Top - opacityRc.Top);
+                        userMask = alignedMask;
+                        maskRc = opacityRc;
                     }
                     // The user mask is multiplied into the opacity mask, so the final alpha is the
                     // product of both.
-                    opacityMask.Paste(userMask, maskRc.Left - opm.Left, maskRc.Top - opm.Top, (p1, p2) => p1 * p2);
+                    opacityMask.Paste(userMask, maskRc.Left - opacityRc.Left, maskRc.Top - opacityRc.Top, (p1, p2) => p1 * p2);
                 }
             }
 
@@ -152,23 +152,23 @@ namespace ImageAnalyzerPlugins
             if (layerBitmap == null)
                 return false;
 
-            var channel = layer.Channels.FirstOrDefault(ch => ch.ID == -1);
-            if (channel != null)
+            var opacityMaskChannel = layer.Channels.FirstOrDefault(ch => ch.ID == -1);
+            if (opacityMaskChannel != null)
             {
                 // The opacity mask is expected to line up with the layer pixels exactly. Any other
                 // rectangle stops the import.
-                if (channel.Rect != layer.Rect)
+                if (opacityMaskChannel.Rect != layer.Rect)
                     throw new Exception("Unexpected opacity mask Rect");
 
-                opacityMask = PhotoshopLayers.CreateChannelPlane(psd, channel);
+                opacityMask = PhotoshopLayers.CreateChannelPlane(psd, opacityMaskChannel);
                 if (opacityMask != null)
                     opacityMask.Name = layer.Name + " mask";
             }
 
-            var channel2 = layer.Channels.FirstOrDefault(ch => ch.ID == -2);
-            if (channel2 != null)
+            var userMaskChannel = layer.Channels.FirstOrDefault(ch => ch.ID == -2);
+            if (userMaskChannel != null)
             {
-                userMask = PhotoshopLayers.CreateChannelPlane(psd, channel2);
+                userMask = PhotoshopLayers.CreateChannelPlane(psd, userMaskChannel);
                 if (userMask != null)
                     userMask.Name = layer.Name + " user";
             }
