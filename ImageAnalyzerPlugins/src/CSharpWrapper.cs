@@ -104,7 +104,7 @@ namespace ImageAnalyzerPlugins
             // caller's.
             var ic = *imageContainer;
             ImageAnalyzerPlugins.AnalyzerImageChild imgChild;
-            IBitmapOperationGUI bog = null;
+            IBitmapOperationGUI operationGUI = null;
 
             // A Byte pixel format marks a file open request. Map then holds the file name, not
             // pixel data, so this branch has to run before any attempt to read Map as an image.
@@ -175,10 +175,10 @@ namespace ImageAnalyzerPlugins
                 // These tags never index opList.
                 if (tag == -1)
                     // Laplacian filter
-                    bog = new LaplacianFilterOperationGUI();
+                    operationGUI = new LaplacianFilterOperationGUI();
                 else
                     // Increase local contrast operation
-                    bog = new IncreaseLocalContrastOperationGUI();
+                    operationGUI = new IncreaseLocalContrastOperationGUI();
             }
             else
             {
@@ -186,7 +186,7 @@ namespace ImageAnalyzerPlugins
                 imgChild = new ImageAnalyzerPlugins.AnalyzerImageChild(*imageContainer);
             }
 
-            if (bog == null)
+            if (operationGUI == null)
             {
                 // Tags index the registered GUI list. An out-of-range value returns 6, and the
                 // operation is not created.
@@ -194,10 +194,10 @@ namespace ImageAnalyzerPlugins
                     return 6;
 
                 // Prepare the filter GUI
-                bog = (IBitmapOperationGUI)Activator.CreateInstance(opList[tag].BitmapOperationGUIType);
+                operationGUI = (IBitmapOperationGUI)Activator.CreateInstance(opList[tag].BitmapOperationGUIType);
             }
 
-            if (bog.Execute(imgChild))
+            if (operationGUI.Execute(imgChild))
             {
                 // The size is compared with the caller's container, not with ic. After a file open
                 // the result therefore goes through the replace or new window path unless the
@@ -223,9 +223,9 @@ namespace ImageAnalyzerPlugins
                             CreateChildWindows(imgChild);
                             return 0;
                         }
-                        var ncic = new CmdCreateImageWindow();
-                        ncic.Image = newImageContainer.Image;
-                        _callback(CmdGetType.CreateImageWindow, new IntPtr(&ncic));
+                        var newWindow = new CmdCreateImageWindow();
+                        newWindow.Image = newImageContainer.Image;
+                        _callback(CmdGetType.CreateImageWindow, new IntPtr(&newWindow));
                     }
                     finally
                     {
