@@ -31,7 +31,7 @@ namespace ImageAnalyzerPlugins
 
             if (childBitmap == null)
             {
-                childBitmap = new PlanarBitmap(2.2f);
+                childBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 PluginTypes.Assign(childBitmap, ImageContainer, CSharpWrapper.GetImageAnalyzerGamma());
             }
 
@@ -46,23 +46,23 @@ namespace ImageAnalyzerPlugins
         /// </summary>
         private unsafe PlanarBitmap GetImageChild(string nameMask, ChildContents contentsType)
         {
-            IEnumerable<CmdGetImageWindow> enumerator = new CSharpWrapper.ImageChildEnumerator().ChildWindows();
+            IEnumerable<CmdGetImageWindow> windows = new CSharpWrapper.ImageChildEnumerator().ChildWindows();
             if (!string.IsNullOrEmpty(nameMask))
             {
                 string pattern = StringUtils.WildcardMaskToRegularExpression(nameMask);
                 Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
                 // The wildcard is tested against the file name only, without case, so a directory
                 // in the window name never affects the match.
-                enumerator = enumerator.Where(child => regex.IsMatch(Path.GetFileName(Marshal.PtrToStringAnsi(child.Name))));
+                windows = windows.Where(child => regex.IsMatch(Path.GetFileName(Marshal.PtrToStringAnsi(child.Name))));
             }
             else
             {
-                enumerator = enumerator.Where(child => child.Image.Map == ImageContainer.Map);
+                windows = windows.Where(child => child.Image.Map == ImageContainer.Map);
             }
 
-            foreach (CmdGetImageWindow window in enumerator)
+            foreach (CmdGetImageWindow window in windows)
             {
-                PlanarBitmap result = new PlanarBitmap(2.2f);
+                PlanarBitmap result = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 ImageContainer imgcont = window.Image;
                 if(contentsType == ChildContents.Mask)
                 {
@@ -142,7 +142,7 @@ namespace ImageAnalyzerPlugins
         {
             foreach (CmdGetImageWindow window in new CSharpWrapper.ImageChildEnumerator().ChildWindows())
             {
-                PlanarBitmap result = new PlanarBitmap(2.2f);
+                PlanarBitmap result = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 PluginTypes.Assign(result, window.Image, ChildBitmap.Gamma);
                 result.Name = Marshal.PtrToStringAnsi(window.Name);
 
@@ -158,8 +158,7 @@ namespace ImageAnalyzerPlugins
             {
                 //Reset image memory to 0:
                 int imageMemSize = ImageContainer.Height*ImageContainer.BytesPerLine;
-                byte[] buffer = new byte[imageMemSize];
-                Marshal.Copy(buffer, 0, ImageContainer.Map, imageMemSize);
+                Marshal.Copy(new byte[imageMemSize], 0, ImageContainer.Map, imageMemSize);
             }
 
             UpdateImageContainer();
