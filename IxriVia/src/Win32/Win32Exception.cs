@@ -18,7 +18,7 @@ namespace IxriVia.Win32
             // that would be displayed by Win32)
             int bufLen = Win32API.FormatMessage(
                 Win32API.FORMAT_MESSAGE_ALLOCATE_BUFFER |
-                0x00000200 |
+                Win32API.FORMAT_MESSAGE_IGNORE_INSERTS |
                 Win32API.FORMAT_MESSAGE_FROM_SYSTEM,
                 System.IntPtr.Zero,
                 errorCode,
