@@ -101,7 +101,7 @@ namespace IxriVia.Utilities.GUI
         {
             switch (m.Msg)
             {
-                case 0x83:  //WM_NCCALCSIZE
+                case Win32API.WM_NCCALCSIZE:
                     {
                         //for removing flash of scrollbars when child forms 
                         //are arranged in MdiLayout.Cascade or MdiLayout.TileHorizontal
