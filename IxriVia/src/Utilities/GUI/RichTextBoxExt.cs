@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
+using IxriVia.Win32;
 
 namespace IxriVia.Utilities.GUI
 {
@@ -20,15 +21,15 @@ namespace IxriVia.Utilities.GUI
         public static ScrollPoint GetScrollbarPosition(this RichTextBox textBox)
         {
             ScrollPoint point = new ScrollPoint();            
-            // The message number is passed as is; the control writes its scroll offset into point.
-            RichTextBoxExt.SendScrollMessage(textBox.Handle, 0x04DD, 0, ref point);
+            // The control writes its scroll offset into point.
+            RichTextBoxExt.SendScrollMessage(textBox.Handle, Win32API.EM_GETSCROLLPOS, 0, ref point);
             return point;
         }
 
         public static bool SetScrollbarPosition(this RichTextBox textBox, ScrollPoint position)
         {
             // True only when the control's reply equals 1.
-            return RichTextBoxExt.SendScrollMessage(textBox.Handle, 0x04DE, 0, ref position) == 1;            
+            return RichTextBoxExt.SendScrollMessage(textBox.Handle, Win32API.EM_SETSCROLLPOS, 0, ref position) == 1;            
         }
     }
 }
