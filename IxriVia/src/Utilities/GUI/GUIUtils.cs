@@ -12,7 +12,7 @@ namespace IxriVia.Utilities.GUI
         /// </summary>
         /// <param name="text">Текст с горячей клавишей</param>
         /// <returns>Текст без горячей клавиши</returns>
-        public static string StripHoyKey(string text)
+        public static string StripHotKey(string text)
         {
             // Only the first '&' is looked at; "&&" is an escaped literal and is kept.
             int index = text.IndexOf('&');
