@@ -116,7 +116,7 @@ namespace IxriVia.Tests
             for (int p = 0; p < 3; p++)
                 for (int y = 10; y < 22; y++)
                     for (int x = 10; x < 22; x++) src[p][x, y] = 0.6f;
-            var op = new CannyEdgeDectector { SrcBitmap = src, DstBitmap = new PlanarBitmap(2.2f), HighThreshold = 0.2f, LowThreshold = 0.1f };
+            var op = new CannyEdgeDetector { SrcBitmap = src, DstBitmap = new PlanarBitmap(2.2f), HighThreshold = 0.2f, LowThreshold = 0.1f };
             op.Apply();
             var edges = op.DstBitmap[2];
             for (int y = 0; y < 32; y++)

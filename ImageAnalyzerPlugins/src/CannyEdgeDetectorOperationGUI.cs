@@ -10,7 +10,7 @@ namespace ImageAnalyzerPlugins
     /// </summary>
     internal class CannyEdgeDetectorOperationGUI : BitmapOperationTrackbarForm, IBitmapOperationGUI
     {
-        private CannyEdgeDectector _operation = new CannyEdgeDectector();
+        private CannyEdgeDetector _operation = new CannyEdgeDetector();
 
         protected override int ParamCount()
         {

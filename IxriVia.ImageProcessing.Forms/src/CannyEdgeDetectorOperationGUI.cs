@@ -5,7 +5,7 @@ namespace IxriVia.ImageProcessing.Forms
 {
     public class CannyEdgeDetectorOperationGUI : BitmapOperationTrackbarForm, IBitmapOperationGUI
     {
-        private readonly CannyEdgeDectector _operation = new CannyEdgeDectector();
+        private readonly CannyEdgeDetector _operation = new CannyEdgeDetector();
 
         protected override int ParamCount()
         {

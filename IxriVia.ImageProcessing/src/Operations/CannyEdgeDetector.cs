@@ -9,7 +9,7 @@ namespace IxriVia.ImageProcessing.Operations
     /// the local maxima across the edge, and hysteresis. The result is 1 on edge pixels and 0
     /// elsewhere, in every plane.
     /// </summary>
-    public class CannyEdgeDectector : BitmapOperation
+    public class CannyEdgeDetector : BitmapOperation
     {
         /// <summary>
         /// Thresholds on the value change across an edge (two pixels): a 0 to 1 step scores 0.75.
