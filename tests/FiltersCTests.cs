@@ -87,7 +87,7 @@ namespace IxriVia.Tests
         public void EdgeAvoidingSmoothingSmoothsNoiseAndKeepsStep()
         {
             var src = NoisyStep();
-            var op = new EdgeAvoidingSmoothingOperation0 { SrcBitmap = src, DstBitmap = new PlanarBitmap(1f) };
+            var op = new EdgeAvoidingSmoothingOperation { SrcBitmap = src, DstBitmap = new PlanarBitmap(1f) };
             op.Apply();
             AssertNoiseSmoothedStepKept(src, op.DstBitmap);
         }

@@ -10,7 +10,7 @@ namespace IxriVia.ImageProcessing.Operations
     /// Edge-aware smoothing that averages along radial rays and stops each ray at the first
     /// zero-weight sample.
     /// </summary>
-    public class EdgeAvoidingSmoothingOperation0 : BitmapOperation
+    public class EdgeAvoidingSmoothingOperation : BitmapOperation
     {
         public float EdgeDetection = 1, Sigma = 3, EdgeMapSmoothing;
 
