@@ -12,13 +12,13 @@ namespace IxriVia.ImageProcessing.Operations
             // Exact comparison. An equal gamma returns without touching the pixels, even when
             // updatePixels is true.
             if (newGamma == bitmap.Gamma) return;
-            var cvbitmap = new SetGammaOperation()
+            var setGamma = new SetGammaOperation()
             {
                 DstBitmap = bitmap,
                 NewGamma = newGamma,
                 ConvertPixels = updatePixels
             };
-            cvbitmap.Apply();
+            setGamma.Apply();
         }
 
         public static BitmapPlane ToGrayscalePlane(this PlanarBitmap bitmap, bool canReturnSource = false, BitmapPlanePool pool = null)
@@ -26,12 +26,12 @@ namespace IxriVia.ImageProcessing.Operations
             return ConvertToGrayscaleOperation.ConvertToGrayscale(bitmap, canReturnSource, pool);
         }
 
-        public static void ConvertToGrayscale(this PlanarBitmap bitmap, bool flatternPlanes)
+        public static void ConvertToGrayscale(this PlanarBitmap bitmap, bool flattenPlanes)
         {
             var convert = new ConvertToGrayscaleOperation()
                           {
                               DstBitmap = bitmap,
-                              FlatternPlanes = flatternPlanes
+                              FlattenPlanes = flattenPlanes
                           };
             convert.Apply();
         }

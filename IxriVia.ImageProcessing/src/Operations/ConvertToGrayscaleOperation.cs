@@ -12,7 +12,7 @@ namespace IxriVia.ImageProcessing.Operations
         /// When set, the result has a single plane; otherwise every plane of the result holds the
         /// gray value.
         /// </summary>
-        public bool FlatternPlanes;
+        public bool FlattenPlanes;
 
         /// <summary>
         /// Returns the gray plane of the bitmap. A bitmap with fewer than three planes is already
@@ -44,7 +44,7 @@ namespace IxriVia.ImageProcessing.Operations
             // The gray plane is made before the destination is renewed, as it may be the source.
             var src = GetSource();
             float gamma = src.Gamma;
-            int planeCount = FlatternPlanes ? 1 : src.PlaneCount;
+            int planeCount = FlattenPlanes ? 1 : src.PlaneCount;
             var gray = ConvertToGrayscale(src, false, null);
             DstBitmap.New(planeCount, gamma);
             for (int i = 0; i < planeCount; i++)
