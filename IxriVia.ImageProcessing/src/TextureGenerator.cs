@@ -36,7 +36,7 @@ namespace IxriVia.ImageProcessing
         /// The column offsets from the centre that lie inside the circle of diameter size on
         /// kernel row index (0..size-1), so a square kernel is used as a disc.
         /// </summary>
-        public static IEnumerable<int> PolarityAt(int size, int index)
+        public static IEnumerable<int> DiscRowOffsets(int size, int index)
         {
             int half = size / 2;
             int dy = index - half;

@@ -196,7 +196,7 @@ namespace IxriVia.ImageProcessing.Operations
                         // Clamping to the edges repeats the border pixels for neighbours that fall
                         // outside the plane.
                         var yi = (y + i).EnsureRange(0, srcPlane.Height - 1);
-                        foreach (int j in TextureGenerator.PolarityAt(_kernel.NRows, i + halfSizeY))
+                        foreach (int j in TextureGenerator.DiscRowOffsets(_kernel.NRows, i + halfSizeY))
                         {
                             var xj = (x + j).EnsureRange(0, srcPlane.Width - 1);
                             var weight = _kernel[i + halfSizeY, j + halfSizeX] *
