@@ -110,7 +110,7 @@ namespace IxriVia.ImageProcessing {
             for (int p = 0; p < nPlanes; p++) pb.Planes[p].Assign(this);
             return pb;
         }
-        public PlanarBitmap ToPlanarBitmap(int nPlanes) { return ToPlanarBitmap(nPlanes, 2.2f); }
+        public PlanarBitmap ToPlanarBitmap(int nPlanes) { return ToPlanarBitmap(nPlanes, BitmapGammaLookup.DefaultMonitorGamma); }
 
         // -------------------------- Pixel copy -------------------
         /// <summary>

@@ -118,7 +118,7 @@ namespace IxriVia.ImageProcessing.FileFormats
                 var height = int.Parse(dims[1]);
 
                 // Start decoding the actual data
-                bitmap.New(width, height, 3, 2.2f);
+                bitmap.New(width, height, 3, BitmapGammaLookup.DefaultMonitorGamma);
 
                 var scanLine = new byte[width * 4];
                 unsafe

@@ -43,7 +43,7 @@ namespace IxriVia.ImageProcessing.FileFormats
                 str = ReadLine(reader); // Scale line: a positive scale marks big-endian floats
                 var bigEndian = !str.StartsWith("-");
 
-                bitmap.New(width, height, planeCount, 2.2f);
+                bitmap.New(width, height, planeCount, BitmapGammaLookup.DefaultMonitorGamma);
                 for (var y = height - 1; y >= 0; y--)
                     for (var x = 0; x < width; x++)
                         for (var c = 0; c < planeCount; c++)

@@ -77,7 +77,7 @@ namespace IxriVia.ImageProcessing.Operations
             bool temporarySource = SrcBitmap == null;
             if (temporarySource)
             {
-                SrcBitmap = new PlanarBitmap(2.2f);
+                SrcBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                 SrcBitmap.TakeOver(DstBitmap);
             }
 

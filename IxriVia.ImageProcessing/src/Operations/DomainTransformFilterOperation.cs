@@ -27,7 +27,7 @@ namespace IxriVia.ImageProcessing.Operations
         /// Gamma of the values that are filtered (and of the result) in the linear domain. In the
         /// log domain the logarithms of the source values are filtered and Gamma is not used.
         /// </summary>
-        public float Gamma = 2.2f;
+        public float Gamma = BitmapGammaLookup.DefaultMonitorGamma;
         public PlanarBitmap JointImage;
         public bool LogDomain;
 

@@ -9,12 +9,12 @@ namespace IxriVia.ImageProcessing.Operations
             
         public void RemoveMonitorGamma()
         {
-            Gamma = 1.0f / 2.2f;
+            Gamma = 1.0f / BitmapGammaLookup.DefaultMonitorGamma;
             Apply();
         }
         public void ApplyMonitorGamma()
         {
-            Gamma = 2.2f;
+            Gamma = BitmapGammaLookup.DefaultMonitorGamma;
             Apply();
         }
 
