@@ -84,11 +84,10 @@ namespace IxriVia.ImageProcessing.Operations
 						}
 						double weight;
 						if (sum > 0) {
-							// Despite its name this holds the squared mean, so the weight is
-							// variance divided by squared mean, a contrast measure that does not
-							// depend on brightness.
-							double mean = RealMath.Sqr(sum / count);
-							weight = Math.Pow((sqrSum / count - mean) / mean, SelectionExponent);
+							// The weight is variance divided by squared mean, a contrast measure
+							// that does not depend on brightness.
+							double squaredMean = RealMath.Sqr(sum / count);
+							weight = Math.Pow((sqrSum / count - squaredMean) / squaredMean, SelectionExponent);
 						} else weight = 0;
 
 						totalWeight += weight;
@@ -148,8 +147,8 @@ namespace IxriVia.ImageProcessing.Operations
 						}
 						double weight;
 						if (sum > 0) {
-							double mean = RealMath.Sqr(sum / count);
-							weight = Math.Pow((sqrSum / count - mean) / mean, SelectionExponent);
+							double squaredMean = RealMath.Sqr(sum / count);
+							weight = Math.Pow((sqrSum / count - squaredMean) / squaredMean, SelectionExponent);
 						} else weight = 0;
 
 						totalWeight += weight;
