@@ -26,14 +26,14 @@ namespace IxriVia.ImageProcessing.Operations
 
 			// align images
 			if (AutoAlign) {
-				var tmp = new[] { SrcBitmap[center], null, null, null, null, null, null, null, null, null, };
+				var reference = new[] { SrcBitmap[center], null, null, null, null, null, null, null, null, null, };
 				for (int i = 0; i < SrcBitmap.Length; i++)
 					if (i != center)
-						RegistrationOperation.AlignImage(new[] { SrcBitmap[i], null, null, null, null, null, null, null, null, null }, tmp);
+						RegistrationOperation.AlignImage(new[] { SrcBitmap[i], null, null, null, null, null, null, null, null, null }, reference);
 			}
 
-			var gam = SrcBitmap[0].Gamma;
-			if (gam != 1) {
+			var gamma = SrcBitmap[0].Gamma;
+			if (gamma != 1) {
 				// The curves and the blend work in linear light; the original gamma is restored on
 				// the result only.
 				Parallel.For(0, SrcBitmap.Length, i => SrcBitmap[i].SetGamma(1, true));
@@ -49,8 +49,8 @@ namespace IxriVia.ImageProcessing.Operations
 				Parallel.For(0, SrcBitmap.Length, i => RemapImage(SrcBitmap[i], curves[i]));
 			else {
 				CombineImagesDebevec(curves);
-				if (gam != 1)
-					DstBitmap.SetGamma(gam, true);
+				if (gamma != 1)
+					DstBitmap.SetGamma(gamma, true);
 			}
 		}
 
@@ -99,24 +99,24 @@ namespace IxriVia.ImageProcessing.Operations
 
 			var xvec = new double[65536];
 			var yvec = new double[65536];
-			var weig = new double[65536];
+			var weights = new double[65536];
 			int cnt = 0;
 			for (int xx = 0; xx < 256; xx++)
 				for (int yy = 0; yy < 256; yy++)
 					if (histogram[xx, yy] > thres) {
 						xvec[cnt] = xx;
 						yvec[cnt] = yy;
-						weig[cnt] = histogram[xx, yy];
+						weights[cnt] = histogram[xx, yy];
 						cnt++;
 					}
 			Array.Resize(ref xvec, cnt);
 			Array.Resize(ref yvec, cnt);
-			Array.Resize(ref weig, cnt);
+			Array.Resize(ref weights, cnt);
 
 			var par = new[] { 1.0, 1.0, 1.0 };
 			var fun = new Func<double, double[], double>((t, p) =>
 				(RealMath.Pow(p[0] * RealMath.Pow(t / 255, p[1]), p[2])) * 255);
-			CurveFitting.OptimizeCurveParams(xvec, yvec, weig, par, fun, 0.05, 2000, 1e-6);
+			CurveFitting.OptimizeCurveParams(xvec, yvec, weights, par, fun, 0.05, 2000, 1e-6);
 
 			var ret = new float[256];
 			for (int i = 0; i < 256; i++)
