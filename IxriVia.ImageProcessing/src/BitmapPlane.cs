@@ -309,12 +309,11 @@ namespace IxriVia.ImageProcessing {
         /// <summary>
         /// Averages each reduceFactor-square cell; e.g. factor 2 sums four pixels and scales by
         /// 100000/4, so the mean is placed straight onto the lookup index. Partial cells at the
-        /// right and bottom edges are dropped. lineInc is never read.
+        /// right and bottom edges are dropped.
         /// </summary>
         public unsafe void GetPixelsReduce(byte* dest, int dstOffset, int dstBytesPerPixel, int dstBytesPerLine, ROI srcRect, int reduceFactor, byte[] gammaLUT) {
             int dstWidth = srcRect.Width / reduceFactor;
             int dstHeight = srcRect.Height / reduceFactor;
-            int lineInc = Width - reduceFactor;
             float srcScaling = BitmapGammaLookup.FloatGammaLUTMax / (float)(reduceFactor * reduceFactor);
             Parallel.For(0, dstHeight, yo => {
                 int j = dstOffset + yo * dstBytesPerLine - dstBytesPerPixel;
