@@ -23,10 +23,10 @@ namespace IxriVia.ImageProcessing {
         }
 
         public float Mean() {
-            long partialSum = 0;
-            for (int i = 0; i < 256; i++) partialSum += (long)i * Stat[i];
+            long sum = 0;
+            for (int i = 0; i < 256; i++) sum += (long)i * Stat[i];
             // An empty ROI or Calc not yet run gives Count 0 and therefore NaN.
-            return partialSum / (float)Count;
+            return sum / (float)Count;
         }
     }
 }
