@@ -51,9 +51,9 @@ namespace IxriVia.ImageProcessing.Operations
 		{
 			fixed (int* bmp = image.Map)
 				for (int i = 0; i < _mask.Length; i++) {
-					int x = center.X + (int)_mask[i].X;
+					int x = center.X + _mask[i].X;
 					if (x < 0 || x >= image.Width) continue;
-					int y = center.Y + (int)_mask[i].Y;
+					int y = center.Y + _mask[i].Y;
 					if (y < 0 || y >= image.Height) continue;
 
 					// Halves the first three bytes of the 32-bit pixel, darkening the colour
@@ -117,9 +117,9 @@ namespace IxriVia.ImageProcessing.Operations
 			float rSqr = RealMath.Sqr(Size * 0.5f);
 			Parallel.For(0, _mask.Length, i => {
 				var point = _mask[i];
-				int x = _warpStartPoint.X + (int)point.X;
+				int x = _warpStartPoint.X + point.X;
 				if (x < 0 || x >= HorzDisplacementMap.Width) return;
-				int y = _warpStartPoint.Y + (int)point.Y;
+				int y = _warpStartPoint.Y + point.Y;
 				if (y < 0 || y >= HorzDisplacementMap.Height) return;
 
 				// calc weight
@@ -174,9 +174,9 @@ namespace IxriVia.ImageProcessing.Operations
 			double invR = 2f / Size;
 			Parallel.For(0, _mask.Length, i => {
 				var point = _mask[i];
-				int x = sx + (int)point.X;
+				int x = sx + point.X;
 				if (x < 0 || x >= HorzDisplacementMap.Width) return;
-				int y = sy + (int)point.Y;
+				int y = sy + point.Y;
 				if (y < 0 || y >= HorzDisplacementMap.Height) return;
 
 				// Each call moves offsets at most 20% closer to zero at the brush centre and
