@@ -501,7 +501,7 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     // Without a source, the current destination content becomes the input and is
                     // owned here. DstBitmap is then refilled by New.
-                    _gammaCorrectedSrcBitmap = new PlanarBitmap(2.2f);
+                    _gammaCorrectedSrcBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                     _gammaCorrectedSrcBitmap.TakeOver(DstBitmap);
                     _ownsGammaCorrectedSrcBitmap = true;
                 }

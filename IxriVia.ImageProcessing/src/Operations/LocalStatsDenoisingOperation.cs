@@ -115,7 +115,7 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     FilterSize = LocalStatsSmoothing,
                     SrcBitmap = DstBitmap,
-                    DstBitmap = _smoothStat = Pool == null ? new PlanarBitmap(2.2f) : Pool.Get(DstBitmap)
+                    DstBitmap = _smoothStat = Pool == null ? new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma) : Pool.Get(DstBitmap)
                 }.Apply();
             // Using |1 forces an odd kernel size; for example, Sigma 5 gives 15|1 = 15.
             _kernel = TextureGenerator.CreateGaussTexture((int)(Sigma * 3) | 1, Sigma);
@@ -171,14 +171,14 @@ namespace IxriVia.ImageProcessing.Operations
             localStats[0] = Pool == null ? new BitmapPlane(smoothPlane) : Pool.Clone(smoothPlane);
             var fir = new FIRFilterOperation();
             fir.SrcBitmap = new PlanarBitmap(smoothPlane, 1);
-            fir.DstBitmap = new PlanarBitmap(2.2f);
+            fir.DstBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
             // A centred difference kernel; the transpose that follows gives the vertical gradient.
             fir.Kernel = new MatrixFloat(new float[,] {
                 { -EdgeStatWeight * weightMultiplier, 0, EdgeStatWeight * weightMultiplier }
             });
             fir.Apply();
             localStats[1] = fir.DstBitmap[0];
-            fir.DstBitmap = new PlanarBitmap(2.2f);
+            fir.DstBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
             fir.Kernel.Transpose();
             fir.Apply();
             localStats[2] = fir.DstBitmap[0];

@@ -193,7 +193,7 @@ namespace IxriVia.ImageProcessing.Operations
                     var scaleMat = new Matrix3x3f(0, 1 / scaling, 1 / scaling, 0, 0);
                     TransformImageAffine(fixedGreyScale, fixedGreyScaleDownsampled, scaleMat);
                     FilterForCompare(fixedGreyScaleDownsampled);
-                    var downsampledImage = new PlanarBitmap(2.2f);
+                    var downsampledImage = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                     for (int i = 0; i < Bitmaps.Length; i++)
                     {
                         if (Bitmaps[i] == fixedBitmap)
@@ -243,7 +243,7 @@ namespace IxriVia.ImageProcessing.Operations
                         // TakeOver moves the pixels into the copy so the bitmap can be reallocated
                         // at the fixed frame's size. The warp then reads from the copy into the
                         // new buffer.
-                        var imgCopy = new PlanarBitmap(2.2f);
+                        var imgCopy = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                         imgCopy.TakeOver(Bitmaps[i]);
                         Bitmaps[i].New(fixedBitmap.Width, fixedBitmap.Height, imgCopy.PlaneCount, imgCopy.Gamma);
                         TransformImage(imgCopy, Bitmaps[i], ResultTransformations[i]);
@@ -279,7 +279,7 @@ namespace IxriVia.ImageProcessing.Operations
                 {
                     if ((minX > 0 || maxY > 0 || finalWidth != bitmap.Width || finalHeight != bitmap.Height))
                     {
-                        var imgCopy = new PlanarBitmap(2.2f);
+                        var imgCopy = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                         imgCopy.TakeOver(bitmap);
                         bitmap.New(finalWidth, finalHeight, imgCopy.PlaneCount, imgCopy.Gamma);
                         bitmap.PasteImage(imgCopy, -minX, -minY);
@@ -330,7 +330,7 @@ namespace IxriVia.ImageProcessing.Operations
                     {
                         var resizeHalf = new ResizeHalfOperation();
                         resizeHalf.SrcBitmap = fixedImage[levelIdx - 1];
-                        resizeHalf.DstBitmap = new PlanarBitmap(2.2f);
+                        resizeHalf.DstBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                         resizeHalf.Apply();
                         fixedImage[levelIdx] = resizeHalf.DstBitmap;
                     }
@@ -338,7 +338,7 @@ namespace IxriVia.ImageProcessing.Operations
                     {
                         var resizeHalf = new ResizeHalfOperation();
                         resizeHalf.SrcBitmap = image[levelIdx - 1];
-                        resizeHalf.DstBitmap = new PlanarBitmap(2.2f);
+                        resizeHalf.DstBitmap = new PlanarBitmap(BitmapGammaLookup.DefaultMonitorGamma);
                         resizeHalf.Apply();
                         image[levelIdx] = resizeHalf.DstBitmap;
                     }

@@ -10,7 +10,7 @@ namespace IxriVia.ImageProcessing.Operations
     /// </summary>
     public class SetGammaOperation : BitmapFlexOperation
     {
-        public float NewGamma = 2.2f;
+        public float NewGamma = BitmapGammaLookup.DefaultMonitorGamma;
         public bool ConvertPixels = true;
         float _oldGamma;
 
